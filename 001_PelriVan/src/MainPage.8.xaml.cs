@@ -1,0 +1,229 @@
+using System.Data.Common;
+using Flurl;
+using Flurl.Http;
+using Microsoft.Data.Sqlite;
+using Microsoft.Data.SqlClient;
+using Microsoft.Maui.Controls.Xaml;
+using Microsoft.Maui.Dispatching;
+using Microsoft.Maui.Layouts;
+using SkiaSharp;
+using SkiaSharp.Views.Maui;
+using SkiaSharp.Views.Maui.Controls;
+using SQLitePCL;
+using Ralmetra;
+using RenbeNex.Application.Contracts;
+using static PelriVan.G;
+using SKFilterMode = SkiaSharp.SKFilterMode;
+using SKRect = SkiaSharp.SKRect;
+using SKShaderTileMode = SkiaSharp.SKShaderTileMode;
+using Timer = System.Timers.Timer;
+
+// ReSharper disable AssignmentInConditionalExpression
+
+namespace PelriVan;
+
+[XamlFilePath("MainPage.xaml")]
+public partial class MainPage : ContentPage, INotifyPropertyChanged
+{
+    public async Task SetupTimers()
+    {
+        // The hover timer comes from the page's own dispatcher, so it always exists. The other
+        // timers use the application dispatcher and are null if no application is current, which
+        // the ?. assignments allow for.
+        G.Main.TScansDisplayHover = Dispatcher.CreateTimer();
+        G.Main.TScansDisplayHover.Interval = TimeSpan.FromSeconds(0.5);
+        G.Main.TScansDisplayHover.Tick += tHover_Elapsed;
+
+        Main.TRecoupDraw = Application.Current?.Dispatcher.CreateTimer();
+        Main.TRecoupDraw?.Interval = TimeSpan.FromSeconds(1);
+        Main.TRecoupDraw?.Tick += TRecoupDraw_Tick;
+
+        Main.TScanners = Application.Current?.Dispatcher.CreateTimer();
+        // Scanners are polled every 50 ms, which is 20 ticks per second, on the UI dispatcher, so
+        // the tick handler has to return quickly.
+        Main.TScanners?.Interval = TimeSpan.FromMilliseconds(50);
+        Main.TScanners?.Tick += TScanners_Tick;
+
+        Main.TDBSync = Application.Current?.Dispatcher.CreateTimer();
+        // Database sync runs every 120 seconds, which is two minutes.
+        Main.TDBSync?.Interval = TimeSpan.FromSeconds(120);
+        Main.TDBSync?.Tick += TDBSync_Tick;
+    }
+
+    public async Task SetMenusAndButtonsOnPatientChange()
+    {
+        // A patient counts as loaded only when one exists and has a non-empty PatID, so a
+        // placeholder patient with Guid.Empty gets the same controls as no patient.
+        bool xw = Global.Patient != null && Global.Patient?.PatID != Guid.Empty;
+
+        Global.Settings.ShowLines = true;
+
+        // Reload depends on a remembered patient id, not on the current patient, so it can stay
+        // enabled when no patient is loaded.
+        mFileReloadLastPatient.IsEnabled = Global.LastPatient != Guid.Empty;
+        mFileEditPatient.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        mFileManageImages.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        mFileExport.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        mFileUndelete.IsEnabled = !Global.Screening && !Global.Demo;
+        mFileUndeleteScans.IsEnabled = xw;
+        mFileScanUtilities.IsEnabled = xw;
+        mFileBatchPrint.IsEnabled = xw;
+        // Setup is available only while the level is below 50, so 49 enables it and 50 disables
+        // it.
+        mFileSetup.IsEnabled = Global.Settings.Level < 50ul;
+
+        mViewClearSelection.IsEnabled = xw;
+        mViewOverlay.IsEnabled = xw;
+        // A null Scans list or null Patient gives a null count, and null > 0 is false, so the
+        // overlay items stay disabled.
+        mViewOverlayPatAll.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
+        mViewOverlayPatPre.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
+        mViewOverlayPatPost.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
+        mViewOverlayPatPreWhenPost.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
+        mViewFullSpine.IsEnabled = xw;
+        mViewCervicalSpine.IsEnabled = xw;
+        mViewPre.IsEnabled = xw;
+        mViewPost.IsEnabled = xw;
+        mViewPreWhenPost.IsEnabled = xw;
+        mViewLinesDelta.IsEnabled = xw;
+        mViewLinesLeft.IsEnabled = xw;
+        mViewLinesRight.IsEnabled = xw;
+        mViewLinesDT.IsEnabled = xw;
+        mViewBarGraphDelta.IsEnabled = xw;
+        mViewBarGraphDT.IsEnabled = xw;
+
+        // Disabled for either bar-graph view or when there are no scans; SetMenusOnViewChange
+        // applies the same rule after the view changes. Unlike the other checks, this reads
+        // Patient.Scans without null guards, so a patient with a null Scans list throws here.
+        mTransparentOverlayShow.IsEnabled = G.Main.View != ViewType.BarDelta && G.Main.View != ViewType.BarDT && Global.Patient != null && Global.Patient.Scans.Count > 0;
+
+        mRecoup.IsEnabled = !Global.Screening && !Global.Demo;
+        mRecoupAdd15Min.IsEnabled = xw;
+        mRecoupAdd20Min.IsEnabled = xw;
+        mRecoupAdd30Min.IsEnabled = xw;
+        mRecoupAdd45Min.IsEnabled = xw;
+        mRecoupRemove.IsEnabled = xw;
+
+        btnNotes.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        btnDailyReport.IsEnabled = !Global.Screening && !Global.Demo;
+        btnROM.IsEnabled = xw;
+        btnSetup.IsEnabled = Global.Settings.Level < 50ul;
+        // The non-short-circuit & gives the same result as && on these bools, because every
+        // operand is a plain field read.
+        btnEditPatient.IsEnabled = xw & !Global.Screening & !Global.Demo;
+        btnPatPlusAllFull.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
+        btnPatPlusPostFull.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
+        btnPatPlusPreFull.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
+        btnScanUtilities.IsEnabled = xw;
+        btnPatPlusAll.IsEnabled = xw;
+        btnPatPlusPost.IsEnabled = xw;
+        btnPatPlusPre.IsEnabled = xw;
+        btnPatPlusPreIfPost.IsEnabled = xw;
+        btnTogglePrePost.IsEnabled = xw && !Global.Demo && !Global.Screening;
+        btnEditScan.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        btnClearSelection.IsEnabled = xw;
+        // Fossa and MCT are tied together; they follow demo mode only, not screening.
+        btnFossa.IsEnabled = btnMCT.IsEnabled = xw & !Global.Demo;
+        btnScan.IsEnabled = xw;
+        btnJustShowScans.IsEnabled = xw;
+        btn0Recoup.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        btn15Recoup.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        btn20Recoup.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        btn30Recoup.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        btn45Recoup.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        btnClearRecoup.IsEnabled = !Global.Screening && !Global.Demo;
+
+        RefreshScanGridLabels();
+
+        // The scan context menu is attached only while a patient is loaded; clearing it stops
+        // right-clicks on an empty display from offering scan actions.
+        if (xw)
+        {
+            FlyoutBase.SetContextFlyout(pScanDisplay, mScans);
+        }
+        else
+        {
+            FlyoutBase.SetContextFlyout(pScanDisplay, null);
+        }
+    }
+
+    public async Task SetMenusOnViewChange()
+    {
+        // These checks run in order and none of them returns, so if several items report checked,
+        // the last one (BarDT) decides the view. If none are checked, Main.View keeps its previous
+        // value.
+        if (GetCheckedMenuItem(mViewLinesLeft)) Main.View = ViewType.Left;
+        if (GetCheckedMenuItem(mViewLinesRight)) Main.View = ViewType.Right;
+        if (GetCheckedMenuItem(mViewLinesDelta)) Main.View = ViewType.Delta;
+        if (GetCheckedMenuItem(mViewLinesDT)) Main.View = ViewType.DT;
+        if (GetCheckedMenuItem(mViewBarGraphDelta)) Main.View = ViewType.BarDelta;
+        if (GetCheckedMenuItem(mViewBarGraphDT)) Main.View = ViewType.BarDT;
+
+        bool xb = Main.View == ViewType.BarDelta || Main.View == ViewType.BarDT;
+
+        // Bar graphs can't show the transparent overlay, so switching to one also turns the
+        // overlay off and hides it, and the menu labels go back to their "show" wording.
+        if (xb)
+        {
+            Main.TOShow = false;
+            gTO.IsVisible = false;
+            mTransparentOverlayShow.Text = "Show Pattern";
+            mScansTransparentOverlay.Text = "Transparent Overlay";
+        }
+
+        mTransparentOverlayShow.IsEnabled = !xb && Global.Patient != null && Global.Patient.Scans.Count > 0;
+    }
+
+    // #### DB stuff
+
+    private sealed record OldPatient
+    {
+        /// <summary>
+        /// The legacy patient id is a long, where current patients use a Guid PatID.
+        /// </summary>
+        public long PatId { get; init; }
+        public bool Local { get; init; }
+        public string? LName { get; init; }
+        public string? FName { get; init; }
+        public string? UserId { get; init; }
+        public string? Email { get; init; }
+        public string? Listing { get; init; }
+        public string? Frequency { get; init; }
+        public string? Diagnosis { get; init; }
+        public string? Symptoms { get; init; }
+        public int ReEvalFreq { get; init; }
+        public DateOnly? ReEvalDate { get; init; }
+        public string? Doctor { get; init; }
+        public string? Technician { get; init; }
+        public string? Cssp { get; init; }
+        public DateTime LastUpdate { get; init; }
+
+        public void Deconstruct(out long PatId, out bool Local, out string? LName, out string? FName, out string? UserId, out string? Email, out string? Listing, out string? Frequency, out string? Diagnosis, out string? Symptoms, out int ReEvalFreq, out DateOnly? ReEvalDate, out string? Doctor, out string? Technician, out string? Cssp, out DateTime LastUpdate)
+        {
+            PatId = this.PatId;
+            Local = this.Local;
+            LName = this.LName;
+            FName = this.FName;
+            UserId = this.UserId;
+            Email = this.Email;
+            Listing = this.Listing;
+            Frequency = this.Frequency;
+            Diagnosis = this.Diagnosis;
+            Symptoms = this.Symptoms;
+            ReEvalFreq = this.ReEvalFreq;
+            ReEvalDate = this.ReEvalDate;
+            Doctor = this.Doctor;
+            Technician = this.Technician;
+            Cssp = this.Cssp;
+            LastUpdate = this.LastUpdate;
+        }
+    }
+
+    private sealed class ScanCellView : SKCanvasView
+    {
+        /// <summary>
+        /// -1 means the cell has not been given a scan position yet.
+        /// </summary>
+        public int Index = -1;
+    }
+}
