@@ -28,7 +28,8 @@ namespace PelriVan
 
         public APIClient()
         {
-            _baseUrl = "https://cloud-service.example/api/v1";
+            // PELRIVAN_API_URL points the client at another server; the default is the service.
+            _baseUrl = Environment.GetEnvironmentVariable("PELRIVAN_API_URL") ?? "https://cloud-service.example/api/v1";
         }
 
         /// <summary>
@@ -1119,9 +1120,9 @@ namespace PelriVan
         }
 
         /// <summary>
-        /// Downloads from a fixed absolute host, not through CreateRequest. No bearer token is
-        /// attached and the Screening guard is not checked here. The file name is concatenated as
-        /// is, with no escaping.
+        /// Downloads from the media store's absolute host (PELRIVAN_MEDIA_URL can point it at
+        /// another), not through CreateRequest. No bearer token is attached and the Screening guard
+        /// is not checked here. The file name is concatenated as is, with no escaping.
         /// </summary>
         public async Task<bool> GetROMMedia(string file, string SavePath)
         {
@@ -1129,7 +1130,7 @@ namespace PelriVan
             {
                 // DownloadFileAsync writes the file to SavePath. True means the download finished,
                 // and failures always throw.
-                await ("https://media-store.example/content/ROMMedia/" + file)
+                await ((Environment.GetEnvironmentVariable("PELRIVAN_MEDIA_URL") ?? "https://media-store.example/content/ROMMedia/") + file)
                     .DownloadFileAsync(SavePath)
                     .ConfigureAwait(false);
                 return true;

@@ -3,22 +3,19 @@ using Flurl;
 using System.Diagnostics;
 using System.IO.Ports;
 using RenbeNex;
-using RenbeNex.Global;
-using RenbeNex.Scanners;
 using System.Text.Json;
 using System.Text;
 using System.Data.Common;
 using PelriVan;
 using Microsoft.Maui.Handlers;
 using System.Linq;
-using RenbeNex.DataExtractor;
 using SkiaSharp;
+using System.IO.Pipes;
 #if WINDOWS
 using Microsoft.UI.Windowing;
 using WinRT.Interop;
 using Microsoft.Windows.AppLifecycle;
 using System.Runtime.InteropServices;
-using System.IO.Pipes;
 #endif
 
 namespace PelriVan;
@@ -27,6 +24,12 @@ public partial class App : Application
 {
     public App()
     {
+        // The local database (file, per-install key, error log) must be set before MainWindow opens
+        // it; the package images are loaded once, here.
+        DBHelper.DbPath = Global.localDBPath;
+        DBHelper.KeyProvider = LocalDbKey.GetOrCreate;
+        DBHelper.ErrorSink = s => Global.ErrorLog(s);
+        Global.Images.Init();
         AppDomain.CurrentDomain.UnhandledException += (s, e) =>
         {
             string error = e.ExceptionObject is Exception ex
@@ -39,6 +42,7 @@ public partial class App : Application
             Global.ErrorLog($"[UnobservedTask] {e.Exception}", true);
             e.SetObserved();
         };
+#if WINDOWS
         if (Microsoft.UI.Xaml.Application.Current != null)
         {
             Microsoft.UI.Xaml.Application.Current.UnhandledException += (s, e) => {
@@ -46,18 +50,22 @@ public partial class App : Application
                 e.Handled = true;
             };
         }
+#endif
         Global.Safe("App", async () => {
             CheckInstance();
             InitializeComponent();
+#if WINDOWS
             PropertyMapperExtensions.AppendToMapping(WindowHandler.Mapper, "IWindow", (handler, view) =>
             {
                 if (view is ScanWindow)
                     return;
                 handler.PlatformView.Activate();
             });
+#endif
         });
     }
 
+#if WINDOWS
     const int SW_RESTORE = 9;
 
     [DllImport("user32.dll")]
@@ -68,6 +76,7 @@ public partial class App : Application
 
     [DllImport("user32.dll")]
     static extern bool IsIconic(IntPtr hWnd);
+#endif
 
     const string PipeName = "PelriVanName_Pipe";
 
@@ -124,6 +133,7 @@ public partial class App : Application
 
     static void ActivateWindow()
     {
+#if WINDOWS
         var process = Process.GetProcessById((int)AppInstance.FindOrRegisterForKey("PelriVan").ProcessId);
 
         var hWnd = process.MainWindowHandle;
@@ -137,6 +147,7 @@ public partial class App : Application
 
             SetForegroundWindow(hWnd);
         }
+#endif
     }
 
     protected override Window CreateWindow(IActivationState? activationState)

@@ -16,8 +16,9 @@ namespace PelriVan;
 /// </summary>
 public static class Auth0Session
 {
-    // Auth0 tenant and native client this desktop app signs in against.
-    private const string Domain = "https://login.auth.example/";
+    // Auth0 tenant and native client this desktop app signs in against; PELRIVAN_AUTH_URL points the
+    // sign-in at another tenant (ending in '/').
+    private static readonly string Domain = Environment.GetEnvironmentVariable("PELRIVAN_AUTH_URL") ?? "https://login.auth.example/";
     private const string ClientId = "YOUR_AUTH0_CLIENT_ID";
     private const string Audience = "https://api.cloud.example";
     private const int CallbackPort = 9855;

@@ -34,14 +34,14 @@ public static class CF
     /// </summary>
     private static SKFont NF(string FamilyName, float Size, bool Screen = true) =>
     new(SKTypeface.FromFamilyName(FamilyName),
-    Screen ? Size * DeviceDisplay.Current.MainDisplayInfo.Density : Size);
+    Screen ? (float)(Size * DeviceDisplay.Current.MainDisplayInfo.Density) : Size);
     #endregion
 
     #region Bold Fonts
 
     private static SKFont NF(string FamilyName, SKFontStyle Style, float Size, bool Screen = true) =>
     new(SKTypeface.FromFamilyName(FamilyName, Style),
-    Screen ? Size * DeviceDisplay.Current.MainDisplayInfo.Density : Size);        
+    Screen ? (float)(Size * DeviceDisplay.Current.MainDisplayInfo.Density) : Size);        
 
     public static readonly SKFont NCM_Guage = NF("sans serif", SKFontStyle.Bold, 24, true);
     public static readonly SKFont NCM_GuageMarkings = NF("sans serif", SKFontStyle.Bold, 20, true);

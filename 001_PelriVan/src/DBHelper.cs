@@ -27,11 +27,17 @@ internal static class DBHelper
     /// </summary>
     public static string DbPath { get; set; } = "";
 
+    /// <summary>
+    /// URI parameters that select the SQLCipher 4 scheme of SQLite3 Multiple Ciphers, whose own
+    /// default scheme is another one.
+    /// </summary>
+    private const string CipherUri = "?cipher=sqlcipher&legacy=4";
+
     static DBHelper()
     {
-        // Install SQLitePCLRaw's SQLCipher (e_sqlcipher) provider, which provides
+        // Install the SQLite3 Multiple Ciphers (sqlite3mc) provider, which provides
         // full SQLite plus encryption (Key/PRAGMA key) for Microsoft.Data.Sqlite.
-        SQLitePCL.raw.SetProvider(new SQLite3Provider_e_sqlcipher());
+        SQLitePCL.raw.SetProvider(new SQLite3Provider_sqlite3mc());
     }
 
     /// <summary>Callback for DB errors (avoids DBHelper depending on the logger/UI).</summary>
@@ -72,7 +78,7 @@ internal static class DBHelper
             // failing at once.
             var b = new SqliteConnectionStringBuilder
             {
-                DataSource = DbPath,
+                DataSource = "file:" + DbPath + CipherUri,
                 DefaultTimeout = 30,
                 Pooling = true,
             };
@@ -267,7 +273,7 @@ internal static class DBHelper
         // to this path.
         var cs = new SqliteConnectionStringBuilder
         {
-            DataSource = path,
+            DataSource = "file:" + path + CipherUri,
             DefaultTimeout = 30,
             Pooling = false,
             Password = key,
@@ -291,13 +297,13 @@ internal static class DBHelper
 
     /// <summary>
     /// In-place migration of a legacy plaintext database to SQLCipher:
-    /// sqlcipher_export copies every table, index and the schema version into an
+    /// VACUUM INTO copies every table, index and the schema version into an
     /// encrypted file, which then replaces the original.
     /// </summary>
     private static void MigratePlaintextToEncrypted(string path, string key)
     {
-        // Leftovers from an interrupted earlier migration are cleared first, because ATTACH would
-        // otherwise open the stale temp file.
+        // Leftovers from an interrupted earlier migration are cleared first, because VACUUM INTO
+        // refuses a target file that is not empty.
         var tmp = path + ".migrating";
         foreach (var suffix in new[] { "", "-wal", "-shm" })
         {
@@ -319,15 +325,13 @@ internal static class DBHelper
                 conn.Open();
                 using (var cmd = conn.CreateCommand())
                 {
-                    // The key goes in as a parameter rather than being spliced into the SQL, so
-                    // quotes in the key can't break the statement.
-                    cmd.CommandText = "ATTACH DATABASE @enc AS encrypted KEY @key";
-                    cmd.Parameters.AddWithValue("@enc", tmp);
-                    cmd.Parameters.AddWithValue("@key", key);
+                    // SQLite3 Multiple Ciphers has no sqlcipher_export: the target URI carries the
+                    // scheme and the key. It goes in as a parameter rather than being spliced into
+                    // the SQL, so quotes in the key can't break the statement.
+                    cmd.CommandText = "VACUUM INTO @enc";
+                    cmd.Parameters.AddWithValue("@enc", "file:" + tmp + CipherUri + "&key=" + Uri.EscapeDataString(key));
                     cmd.ExecuteNonQuery();
                 }
-                Exec(conn, "SELECT sqlcipher_export('encrypted')");
-                Exec(conn, "DETACH DATABASE encrypted");
             }
             // Pooled handles to the original file must be released before it is deleted and
             // replaced. On platforms that lock open files, File.Delete would otherwise fail.

@@ -70,7 +70,7 @@ public static class Global
         Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData,
             Environment.SpecialFolderOption.Create),
-        "PelriVan\\");
+        "PelriVan") + Path.DirectorySeparatorChar;
 
     /// <summary>
     /// Default path for SQLite DB in local app data.
@@ -94,7 +94,7 @@ public static class Global
         Environment.GetFolderPath(
             Environment.SpecialFolder.LocalApplicationData,
             Environment.SpecialFolderOption.Create),
-        "Ralmetra Cloud\\TC.data");
+        "Ralmetra Cloud", "TC.data");
 
     /// <summary>
     /// Default path for comm.log in local app data.
@@ -124,7 +124,7 @@ public static class Global
     /// <summary>
     /// The ROM Media path.
     /// </summary>
-    public static readonly string romMediaPath = localDataPath + "ROMMedia\\";
+    public static readonly string romMediaPath = Path.Combine(localDataPath, "ROMMedia") + Path.DirectorySeparatorChar;
 
     /// <summary>
     /// Accumulated buffer for batched comm log writes.
@@ -304,7 +304,7 @@ public static class Global
     ///
     public static bool IsLines(ViewType VT)
     {
-        return VT == ViewType.Left || VT == ViewType.Right || VT == ViewType.Composite || VT == ViewType.DT;
+        return VT == ViewType.Left || VT == ViewType.Right || VT == ViewType.Delta || VT == ViewType.DT;
     }
 
     /// <summary>
@@ -331,9 +331,9 @@ public static class Global
             int idx = 1;
             string loc;
             if (Settings.CmdLineSavePath != "")
-            { loc = Settings.CmdLineSavePath + "\\" + Patient.LName + " " + Patient.LName + (Patient.UserID != "" ? " - " + Patient.UserID : "") + "_"; }
+            { loc = Path.Combine(Settings.CmdLineSavePath, Patient.FName + " " + Patient.LName + (Patient.UserID != "" ? " - " + Patient.UserID : "") + "_"); }
             else
-            { loc = Settings.ImageSaveLocation + "\\" + Patient.LName + " " + Patient.LName + (Patient.UserID != "" ? " - " + Patient.UserID : "") + "_"; }
+            { loc = Path.Combine(Settings.ImageSaveLocation, Patient.FName + " " + Patient.LName + (Patient.UserID != "" ? " - " + Patient.UserID : "") + "_"); }
             string ext = asPNG ? ".png" : ".jpg";
             while (File.Exists(loc + idx.ToString() + ext)) idx++;
             using FileStream fileStream = File.Create(loc + idx.ToString() + ext);
@@ -973,6 +973,12 @@ public static class Global
                 DBHelper.DBSQLite.SetSetting("homeScreenRows", Settings.HomeScreenRows.ToString());
                 DBHelper.DBSQLite.SetSetting("printHistoryColumns", Settings.PrintHistoryColumns.ToString());
                 DBHelper.DBSQLite.SetSetting("printHistoryRows", Settings.PrintHistoryRows.ToString());
+                DBHelper.DBSQLite.SetSetting("emailServer", Settings.EmailServer);
+                DBHelper.DBSQLite.SetSetting("emailPort", Settings.EmailPort.ToString());
+                DBHelper.DBSQLite.SetSetting("emailUserName", Settings.EmailUserName);
+                DBHelper.DBSQLite.SetSetting("emailPassword", Settings.EmailPassword);
+                DBHelper.DBSQLite.SetSetting("emailSubject", Settings.EmailSubject);
+                DBHelper.DBSQLite.SetSetting("emailBody", Settings.EmailBody);
             }
         });
     }
@@ -1515,6 +1521,14 @@ public static class Global
                     Settings.PrintHistoryColumns = IntSetting(doc, "PrintHistoryColumns", 5);
                     Settings.PrintHistoryRows = IntSetting(doc, "PrintHistoryRows", 2);
 
+                    Settings.EmailDefault = IntSetting(doc, "EmailDefault");
+                    Settings.EmailServer = StringSetting(doc, "EmailServer");
+                    Settings.EmailPort = IntSetting(doc, "EmailPort");
+                    Settings.EmailUserName = StringSetting(doc, "EmailUserName");
+                    Settings.EmailPassword = StringSetting(doc, "EmailPassword");
+                    Settings.EmailSubject = StringSetting(doc, "EmailSubject", "Ralmetra Report");
+                    Settings.EmailBody = StringSetting(doc, "EmailBody");
+
                     Settings.LogoID = 0;
 
                     SaveReg();
@@ -1638,6 +1652,12 @@ public static class Global
                 Settings.HomeScreenRows = int.Parse(DBHelper.DBSQLite.GetSetting("homeScreenRows", "2"));
                 Settings.PrintHistoryColumns = int.Parse(DBHelper.DBSQLite.GetSetting("printHistoryColumns", "5"));
                 Settings.PrintHistoryRows = int.Parse(DBHelper.DBSQLite.GetSetting("printHistoryRows", "2"));
+                Settings.EmailServer = DBHelper.DBSQLite.GetSetting("emailServer");
+                Settings.EmailPort = int.Parse(DBHelper.DBSQLite.GetSetting("emailPort", "0"));
+                Settings.EmailUserName = DBHelper.DBSQLite.GetSetting("emailUserName");
+                Settings.EmailPassword = DBHelper.DBSQLite.GetSetting("emailPassword");
+                Settings.EmailSubject = DBHelper.DBSQLite.GetSetting("emailSubject", "Ralmetra Report");
+                Settings.EmailBody = DBHelper.DBSQLite.GetSetting("emailBody");
             }
 
             if (!Init)
@@ -1742,6 +1762,13 @@ public static class Global
                         HighlightLow = Settings.HighlightLow, HighlightHigh = Settings.HighlightHigh, DTMin = Settings.DTMinSet, DTMax = Settings.DTMaxSet,
                         HomeScreenView = (int)Settings.HomeScreenView, HomeScreenColumns = Settings.HomeScreenColumns, HomeScreenRows = Settings.HomeScreenRows,
                         PrintHistoryColumns = Settings.PrintHistoryColumns, PrintHistoryRows = Settings.PrintHistoryRows,
+                        ColorBarGraphDeltaNormal = (int)Settings.ColorBarGraphDeltaNormal.ToInt() & 0xFFFFFF, ColorBarGraphDeltaMild = (int)Settings.ColorBarGraphDeltaMild.ToInt() & 0xFFFFFF,
+                        ColorBarGraphDeltaModerate = (int)Settings.ColorBarGraphDeltaModerate.ToInt() & 0xFFFFFF, ColorBarGraphDeltaSevere = (int)Settings.ColorBarGraphDeltaSevere.ToInt() & 0xFFFFFF,
+                        ColorBarGraphDT = (int)Settings.ColorBarGraphDT.ToInt() & 0xFFFFFF, ColorBreakLines = (int)Settings.ColorBreakLines.ToInt() & 0xFFFFFF,
+                        WordBarGraphNormal = Settings.WordBarGraphNormal, WordBarGraphMild = Settings.WordBarGraphMild, WordBarGraphModerate = Settings.WordBarGraphModerate,
+                        WordBarGraphSevere = Settings.WordBarGraphSevere, WordBarGraphDelta = Settings.WordBarGraphDelta, WordBarGraphDT = Settings.WordBarGraphDT,
+                        EmailServer = Settings.EmailServer, EmailPort = Settings.EmailPort, EmailUserName = Settings.EmailUserName,
+                        EmailPassword = Settings.EmailPassword, EmailSubject = Settings.EmailSubject, EmailBody = Settings.EmailBody,
                     });
 
                     RenbeNex.Application.Contracts.SettingsDto s = new(
@@ -2192,7 +2219,7 @@ public static class Global
         public static Guid ClinicID { get; set; }
         public static long ClinicRef { get; set; }
         public static Guid UserID { get; set; }
-        public static ulong Level { get; set; }
+        public static ulong Level => (ulong)Math.Max(Level2, 0);
         public static int Level2 { get; set; }
         public static bool ShowRecoup { get; set; }
         public static double EightWeekScale { get; set; } = 1.0;
@@ -2378,6 +2405,12 @@ public static class Global
         /// Email info
         /// </summary>
         public static int EmailDefault { get; set; } = 0;
+        public static string EmailServer { get; set; } = "";
+        public static int EmailPort { get; set; }
+        public static string EmailUserName { get; set; } = "";
+        public static string EmailPassword { get; set; } = "";
+        public static string EmailSubject { get; set; } = "Ralmetra Report";
+        public static string EmailBody { get; set; } = "";
         /// <summary>
         /// The ROM procedures
         /// </summary>

@@ -140,6 +140,8 @@ namespace PelriVan
         /// </summary>
         public byte[] Buf { get; set; }
         public long Length => fs.Length;
+        /// <summary>The file the input was read from, or "" when it was another kind of stream.</summary>
+        public string Filename { get; }
 
         public double GetDouble()
         {
@@ -235,12 +237,14 @@ namespace PelriVan
             // The input is copied in full, so the caller may close its stream afterwards and
             // Length stays valid.
             fs = CopyToOwnedStream(FS);
+            Filename = (FS as FileStream)?.Name ?? "";
             Buf = new byte[256];
         }
 
         public CImportAdapter(int length, Stream FS)
         {
             fs = CopyToOwnedStream(FS);
+            Filename = (FS as FileStream)?.Name ?? "";
             Buf = new byte[length];
         }
 

@@ -107,14 +107,15 @@ public partial class LoginPopup : Popup
         // above it do not sign in or exit here.
         if (!Global.IsTopmostPopup(this))
             return;
-        // E, Y and Return all submit the form the same way as the sign-in button.
-        if (args.Key == KeyboardKeys.E || args.Key == KeyboardKeys.Y || args.Key == KeyboardKeys.Return)
+        // A field always has the focus here, so letter keys are typing, never shortcuts: Enter
+        // submits the form the same way as the sign-in button, and Escape exits.
+        if (args.Key == KeyboardKeys.Enter)
         {
             args.Handled = true;
             OnLogin_Clicked(sender!, EventArgs.Empty);
         }
         // This check is separate from the one above, but no key matches both.
-        if (args.Key == KeyboardKeys.J)
+        if (args.Key == KeyboardKeys.Escape)
         {
             args.Handled = true;
             OnExit_Clicked(sender!, EventArgs.Empty);

@@ -1,5 +1,7 @@
+#if WINDOWS
 using Microsoft.UI.Windowing;
 using WinRT.Interop;
+#endif
 using Application = Microsoft.Maui.Controls.Application;
 
 namespace PelriVan

@@ -2,17 +2,20 @@ using System.Globalization;
 using System.Runtime.InteropServices;
 using Microsoft.Maui.Dispatching;
 
+#if WINDOWS
 // WinUI
 using Microsoft.UI.Windowing;
 using Microsoft.UI.Xaml;            // WinUI Window
 using Windows.Graphics;             // PointInt32
+#endif
 
 namespace PelriVan;
 
 /// <summary>
-/// Windows only.
 /// The window starts at the size/position previously saved for this page, and remembers it
 /// for the next time it is opened. Other windows of the same page share the same saved bounds.
+/// The position and maximised state go through the native window on Windows, and through the
+/// MAUI window's X/Y elsewhere.
 /// </summary>
 public abstract class PersistentWindow : Microsoft.Maui.Controls.Window
 {
@@ -27,7 +30,9 @@ public abstract class PersistentWindow : Microsoft.Maui.Controls.Window
     private string KeyH { get { return _prefix + "H"; } }
     private string KeyMax { get { return _prefix + "Max"; } }
 
+#if WINDOWS
     protected OverlappedPresenter? Presenter { get; private set; }
+#endif
 
     private bool _nativeInited;
     private readonly bool _defaultMaximized = true;
@@ -46,6 +51,15 @@ public abstract class PersistentWindow : Microsoft.Maui.Controls.Window
 
         // WinUI3 inside MAUI is created lazily — grab it when it exists.
         HandlerChanged += (_, _) => TryInitNative();
+#if !WINDOWS
+        // A plain MAUI window reports resizes through SizeChanged; a move alone is saved on close.
+        SizeChanged += (_, _) =>
+        {
+            _saveTimer ??= MakeSaveTimer();
+            _saveTimer.Stop();
+            _saveTimer.Start();
+        };
+#endif
     }
 
     protected override void OnCreated()
@@ -64,6 +78,7 @@ public abstract class PersistentWindow : Microsoft.Maui.Controls.Window
     // --------------------------------------------------------------- native hook
     private void TryInitNative()
     {
+#if WINDOWS
         if (_nativeInited) return;
         // The platform window may not exist yet. Both OnCreated and HandlerChanged call this, and
         // the flag makes it run only once.
@@ -84,8 +99,10 @@ public abstract class PersistentWindow : Microsoft.Maui.Controls.Window
 
         native.AppWindow.Changed += OnAppWindowChanged;
         OnNativeReady(native);
+#endif
     }
 
+#if WINDOWS
     private void ApplyNativePosition(Microsoft.UI.Xaml.Window native)
     {
         // NaN marks a missing or unparsable setting, and IsPositionOnScreen rejects it so no move
@@ -109,6 +126,7 @@ public abstract class PersistentWindow : Microsoft.Maui.Controls.Window
         _saveTimer.Stop();
         _saveTimer.Start();
     }
+#endif
 
     private IDispatcherTimer MakeSaveTimer()
     {
@@ -119,8 +137,10 @@ public abstract class PersistentWindow : Microsoft.Maui.Controls.Window
         return timer;
     }
 
+#if WINDOWS
     /// <summary>Implementations can hook properties that need the native window (WinUI tabs, etc.).</summary>
     protected virtual void OnNativeReady(Microsoft.UI.Xaml.Window native) { }
+#endif
 
     // --------------------------------------------------------------- bounds
     private void ApplySavedBounds()
@@ -138,6 +158,16 @@ public abstract class PersistentWindow : Microsoft.Maui.Controls.Window
 
         Width = w;
         Height = h;
+#if !WINDOWS
+        // Without a native window the saved position goes straight onto the MAUI window.
+        double x = ReadD(KeyX, double.NaN);
+        double y = ReadD(KeyY, double.NaN);
+        if (IsPositionOnScreen(x, y))
+        {
+            X = x;
+            Y = y;
+        }
+#endif
     }
 
     private void SaveBounds()
@@ -146,6 +176,7 @@ public abstract class PersistentWindow : Microsoft.Maui.Controls.Window
         WriteBool(KeyMax, max);
 
         // Native window position.
+#if WINDOWS
         if (!max && Handler?.PlatformView is Microsoft.UI.Xaml.Window native)
         {
             if (Width > 0 && Height > 0)
@@ -157,20 +188,35 @@ public abstract class PersistentWindow : Microsoft.Maui.Controls.Window
                 WriteD(KeyH, Height);
             }
         }
+#else
+        if (!max && Width > 0 && Height > 0)
+        {
+            WriteD(KeyX, X);
+            WriteD(KeyY, Y);
+            WriteD(KeyW, Width);
+            WriteD(KeyH, Height);
+        }
+#endif
     }
 
     private bool IsMaximized()
     {
+#if WINDOWS
         if (Presenter == null) return false;
         return Presenter.State == OverlappedPresenterState.Maximized;
+#else
+        return false;
+#endif
     }
 
+#if WINDOWS
     #region WinApi
 
     [DllImport("user32.dll")]
     private static extern int GetSystemMetrics(int nIndex);
 
     #endregion
+#endif
 
     // --------------------------------------------------------------- monitor test
     /// <summary>
@@ -182,10 +228,14 @@ public abstract class PersistentWindow : Microsoft.Maui.Controls.Window
         if (double.IsNaN(x) || double.IsNaN(y)) return false;
 
         // Screen dimensions (Windows only).
+#if WINDOWS
         double sl = GetSystemMetrics(76);   // SM_XVIRTUALSCREEN
         double st = GetSystemMetrics(77);   // SM_YVIRTUALSCREEN
         double sw = GetSystemMetrics(78);   // SM_CXVIRTUALSCREEN
         double sh = GetSystemMetrics(79);   // SM_CYVIRTUALSCREEN
+#else
+        double sl = 0, st = 0, sw = 0, sh = 0;
+#endif
 
         // If the virtual-screen size can't be read, any saved position is allowed.
         if (sw <= 0 || sh <= 0)

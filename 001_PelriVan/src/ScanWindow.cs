@@ -80,6 +80,7 @@ public class ScanWindow : PersistentWindow
         base.OnDestroying();
     }
 
+#if WINDOWS
     protected override void OnNativeReady(Microsoft.UI.Xaml.Window native)
     {
         // Hidden from Alt+Tab and not minimizable, so the scan window stays reachable only through
@@ -104,6 +105,7 @@ public class ScanWindow : PersistentWindow
             Global.GoBackCallBack?.Invoke();
         };
     }
+#endif
 
     private void EngageModal()
     {
@@ -140,9 +142,12 @@ public class ScanWindow : PersistentWindow
 
     private static nint NativeHandleOf(Window window)
     {
-        // Before the handler is attached there is no native window, so zero is returned.
+        // Before the handler is attached, and off Windows, there is no native window, so zero is
+        // returned.
+#if WINDOWS
         if (window.Handler?.PlatformView is Microsoft.UI.Xaml.Window native)
             return WinRT.Interop.WindowNative.GetWindowHandle(native);
+#endif
 
         return IntPtr.Zero;
     }

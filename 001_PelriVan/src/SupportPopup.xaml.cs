@@ -67,7 +67,7 @@ public partial class SupportPopup : CommunityToolkit.Maui.Views.Popup
         {
             if (!Global.IsTopmostPopup(this)) return;
             if (args.Key == KeyboardKeys.E || args.Key == KeyboardKeys.Y ||
-                args.Key == KeyboardKeys.OemAt || args.Key == KeyboardKeys.Left)
+                args.Key == KeyboardKeys.At || args.Key == KeyboardKeys.Left)
             {
                 args.Handled = true;
                 OnClose_Clicked(sender, EventArgs.Empty);

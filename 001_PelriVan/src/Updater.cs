@@ -11,8 +11,8 @@ namespace PelriVan
 {
     public static class Updater
     {
-        // Location hosting version.json.
-        public const string UpdateUrl = "https://updates.example/app";
+        // Location hosting version.json; PELRIVAN_UPDATE_URL points the check at another server.
+        public static readonly string UpdateUrl = Environment.GetEnvironmentVariable("PELRIVAN_UPDATE_URL") ?? "https://updates.example/app";
         private static string VersionJsonUrl => UpdateUrl.TrimEnd('/') + "/version.json";
 
         public static async Task<bool> CheckForUpdatesAsync()
