@@ -628,6 +628,12 @@ public static class Global
     }
 
     /// <summary>
+    /// Tracks a background task that nothing awaits (MainPage.UpdateText): a failure is logged.
+    /// </summary>
+    public static void RegisterTask(Task task) =>
+        task.ContinueWith(t => ErrorLog($"Global- RegisterTask - {t.Exception}"), TaskContinuationOptions.OnlyOnFaulted);
+
+    /// <summary>
     /// True if element is on the topmost modal page (or there is no modal).
     /// Use where several Search pages can be alive but only the front one should react to an event such as a ROM being plugged in.
     /// </summary>

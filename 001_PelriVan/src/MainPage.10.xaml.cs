@@ -77,73 +77,6 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 	}
 	#endregion
 
-	/// <summary>
-	/// Guards against a second setup popup opening while one is already shown. It is cleared in the
-	/// finally block so a failing popup does not lock setup out.
-	/// </summary>
-	bool _popupOpen;
-	private async void ShowSetupAsync(bool Init = false)
-	{
-		await Dispatcher.DispatchAsync(async () =>
-		{
-			await ShowWait(true);
-			// Settings are reloaded from their source before the dialog opens, except in demo mode
-			// or on the first, initial setup.
-			if (!Global.Demo && !Init) await Global.LoadSettings(false);
-			await Global.SafeWait(GetType().Name, async () =>
-			{
-				if (_popupOpen) return;
-				try 
-				{
-					Setup PopUp = new(Init);
-					_popupOpen = true;
-
-					// Tapping outside the popup counts as cancel: nothing is saved and the views
-					// are left as they were.
-					if ((await this.ShowPopupAsync(PopUp)).WasDismissedByTappingOutsideOfPopup) return;
-					if (PopUp.Accepted)
-					{
-						Global.SaveSettings();
-						UpdateText();
-						// Resetting the last update time to MinValue and clearing the list forces
-						// the recoup data to be rebuilt from scratch under the new settings.
-						G.Main.LastRecoupUpdate = DateTime.MinValue;
-						((MainPageViewModel)BindingContext).RecoupList.Clear();
-						G.Main.SuppressRecoupOnStart = true;
-						UpdateRecoup();
-						s8Week.InvalidateSurface();
-						ApplyInfoBarScale();
-						// Re-applies the home screen view chosen in settings by simulating a click
-						// on the matching menu item. Unlisted view types leave the current view
-						// unchanged.
-						switch (Global.Settings.HomeScreenView)
-						{
-							case ViewType.Delta: CheckedMenuItem_Clicked(mViewLinesDelta, null); break;
-							case ViewType.Left: CheckedMenuItem_Clicked(mViewLinesLeft, null); break;
-							case ViewType.Right: CheckedMenuItem_Clicked(mViewLinesRight, null); break;
-							case ViewType.DT: CheckedMenuItem_Clicked(mViewLinesDT, null); break;
-							case ViewType.BarDelta: CheckedMenuItem_Clicked(mViewBarGraphDelta, null); break;
-							case ViewType.BarDT: CheckedMenuItem_Clicked(mViewBarGraphDT, null); break;
-							default: break;
-						}
-						if (Global.Patient != null) LoadPat(Global.Patient.PatID, Global.Patient.LastUpdate);
-					}
-				}
-				finally
-				{
-					_popupOpen = false;
-				}
-			}, nameof(ShowSetupAsync));
-			lStatType.Text = PelriVanStats.NameOf(Global.Settings.StatType);
-			lStatType.IsVisible = btnStatType.IsVisible = Global.Settings.ShowStats;
-			// Serial scanners are opened only once a patient with a non-empty ID is loaded.
-			if ((Global.Patient?.PatID ?? Guid.Empty) != Guid.Empty) Scanner.OpenSerialScanners();
-			UpdateText();
-			if (!Global.Screening) GetRecoupData(true);
-			await ShowWait(false);
-		});
-	}
-
 	public async Task ShowText(string s)
 	{
 		// Every raw string is logged with its time before trimming or filtering, so even lines
@@ -712,44 +645,255 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
             bindingContext);
 	}
 
-	public static void UpdateText()
+	#region Other-version members moved here from the built MainPage pieces (kept out of the build)
+
+    async Task ShowSetupAsync(bool Init)
     {
-        // The title is rebuilt in full on each call, so calling it again never stacks text. The
-        // task is registered so it can be tracked.
-        var t = Task.Run(async () => 
+        await Global.SafeWait(GetType().Name, async () =>
         {
-			Application.Current.Windows[0].Title = "Ralmetra CloudNext";
-			if (Global.Settings.UserID != Guid.Empty) //  Add user if defined
-				Application.Current.Windows[0].Title += " - " + Global.Settings.ClinicName + " - " + Global.Settings.DisplayName;
-			var z = "";
-	        for (int i = 0; i < Global.Scanners.Count; i++)
-	        {
-	        	var y1 = Global.Scanners[i] as HIDScanner;
-	        	if (y1 != null)
-	        	{
-	        		// HID scanners appear in the title only when attached and with a non-zero
-	        		// serial. Serial scanners always appear, followed by Open, Closed, or their
-	        		// error text.
-	        		if (y1._isAttached)
-	        			if (y1.Serial != 0)
-	        				z += "#" + y1.Serial + " ";
-	        	}
-	        	else
-	        	{
-	        		z += "#" + Global.Scanners[i].Serial + " ";
-	                var y2 = Global.Scanners[i] as SerialScanner;
-	        		if (y2 != null)
-	        			if (y2.IsOpen)
-	        				z += "Open ";
-	        			else if (y2.ErrorState == "")
-	        				z += "Closed ";
-	        			else
-	        				z += (y2.ErrorState) + " ";
-	        	}
-	        }
-	        if (z != "") Application.Current.Windows[0].Title += " Detected " + z;
-	        if (Global.Screening) Application.Current.Windows[0].Title += " - Screening (Offline) Mode";
-        });
-        Global.RegisterTask(t);
+            // The TMOS timer is paused while the setup popup is open and restarted afterwards only
+            // if it was running before.
+            bool tMOS = G.Main.TMOS.Enabled;
+            bool res = false;
+            if (tMOS) G.Main.TMOS.Stop();
+            Setup p = new Setup(Init);
+            await ShowPopupSafeAsync(p);
+            res = p.RestartResult;
+            // On first-time setup, applying settings and restarting are left out. Only the recoup
+            // space is set up.
+            if (!Init)
+            {
+                ApplySettings();
+                MenuBarVisible();
+                UpdatePatient(false);
+                if (res)
+                {
+                    // restart program
+                    G.Main.MainWindow.Close();
+                    G.Main.MainWindow = CreateWindow();
+                }
+                else
+                {
+                    Setup.FirstTimeStart = true;
+                    await Port.StartPorts();
+                }
+            }
+            // Suite geometry is rebuilt because setup can change the number of suites.
+            Global.InitRecoupSpace(G.Main.SuiteSize, G.Settings.RecoupSuites, G.Main.ScreenDensity, G.Main.SuiteLabel);
+            if (tMOS) G.Main.TMOS.Start();
+        },"ShowSetupAsync");
     }
+
+        private void UpdateView()
+        {
+
+            Global.Safe(GetType().Name, async () =>
+            {
+                // The first checked item wins in this order, so if several pre/post or graph items
+                // are checked together, the earlier one decides the view; with none checked the
+                // view is Unknown.
+                if (GetCheckedMenuItem(mViewPre))
+                {
+                    G.Main.View = ViewType.Pre;
+                }
+                else if (GetCheckedMenuItem(mViewPost))
+                {
+                    G.Main.View = ViewType.Post;
+                }
+                else if (GetCheckedMenuItem(mViewPreWhenPost))
+                {
+                    G.Main.View = ViewType.PreWhenPost;
+                }
+                else if (GetCheckedMenuItem(mViewLinesDelta))
+                {
+                    G.Main.View = ViewType.LinesDelta;
+                }
+                else if (GetCheckedMenuItem(mViewLinesLeft))
+                {
+                    G.Main.View = ViewType.LinesLeft;
+                }
+                else if (GetCheckedMenuItem(mViewLinesRight))
+                {
+                    G.Main.View = ViewType.LinesRight;
+                }
+                else if (GetCheckedMenuItem(mViewLinesDT))
+                {
+                    G.Main.View = ViewType.LinesDT;
+                }
+                else if (GetCheckedMenuItem(mViewBarGraphDelta))
+                {
+                    G.Main.View = ViewType.BarDelta;
+                }
+                else if (GetCheckedMenuItem(mViewBarGraphDT))
+                {
+                    G.Main.View = ViewType.BarDT;
+                }
+                else
+                {
+                    G.Main.View = ViewType.Unknown;
+                }
+
+                // If neither spine item is checked, the screen scan and spine type keep their
+                // previous values.
+                if (GetCheckedMenuItem(mViewFullSpine))
+                {
+                    Global.ScreenScan = "31100003";
+                    G.Main.ScanSpineType = SpineType.FullSpine;
+                }
+                else if (GetCheckedMenuItem(mViewCervicalSpine))
+                {
+                    Global.ScreenScan = "31100001";
+                    G.Main.ScanSpineType = SpineType.Cervical;
+                }
+            });
+        }
+
+        #region Next/Prev patient
+
+        private void TapGestureRecognizer_Tapped(object sender, TappedEventArgs e)
+        {
+            Global.Safe(GetType().Name, async () =>
+            {
+                // FindIndex returns -1 when the current patient is not in the list, for example
+                // when there is no patient; the range check below then ignores the tap.
+                int id = Global.AllPatients.FindIndex(x => x.PatId == Global.Patient?.PatID) + 0;
+                if ((id >= 0) && (id < Global.AllPatients.Count))
+                {
+                    if (((Image)sender).Source == Global.LeftArrow)
+                    {
+                        // The left arrow wraps from the first patient to the last. Moving right
+                        // from the last patient calls LoadPatient(true) instead of wrapping.
+                        if (id == 0)
+                            id = Global.AllPatients.Count - 1;
+                        else
+                            id--;
+                        LoadPatient(Global.AllPatients[id].PatId, Global.AllPatients[id].LastUpdate);
+                    }
+                    else if (id == Global.AllPatients.Count - 1)
+                    {
+                        LoadPatient(true);
+                    }
+                    else
+                    {
+                        id++;
+                        LoadPatient(Global.AllPatients[id].PatId, Global.AllPatients[id].LastUpdate);
+                    }
+                }
+            });
+        }
+
+        #endregion
+
+    private sealed record OldPatient
+    {
+        /// <summary>
+        /// The legacy patient id is a long, where current patients use a Guid PatID.
+        /// </summary>
+        public long PatId { get; init; }
+        public bool Local { get; init; }
+        public string? LName { get; init; }
+        public string? FName { get; init; }
+        public string? UserId { get; init; }
+        public string? Email { get; init; }
+        public string? Listing { get; init; }
+        public string? Frequency { get; init; }
+        public string? Diagnosis { get; init; }
+        public string? Symptoms { get; init; }
+        public int ReEvalFreq { get; init; }
+        public DateOnly? ReEvalDate { get; init; }
+        public string? Doctor { get; init; }
+        public string? Technician { get; init; }
+        public string? Cssp { get; init; }
+        public DateTime LastUpdate { get; init; }
+
+        public void Deconstruct(out long PatId, out bool Local, out string? LName, out string? FName, out string? UserId, out string? Email, out string? Listing, out string? Frequency, out string? Diagnosis, out string? Symptoms, out int ReEvalFreq, out DateOnly? ReEvalDate, out string? Doctor, out string? Technician, out string? Cssp, out DateTime LastUpdate)
+        {
+            PatId = this.PatId;
+            Local = this.Local;
+            LName = this.LName;
+            FName = this.FName;
+            UserId = this.UserId;
+            Email = this.Email;
+            Listing = this.Listing;
+            Frequency = this.Frequency;
+            Diagnosis = this.Diagnosis;
+            Symptoms = this.Symptoms;
+            ReEvalFreq = this.ReEvalFreq;
+            ReEvalDate = this.ReEvalDate;
+            Doctor = this.Doctor;
+            Technician = this.Technician;
+            Cssp = this.Cssp;
+            LastUpdate = this.LastUpdate;
+        }
+    }
+
+    // WorkerDBSync_DoWork ran this after ConvertOldDatabase: a data store and a download route that
+    // exist nowhere here. The current sync is TWorkerDBSync_Elapsed (MainPage.9).
+    private async Task WorkerDBSync_DoWorkOtherVersion()
+    {
+            await Dependencies.MainDataStore.SyncWithAPI();
+
+            DateTime sdt2;
+            // With no local scans the lookback is 30 days; otherwise it starts one day before the
+            // newest local scan, so scans near that edge are fetched again and filtered out below.
+            if (Dependencies.MainDataStore.Scans.Count == 0)
+                sdt2 = DateTime.Now.AddDays(-30);
+            else
+                sdt2 = Dependencies.MainDataStore.Scans.Select(x => x.ScanDateTime).Max().ToLocalTime().AddDays(-1);
+            Dependencies.SystemSettings.LastScanSync = sdt2.ToUniversalTime();
+
+            DateTime edt2 = DateTime.Now;
+            DateTime edt2l = DateTime.Now;
+            //Decrement by a minute till no results to gradualize calls
+            while ((edt2 - sdt2).TotalMinutes > 0 && edt2 == edt2l)
+            {
+
+                // Screening and Velbevio22Upload are checked on every pass and every patient, so an
+                // upload start or a screening session halts the sync between requests.
+                if (Global.Screening || Global.Velbevio22Upload)
+                { return; }
+                edt2l = edt2;
+                edt2 = edt2.AddMinutes(-1);
+                if (edt2 < sdt2)
+                    edt2 = sdt2;
+                var patients = await Global.APISync.Url("ManageData/Scans/Download")
+                    .SetQueryParam("startDate", sdt2.ToString("s"))
+                    .SetQueryParam("startDateOfEndRange", edt2.ToString("s"))
+                    .SetQueryParam("systemID", Global.sysID)
+                    .GetJsonAsync<FullPatientDataDto[]?>();
+                if (patients != null && patients.Length > 0)
+                {
+                    foreach (var pt in patients)
+                    {
+                        if (Global.Screening || Global.Velbevio22Upload)
+                        { return; }
+                        // Downloaded records for patients not in the local store are skipped here,
+                        // and the window start does not advance for them.
+                        var pat = Dependencies.MainDataStore.Patients.FirstOrDefault(x => x.PatId == pt.PatId);
+                        if (pat != null)
+                        {
+                            //patient in system
+                            //modify scan list to only include missing scans.
+                            var scanids = Dependencies.MainDataStore.Scans.Where(x => x.PatId == pat.PatId &&
+                                x.Local == false);
+                            // Scans already held locally and marked non-local are removed from the
+                            // download list, so only missing scan IDs are fetched.
+                            foreach (var scan in scanids)
+                                pt.Scans.Remove(scan.ScanId);
+                            await Dependencies.MainDataStore.DownloadScansFromAPI(pat.PatId, pt.Scans);
+                            // Once a page with a known patient is stored, the window start moves
+                            // up to the end just used and LastScanSync is saved, so a later pass
+                            // resumes from there rather than from the original start.
+                            sdt2 = edt2;
+                            Dependencies.SystemSettings.LastScanSync = edt2.ToUniversalTime();
+                        }
+                    }
+                }
+                // Ends the loop if the window end equals the current clock exactly.
+                if (edt2 == DateTime.Now)
+                    break;
+            }
+    }
+
+	#endregion
 }

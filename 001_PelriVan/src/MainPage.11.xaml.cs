@@ -1,6 +1,4 @@
 using RenbeNex.Application.Contracts;
-using PelriVan.Interfaces;
-using PelriVan.Services.Scanners;
 
 namespace PelriVan;
 
@@ -203,7 +201,7 @@ public partial class MainPage : ContentPage
                             Global.NewScans[^1].Note = "";
                             Global.NewScans[^1].Pre = true;
                             Global.NewScans[^1].Pat = false;
-                            if (Global.Settings.SaveMode != SaveModeType.Dont && !Global.Demo)
+                            if (Global.Settings.SaveMode != Global.SaveModes.AutoSave && !Global.Demo)
                             {
                                 EditScanPopup ep = new(Global.NewScans[^1].ScanDateTime.ToString(), false, "", Global.Patient.Listing, Global.NewScans[^1].Pre, "", false);
                                 await this.ShowPopupSafeAsync(ep);

@@ -3,7 +3,6 @@ using System.ComponentModel;
 using System.Threading;
 using System.Threading.Tasks;
 using Microsoft.Maui.Controls;
-using PelriVan.Services;
 
 namespace PelriVan;
 
@@ -44,7 +43,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
         // Skips a gate that something else already completed, and the gate error stays shown.
         if (_gateTcs != null && !_gateTcs.Task.IsCompleted)
         {
-            SetGate(gateComplete: true, gatePassed: false, "", vm.GateError);
+            SetGate(visible: true, checking: false, "", vm.GateError);
         }
     }
 

@@ -1,23 +1,18 @@
 using System.Security.Cryptography;
 using System.Text;
 using RenbeNex.Application.Contracts;
-using RenbeNex.Application.Contracts.Export;
 using Flurl.Http;
 using Flurl.Http.Content;
 using System.Net.Http.Json;
 using System.Text.Json;
-using PelriVan.Class;
 using Microsoft.Data.Sqlite;
 using System.Data.OleDb;
 using SkiaSharp;
-using PelriVan.Components;
 using Path = System.IO.Path;
 using Microsoft.Maui.Controls;
 using System.Runtime.InteropServices;
 using Plugin.Maui.KeyListener;
-using PelriVan.Popups;
 using RJCP.IO.Ports;
-using PelriVan.Popups.Sensors;
 using Plugin.Maui.Audio;
 using System.ComponentModel;
 using IOPath = System.IO.Path;
@@ -79,68 +74,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
         {
 
             await ConvertOldDatabase();
-            await Dependencies.MainDataStore.SyncWithAPI();
-
-            DateTime sdt2;
-            // With no local scans the lookback is 30 days; otherwise it starts one day before the
-            // newest local scan, so scans near that edge are fetched again and filtered out below.
-            if (Dependencies.MainDataStore.Scans.Count == 0)
-                sdt2 = DateTime.Now.AddDays(-30);
-            else
-                sdt2 = Dependencies.MainDataStore.Scans.Select(x => x.ScanDateTime).Max().ToLocalTime().AddDays(-1);
-            Dependencies.SystemSettings.LastScanSync = sdt2.ToUniversalTime();
-
-            DateTime edt2 = DateTime.Now;
-            DateTime edt2l = DateTime.Now;
-            //Decrement by a minute till no results to gradualize calls
-            while ((edt2 - sdt2).TotalMinutes > 0 && edt2 == edt2l)
-            {
-
-                // Screening and Velbevio22Upload are checked on every pass and every patient, so an
-                // upload start or a screening session halts the sync between requests.
-                if (Global.Screening || Global.Velbevio22Upload)
-                { return; }
-                edt2l = edt2;
-                edt2 = edt2.AddMinutes(-1);
-                if (edt2 < sdt2)
-                    edt2 = sdt2;
-                var patients = await Global.APISync.Url("ManageData/Scans/Download")
-                    .SetQueryParam("startDate", sdt2.ToString("s"))
-                    .SetQueryParam("startDateOfEndRange", edt2.ToString("s"))
-                    .SetQueryParam("systemID", Global.sysID)
-                    .GetJsonAsync<FullPatientDataDto[]?>();
-                if (patients != null && patients.Length > 0)
-                {
-                    foreach (var pt in patients)
-                    {
-                        if (Global.Screening || Global.Velbevio22Upload)
-                        { return; }
-                        // Downloaded records for patients not in the local store are skipped here,
-                        // and the window start does not advance for them.
-                        var pat = Dependencies.MainDataStore.Patients.FirstOrDefault(x => x.PatId == pt.PatId);
-                        if (pat != null)
-                        {
-                            //patient in system
-                            //modify scan list to only include missing scans.
-                            var scanids = Dependencies.MainDataStore.Scans.Where(x => x.PatId == pat.PatId &&
-                                x.Local == false);
-                            // Scans already held locally and marked non-local are removed from the
-                            // download list, so only missing scan IDs are fetched.
-                            foreach (var scan in scanids)
-                                pt.Scans.Remove(scan.ScanId);
-                            await Dependencies.MainDataStore.DownloadScansFromAPI(pat.PatId, pt.Scans);
-                            // Once a page with a known patient is stored, the window start moves
-                            // up to the end just used and LastScanSync is saved, so a later pass
-                            // resumes from there rather than from the original start.
-                            sdt2 = edt2;
-                            Dependencies.SystemSettings.LastScanSync = edt2.ToUniversalTime();
-                        }
-                    }
-                }
-                // Ends the loop if the window end equals the current clock exactly.
-                if (edt2 == DateTime.Now)
-                    break;
-            }
+            await TWorkerDBSync_Elapsed(sender, null);
         }).Wait();
     }
 
@@ -317,7 +251,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
                             (int)OldLong(r, cols, "segmental"),
                             OldLong(r, cols, "scannerSerial"),
                             OldStr(r, cols, "userComment"),
-                            Pressure:               false);
+                            IsDeleted:              false);
                         var ppp = OldLong(r, cols, "patID");
                         if (!scansByPat.TryGetValue(ppp, out var pl)) scansByPat[ppp] = pl = new();
                         pl.Add(scan);
@@ -329,7 +263,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
                     // Patients are created on first use by scans, breaks or ROM; an empty GUID
                     // means the legacy patient could not be resolved, and the data is archived
                     // instead of dropped.
-                    var pid = await EnsurePatient(patId);
+                    var pid = await GetMigratedPatientID(patMap, oldPatients, patId);
                     if (pid == Guid.Empty)
                     {
                         // Orphaned reference: archive the scan list.
@@ -365,7 +299,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 
                 foreach (var (patId, graphs) in breaksByPat)
                 {
-                    var newPat = await EnsurePatient(patId);
+                    var newPat = await GetMigratedPatientID(patMap, oldPatients, patId);
                     if (newPat == Guid.Empty)
                     {
                         Global.ExportUnsyncedData("OldDB-OrphanedBreaks", new { OldPatId = patId, Graphs = graphs });
@@ -425,7 +359,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 
                 foreach (var proc in romProcs)
                 {
-                    var newPat = await EnsurePatient(proc.patId);
+                    var newPat = await GetMigratedPatientID(patMap, oldPatients, proc.patId);
                     if (newPat == Guid.Empty
                         || !romPDIDs.TryGetValue(proc.procId, out var romPDID)
                         || !romGIDs.TryGetValue(proc.guideId, out var romGID))
@@ -463,7 +397,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
                 {
                     if (!pp.Local)
                         continue;
-                    await EnsurePatient(pp.PatId);
+                    await GetMigratedPatientID(patMap, oldPatients, pp.PatId);
                 }
             }
         }
@@ -576,11 +510,13 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
             if (Global.Velbevio22DBPath == "")
             {
                 Global.Velbevio22DBPath = @"C:\C3000\DB";
+#if WINDOWS
                 using var rkey = Microsoft.Win32.Registry.CurrentUser.OpenSubKey(@"SOFTWARE\Ralmetra\VertaTherm 98\Main");
                 if (rkey != null)
                 {
                     Global.Velbevio22DBPath = (string?)rkey.GetValue("DBPath") ?? Global.Velbevio22DBPath;
                 }
+#endif
             }
             var connection =
         new OleDbConnection(

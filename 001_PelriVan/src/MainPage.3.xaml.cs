@@ -1,6 +1,7 @@
 using CommunityToolkit.Maui.Views;
 using CommunityToolkit.Maui;
-using DBHelper;
+using static PelriVan.DBHelper;
+using CommunityToolkit.Maui.Extensions;
 using Microsoft.Data.SqlClient;
 using Microsoft.Maui.Controls;
 using Plugin.Maui.KeyListener;
@@ -153,6 +154,114 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 		}
 	}
 
+	/// <summary>
+	/// Guards against a second setup popup opening while one is already shown. It is cleared in the
+	/// finally block so a failing popup does not lock setup out.
+	/// </summary>
+	bool _popupOpen;
+	private async Task ShowSetupAsync(bool Init = false)
+	{
+		await Dispatcher.DispatchAsync(async () =>
+		{
+			await ShowWait(true);
+			// Settings are reloaded from their source before the dialog opens, except in demo mode
+			// or on the first, initial setup.
+			if (!Global.Demo && !Init) await Global.LoadSettings(false);
+			await Global.SafeWait(GetType().Name, async () =>
+			{
+				if (_popupOpen) return;
+				try 
+				{
+					Setup PopUp = new(Init);
+					_popupOpen = true;
+
+					// Tapping outside the popup counts as cancel: nothing is saved and the views
+					// are left as they were.
+					if ((await this.ShowPopupAsync(PopUp)).WasDismissedByTappingOutsideOfPopup) return;
+					if (PopUp.Accepted)
+					{
+						Global.SaveSettings();
+						UpdateText();
+						// Resetting the last update time to MinValue and clearing the list forces
+						// the recoup data to be rebuilt from scratch under the new settings.
+						G.Main.LastRecoupUpdate = DateTime.MinValue;
+						((MainPageViewModel)BindingContext).RecoupList.Clear();
+						G.Main.SuppressRecoupOnStart = true;
+						UpdateRecoup();
+						s8Week.InvalidateSurface();
+						ApplyInfoBarScale();
+						// Re-applies the home screen view chosen in settings by simulating a click
+						// on the matching menu item. Unlisted view types leave the current view
+						// unchanged.
+						switch (Global.Settings.HomeScreenView)
+						{
+							case ViewType.Delta: CheckedMenuItem_Clicked(mViewLinesDelta, null); break;
+							case ViewType.Left: CheckedMenuItem_Clicked(mViewLinesLeft, null); break;
+							case ViewType.Right: CheckedMenuItem_Clicked(mViewLinesRight, null); break;
+							case ViewType.DT: CheckedMenuItem_Clicked(mViewLinesDT, null); break;
+							case ViewType.BarDelta: CheckedMenuItem_Clicked(mViewBarGraphDelta, null); break;
+							case ViewType.BarDT: CheckedMenuItem_Clicked(mViewBarGraphDT, null); break;
+							default: break;
+						}
+						if (Global.Patient != null) LoadPat(Global.Patient.PatID, Global.Patient.LastUpdate);
+					}
+				}
+				finally
+				{
+					_popupOpen = false;
+				}
+			}, nameof(ShowSetupAsync));
+			lStatType.Text = PelriVanStats.NameOf(Global.Settings.StatType);
+			lStatType.IsVisible = btnStatType.IsVisible = Global.Settings.ShowStats;
+			// Serial scanners are opened only once a patient with a non-empty ID is loaded.
+			if ((Global.Patient?.PatID ?? Guid.Empty) != Guid.Empty) Scanner.OpenSerialScanners();
+			UpdateText();
+			if (!Global.Screening) GetRecoupData(true);
+			await ShowWait(false);
+		});
+	}
+
+	public static void UpdateText()
+    {
+        // The title is rebuilt in full on each call, so calling it again never stacks text. The
+        // task is registered so it can be tracked.
+        var t = Task.Run(async () => 
+        {
+			Application.Current.Windows[0].Title = "Ralmetra CloudNext";
+			if (Global.Settings.UserID != Guid.Empty) //  Add user if defined
+				Application.Current.Windows[0].Title += " - " + Global.Settings.ClinicName + " - " + Global.Settings.DisplayName;
+			var z = "";
+	        for (int i = 0; i < Global.Scanners.Count; i++)
+	        {
+	        	var y1 = Global.Scanners[i] as HIDScanner;
+	        	if (y1 != null)
+	        	{
+	        		// HID scanners appear in the title only when attached and with a non-zero
+	        		// serial. Serial scanners always appear, followed by Open, Closed, or their
+	        		// error text.
+	        		if (y1._isAttached)
+	        			if (y1.Serial != 0)
+	        				z += "#" + y1.Serial + " ";
+	        	}
+	        	else
+	        	{
+	        		z += "#" + Global.Scanners[i].Serial + " ";
+	                var y2 = Global.Scanners[i] as SerialScanner;
+	        		if (y2 != null)
+	        			if (y2.IsOpen)
+	        				z += "Open ";
+	        			else if (y2.ErrorState == "")
+	        				z += "Closed ";
+	        			else
+	        				z += (y2.ErrorState) + " ";
+	        	}
+	        }
+	        if (z != "") Application.Current.Windows[0].Title += " Detected " + z;
+	        if (Global.Screening) Application.Current.Windows[0].Title += " - Screening (Offline) Mode";
+        });
+        Global.RegisterTask(t);
+    }
+
 	public MainPage()
 	{
 		G.Main.MainPage = this;
@@ -161,6 +270,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 			BindingContext = new MainPageViewModel(new Action<int>(RecoupCommand));
 			((MainPageViewModel)BindingContext).PropertyChanged += MainPageViewModel_PropertyChanged;
 			InitializeComponent();
+			DataGridRecoup.Columns[4].CellTemplate = CreateRecoupSecondsCellTemplate();
 			await ShowWait(true);
 			UpdateText();
 
@@ -182,7 +292,9 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 	}
 
 	readonly TimeSpan ScreeningTimeout = TimeSpan.FromDays(14);
+#if WINDOWS
 	private readonly HashSet<Microsoft.UI.Xaml.Controls.Primitives.ScrollBar> _hookedBars = new HashSet<Microsoft.UI.Xaml.Controls.Primitives.ScrollBar>();
+#endif
 	private readonly Dictionary<Label, double> _infoBarBaseFontSizes = new Dictionary<Label, double>();
 	private readonly List<ScanCellView> scanCellPool = new List<ScanCellView>();
 	private readonly Dictionary<int, ScanCellView> activeScanCells = new Dictionary<int, ScanCellView>();
@@ -192,6 +304,15 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 	private DateTime EscTime = DateTime.MinValue;
 	private readonly KeyboardBehavior keyboardBehavior = new KeyboardBehavior();
 	private bool showScanTolTips = true;
+	private TaskCompletionSource<GateResult>? _gateTcs;
+	private CancellationTokenSource? _startupCts;
+	private int _gateVersionTaps;
+	private bool _scrollBarsHooked;
+	private bool _scanShowing;
+	private double _toStartX, _toStartY;
+	private bool showsScanDisplayToolTip;
+	private Point lastPointerPage;
+	private bool CtrlDown;
 
 	private async Task<bool> ProcessCmdLine(string[] args)
 	{
@@ -211,23 +332,23 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 			Guid patID = Guid.Empty;
 			if (Global.Screening)
 			{
-				using (DBHelper.DBHelper.NewScope())
+				using (DBHelper.NewScope())
 				{
-					DBHelper.DBHelper.SQLite.ParametersClear();
-					DBHelper.DBHelper.SQLite.ParametersAddWithValue("clinicID", Global.Settings.ClinicID.ToString());
+					DBHelper.SQLite.ParametersClear();
+					DBHelper.SQLite.ParametersAddWithValue("clinicID", Global.Settings.ClinicID.ToString());
 					if (UseUID)
 					{
-						DBHelper.DBHelper.SQLite.CommandText = "SELECT patID FROM patients WHERE userID=@userID AND clinicID=@clinicID";
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("userID", Uid.ToString());
+						DBHelper.SQLite.CommandText = "SELECT patID FROM patients WHERE userID=@userID AND clinicID=@clinicID";
+						DBHelper.SQLite.ParametersAddWithValue("userID", Uid.ToString());
 					}
 					else
 					{
-						DBHelper.DBHelper.SQLite.CommandText = "SELECT patID FROM patients WHERE fName=@fName AND lName=@lName AND clinicID=@clinicID";
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("fName", args[1]);
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("lName", args[2]);
+						DBHelper.SQLite.CommandText = "SELECT patID FROM patients WHERE fName=@fName AND lName=@lName AND clinicID=@clinicID";
+						DBHelper.SQLite.ParametersAddWithValue("fName", args[1]);
+						DBHelper.SQLite.ParametersAddWithValue("lName", args[2]);
 					}
-					object? r = DBHelper.DBHelper.SQLite.ExecuteScalar();
-					DBHelper.DBHelper.SQLite.ParametersClear();
+					object? r = DBHelper.SQLite.ExecuteScalar();
+					DBHelper.SQLite.ParametersClear();
 					if (r != null) {
 						// No matching row leaves patID empty, which leads to the insert below.
 						patID = Guid.Parse(r.ToString() ?? Guid.Empty.ToString());
@@ -237,25 +358,25 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 					{
 						// Rows created here are flagged local=1, and the reevaluation date
 						// defaults to today.
-						DBHelper.DBHelper.SQLite.CommandText = "INSERT INTO patients (patID, clinicID,lName,fName,userID,email,listing,frequency,diagnosis,symptoms,reevalFrequency,reevalDate,doctor,technician,local) VALUES (@patID,@clinicID,@lName,@fName,@userID,@email,@listing,@frequency,@diagnosis,@symptoms,@reeval,@reevalDate,@doctor,@technician,1)";
-						DBHelper.DBHelper.SQLite.ParametersClear();
+						DBHelper.SQLite.CommandText = "INSERT INTO patients (patID, clinicID,lName,fName,userID,email,listing,frequency,diagnosis,symptoms,reevalFrequency,reevalDate,doctor,technician,local) VALUES (@patID,@clinicID,@lName,@fName,@userID,@email,@listing,@frequency,@diagnosis,@symptoms,@reeval,@reevalDate,@doctor,@technician,1)";
+						DBHelper.SQLite.ParametersClear();
 						patID = Guid.NewGuid();
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("patID", patID.ToString());
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("clinicID", Global.Settings.ClinicID.ToString());
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("reeval", 0);
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("@lName", args[2]);
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("@fName", args[1]);
+						DBHelper.SQLite.ParametersAddWithValue("patID", patID.ToString());
+						DBHelper.SQLite.ParametersAddWithValue("clinicID", Global.Settings.ClinicID.ToString());
+						DBHelper.SQLite.ParametersAddWithValue("reeval", 0);
+						DBHelper.SQLite.ParametersAddWithValue("@lName", args[2]);
+						DBHelper.SQLite.ParametersAddWithValue("@fName", args[1]);
 						// A zero user ID is stored as an empty string, not "0".
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("@userID", Uid == 0 ? "" : Uid.ToString());
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("email", "");
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("@listing", "");
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("@frequency", "");
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("@diagnosis", "");
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("@symptoms", "");
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("@reevalDate", DateTime.Today.ToString("yyyy-MM-dd HH:mm:ss"));
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("@doctor", "");
-						DBHelper.DBHelper.SQLite.ParametersAddWithValue("@technician", "");
-						DBHelper.DBHelper.SQLite.ExecuteNonQuery();
+						DBHelper.SQLite.ParametersAddWithValue("@userID", Uid == 0 ? "" : Uid.ToString());
+						DBHelper.SQLite.ParametersAddWithValue("email", "");
+						DBHelper.SQLite.ParametersAddWithValue("@listing", "");
+						DBHelper.SQLite.ParametersAddWithValue("@frequency", "");
+						DBHelper.SQLite.ParametersAddWithValue("@diagnosis", "");
+						DBHelper.SQLite.ParametersAddWithValue("@symptoms", "");
+						DBHelper.SQLite.ParametersAddWithValue("@reevalDate", DateTime.Today.ToString("yyyy-MM-dd HH:mm:ss"));
+						DBHelper.SQLite.ParametersAddWithValue("@doctor", "");
+						DBHelper.SQLite.ParametersAddWithValue("@technician", "");
+						DBHelper.SQLite.ExecuteNonQuery();
 						Global.LogLocalAccess("Patients", patID, "CREATE");
 					}
 				}
@@ -291,11 +412,13 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 	// Prefer native DPI when available (WinUI XamlRoot.RasterizationScale), fallback to MAUI DeviceDisplay
 	private float PageDensity()
 	{
+#if WINDOWS
 		// WinUI path
 		if (pScanDisplay?.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement fe && fe.XamlRoot?.RasterizationScale > 0)
 		{
 			return (float)fe.XamlRoot.RasterizationScale;
 		}
+#endif
 
 		// MAUI fallback
 		var mdens = (float)DeviceDisplay.Current.MainDisplayInfo.Density;
@@ -390,6 +513,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 		}, "ShowWait");
 		await tcs.Task;
 	}
+	private void LoadPat(Guid PatID) => LoadPat(PatID, DateTime.MaxValue);
 	private void LoadPat(Guid PatID, DateTime lastUpdate)
 	{
 		Global.Safe(GetType().Name, async () =>
@@ -427,7 +551,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 			{
 				lSharedPatient.IsVisible = false;
 			}
-			UpdateControls();
+			SetMenusAndButtonsOnPatientChange();
 
 			await Task.Delay(1);
 			UpdatePatient(true);
@@ -450,7 +574,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 			UpdateText();
 		}, "UpdatePatient");
 	}
-	public void UpdateScans(bool updateFilter)
+	public void UpdateScans(bool updateFilter = true)
 	{
 		Global.Safe(GetType().Name, async () =>
 		{
@@ -543,14 +667,14 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 
 			if (Global.Settings.UserID == Guid.Empty)
 			{
-				using (DBHelper.DBHelper.NewScope())
+				using (DBHelper.NewScope())
 				{
-					DBHelper.DBHelper.SQLite.CommandText = "SELECT ROMSchemaVersion FROM localDetails";
-					DBHelper.DBHelper.SQLite.ExecuteReader();
-					if (DBHelper.DBHelper.ReaderSQLite.Read()) {
-						Global.Settings.ROMSchemaVersion = DBHelper.DBHelper.ReaderSQLite.GetString("ROMSchemaVersion") ?? "";
+					DBHelper.SQLite.CommandText = "SELECT ROMSchemaVersion FROM localDetails";
+					DBHelper.SQLite.ExecuteReader();
+					if (DBHelper.ReaderSQLite.Read()) {
+						Global.Settings.ROMSchemaVersion = DBHelper.ReaderSQLite.GetString("ROMSchemaVersion") ?? "";
 					}
-					DBHelper.DBHelper.ReaderSQLite.Close();
+					DBHelper.ReaderSQLite.Close();
 				}
 				// If an update is being applied, sign-in is skipped entirely.
 				if (await Updater.CheckForUpdatesAsync()) {
@@ -584,7 +708,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 					Close();
 					return;
 				}
-				else if (wp.Action == WelcomePopup.WelcomeAction.CreateNew)
+				else if (wp.Action == WelcomePopup.WelcomeAction.EnterNewInfo)
 				{
 					// Settings are loaded before the clinic is created, so the new ID and
 					// ClinicRef land in the freshly loaded settings.
@@ -674,7 +798,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 			await Task.Delay(1);
 			// Scanner settings are imported from the registry only on first run, before the
 			// scanners are initialised.
-			if (DBHelper.DBHelper.FirstRun)
+			if (DBHelper.FirstRun)
 			{
 				LoadOldScanners();
 			}
@@ -685,6 +809,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 	private static void LoadOldScanners()
 	{
 		// Load Old Scanner Serial Numbers from Registry
+#if WINDOWS
 		using (Microsoft.Win32.RegistryKey key = Microsoft.Win32.Registry.CurrentUser.CreateSubKey(@"Software\Ralmetra\Scanners"))
 		{
 			string[] subKeyNames = key.GetSubKeyNames();
@@ -732,6 +857,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 				}
 			}
 		}
+#endif
 	}
 
 	private void SetGate(bool visible, bool checking, string status = "", string error = "")

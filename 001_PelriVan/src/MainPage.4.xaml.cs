@@ -349,7 +349,7 @@ namespace PelriVan
                 Global.ShutdownCallBack = new Action(Close);
                 foreach (MenuBarItem item in MenuBarItems) item.IsEnabled = true;
                 UpdateText();
-                UpdateControls();
+                SetMenusAndButtonsOnPatientChange();
                 // Scanner polling starts only when a clinic is configured. LeaveMain stops it
                 // again.
                 if (Global.Settings.ClinicID != Guid.Empty) G.Main.TScanners?.Start();

@@ -8,10 +8,6 @@ using QuestPDF.Fluent;
 using RJCP.IO.Ports;
 using SkiaSharp;
 using SkiaSharp.Views.Maui;
-using PelriVan.Classes;
-using PelriVan.Popups;
-using static PelriVan.Classes.SP;
-using static Microsoft.Maui.NavigationExtensions;
 using System.ComponentModel;
 using CommunityToolkit.Maui.Storage;
 using CommunityToolkit.Mvvm.Input;
@@ -26,7 +22,6 @@ using WinRT;
 
 namespace PelriVan
 {
-    [INotifyPropertyChanged]
     public partial class MainPage : ContentPage
     {
         private async Task<bool> HandleKey(string key, bool ctrl)
@@ -51,7 +46,7 @@ namespace PelriVan
                             ret = true;
                             break;
                         case "B":
-                            if (G.Main.View == ViewType.BarDelta || G.Main.View == ViewType.BarDelta)
+                            if (G.Main.View == ViewType.BarDelta || G.Main.View == ViewType.BarDT)
                             {
                                 CheckedMenuItem_Clicked(mViewLinesDelta, null);
                             }
@@ -59,7 +54,7 @@ namespace PelriVan
                             {
                                 CheckedMenuItem_Clicked(mViewBarGraphDelta, null);
                             }
-                            UpdateView();
+                            SetMenusOnViewChange();
                             ret = true;
                             break;
                         case "D":
@@ -79,7 +74,7 @@ namespace PelriVan
                             {
                                 CheckedMenuItem_Clicked(mViewLinesDelta, EventArgs.Empty);
                             }
-                            UpdateView();
+                            SetMenusOnViewChange();
                             UpdateScans(false);
                             ret = true;
                             break;
@@ -118,7 +113,7 @@ namespace PelriVan
                             G.Main.selectedScans.Clear();
                             ret = true;
                             break;
-                        case "LeftArrow":
+                        case "Left":
                             if (GetCheckedMenuItem(mViewLinesLeft))
                             {
                                 CheckedMenuItem_Clicked(mViewLinesDelta, EventArgs.Empty);
@@ -129,7 +124,7 @@ namespace PelriVan
                             }
                             ret = true;
                             break;
-                        case "RightArrow":
+                        case "Right":
                             if (GetCheckedMenuItem(mViewLinesRight))
                             {
                                 CheckedMenuItem_Clicked(mViewLinesDelta, EventArgs.Empty);
@@ -140,10 +135,10 @@ namespace PelriVan
                             }
                             ret = true;
                             break;
-                        case "DownArrow":
+                        case "Down":
                             await pScanDisplay.ScrollToAsync(0, pScanDisplay.Height / 10 + pScanDisplay.ScrollY, true);
                             break;
-                        case "UpArrow":
+                        case "Up":
                             await pScanDisplay.ScrollToAsync(0, pScanDisplay.ScrollY - (pScanDisplay.Height / 10), true);
                             break;
                         case "PageDown":
@@ -159,43 +154,43 @@ namespace PelriVan
                             await pScanDisplay.ScrollToAsync(0, double.MaxValue, true);
                             break;
                         case "F1":
-                            TapGestureRecognizer_Tapped(btnPatPlusAllFull, new TappedEventArgs(null));
+                            OnButtonClicked(btnPatPlusAllFull, EventArgs.Empty);
                             ret = true;
                             break;
                         case "F2":
-                            TapGestureRecognizer_Tapped(btnPatPlusPostFull, new TappedEventArgs(null));
+                            OnButtonClicked(btnPatPlusPostFull, EventArgs.Empty);
                             ret = true;
                             break;
                         case "F3":
-                            TapGestureRecognizer_Tapped(btnPatPlusPreFull, new TappedEventArgs(null));
+                            OnButtonClicked(btnPatPlusPreFull, EventArgs.Empty);
                             ret = true;
                             break;
                         case "F4":
-                            TapGestureRecognizer_Tapped(btnScanUtilities, new TappedEventArgs(null));
+                            OnButtonClicked(btnScanUtilities, EventArgs.Empty);
                             ret = true;
                             break;
                         case "F5":
-                            TapGestureRecognizer_Tapped(btnPatPlusAll, new TappedEventArgs(null));
+                            OnButtonClicked(btnPatPlusAll, EventArgs.Empty);
                             ret = true;
                             break;
                         case "F6":
-                            TapGestureRecognizer_Tapped(btnPatPlusPre, new TappedEventArgs(null));
+                            OnButtonClicked(btnPatPlusPre, EventArgs.Empty);
                             ret = true;
                             break;
                         case "F7":
-                            TapGestureRecognizer_Tapped(btnPatPlusPost, new TappedEventArgs(null));
+                            OnButtonClicked(btnPatPlusPost, EventArgs.Empty);
                             ret = true;
                             break;
                         case "F8":
-                            TapGestureRecognizer_Tapped(btnPatPlusPreIfPost, new TappedEventArgs(null));
+                            OnButtonClicked(btnPatPlusPreIfPost, EventArgs.Empty);
                             ret = true;
                             break;
                         case "F9":
-                            TapGestureRecognizer_Tapped(btnTogglePrePost, new TappedEventArgs(null));
+                            OnButtonClicked(btnTogglePrePost, EventArgs.Empty);
                             ret = true;
                             break;
                         case "F10":
-                            TapGestureRecognizer_Tapped(btnEditScan, new TappedEventArgs(null));
+                            OnButtonClicked(btnEditScan, EventArgs.Empty);
                             ret = true;
                             break;
                         case "F11":
@@ -251,7 +246,7 @@ namespace PelriVan
                             ret = true;
                             break;
                         case "F":
-                            TapGestureRecognizer_Tapped(btnFossa, new TappedEventArgs(null));
+                            OnButtonClicked(btnFossa, EventArgs.Empty);
                             ret = true;
                             break;
                         case "H":
@@ -271,7 +266,7 @@ namespace PelriVan
                             ret = true;
                             break;
                         case "J":
-                            TapGestureRecognizer_Tapped(btnJustShowScans, new TappedEventArgs(null));
+                            OnButtonClicked(btnJustShowScans, EventArgs.Empty);
                             ret = true;
                             break;
                         case "K":
@@ -279,7 +274,7 @@ namespace PelriVan
                             ret = true;
                             break;
                         case "M":
-                            TapGestureRecognizer_Tapped(btnNCM, new TappedEventArgs(null));
+                            OnButtonClicked(btnNCM, EventArgs.Empty);
                             ret = true;
                             break;
                         case "N":
@@ -295,14 +290,14 @@ namespace PelriVan
                             ret = true;
                             break;
                         case "R":
-                            TapGestureRecognizer_Tapped(btnDailyReport, new TappedEventArgs(null));
+                            OnButtonClicked(btnDailyReport, EventArgs.Empty);
                             break;
                         case "S":
-                            TapGestureRecognizer_Tapped(btnScan, new TappedEventArgs(null));
+                            OnButtonClicked(btnScan, EventArgs.Empty);
                             ret = true;
                             break;
                         case "T":
-                            TapGestureRecognizer_Tapped(btnStatType, new TappedEventArgs(null));
+                            OnButtonClicked(btnStatType, EventArgs.Empty);
                             break;
                         case "U":
                             MFileSetup_Clicked(null, EventArgs.Empty);
@@ -329,7 +324,7 @@ namespace PelriVan
                             ret = true;
                             break;
                         case "Z":
-                            TapGestureRecognizer_Tapped(btnNotes, new TappedEventArgs(null));
+                            OnButtonClicked(btnNotes, EventArgs.Empty);
                             ret = true;
                             break;
                     }
@@ -347,7 +342,7 @@ namespace PelriVan
                     return;
                 }
                 CtrlDown = args.Modifiers.HasFlag(KeyboardModifiers.Ctrl);
-                if (args.Key >= Key.A && args.Key <= Key.Z)
+                if (args.Key >= KeyboardKeys.A && args.Key <= KeyboardKeys.Z)
                 {
                     args.Handled = await HandleKey(args.KeyChar.ToString(), CtrlDown);
                 }

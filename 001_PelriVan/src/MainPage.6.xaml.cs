@@ -1,7 +1,6 @@
 using CommunityToolkit.Maui.Core;
 using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Views;
-using Microsoft.Maui.Controls.Handlers.Compatibility;
 using Flurl.Http;
 using RenbeNex.Application.Contracts;
 using dtRoutine = System.Data.DataTable;
@@ -513,43 +512,6 @@ public partial class MainPage : ContentPage
             bool bInit = (sender as string != null) && (string)sender == "Init";
             await ShowSetupAsync(bInit);
         });
-    }
-
-    async Task ShowSetupAsync(bool Init)
-    {
-        await Global.SafeWait(GetType().Name, async () =>
-        {
-            // The TMOS timer is paused while the setup popup is open and restarted afterwards only
-            // if it was running before.
-            bool tMOS = G.Main.TMOS.Enabled;
-            bool res = false;
-            if (tMOS) G.Main.TMOS.Stop();
-            Setup p = new Setup(Init);
-            await ShowPopupSafeAsync(p);
-            res = p.RestartResult;
-            // On first-time setup, applying settings and restarting are left out. Only the recoup
-            // space is set up.
-            if (!Init)
-            {
-                ApplySettings();
-                MenuBarVisible();
-                UpdatePatient(false);
-                if (res)
-                {
-                    // restart program
-                    G.Main.MainWindow.Close();
-                    G.Main.MainWindow = CreateWindow();
-                }
-                else
-                {
-                    Setup.FirstTimeStart = true;
-                    await Port.StartPorts();
-                }
-            }
-            // Suite geometry is rebuilt because setup can change the number of suites.
-            Global.InitRecoupSpace(G.Main.SuiteSize, G.Settings.RecoupSuites, G.Main.ScreenDensity, G.Main.SuiteLabel);
-            if (tMOS) G.Main.TMOS.Start();
-        },"ShowSetupAsync");
     }
 
     private void Close()

@@ -79,7 +79,7 @@ namespace PelriVan
             {
                 if ((Global.Patient?.PatID ?? Guid.Empty) != Guid.Empty)
                 {
-                    await ShowViewScans(G.Main.selectedScans, (sender == mScansBarGraphSelected) ? ViewType.BarDelta : ViewType.LinesDelta);
+                    await ShowViewScans(G.Main.selectedScans, (sender == mScansBarGraphSelected) ? ViewType.BarDelta : ViewType.Delta);
                 }
             });
 
@@ -156,70 +156,6 @@ namespace PelriVan
             }, "SetCheckedMenuItem");
         }
 
-        private void UpdateView()
-        {
-
-            Global.Safe(GetType().Name, async () =>
-            {
-                // The first checked item wins in this order, so if several pre/post or graph items
-                // are checked together, the earlier one decides the view; with none checked the
-                // view is Unknown.
-                if (GetCheckedMenuItem(mViewPre))
-                {
-                    G.Main.View = ViewType.Pre;
-                }
-                else if (GetCheckedMenuItem(mViewPost))
-                {
-                    G.Main.View = ViewType.Post;
-                }
-                else if (GetCheckedMenuItem(mViewPreWhenPost))
-                {
-                    G.Main.View = ViewType.PreWhenPost;
-                }
-                else if (GetCheckedMenuItem(mViewLinesDelta))
-                {
-                    G.Main.View = ViewType.LinesDelta;
-                }
-                else if (GetCheckedMenuItem(mViewLinesLeft))
-                {
-                    G.Main.View = ViewType.LinesLeft;
-                }
-                else if (GetCheckedMenuItem(mViewLinesRight))
-                {
-                    G.Main.View = ViewType.LinesRight;
-                }
-                else if (GetCheckedMenuItem(mViewLinesDT))
-                {
-                    G.Main.View = ViewType.LinesDT;
-                }
-                else if (GetCheckedMenuItem(mViewBarGraphDelta))
-                {
-                    G.Main.View = ViewType.BarDelta;
-                }
-                else if (GetCheckedMenuItem(mViewBarGraphDT))
-                {
-                    G.Main.View = ViewType.BarDT;
-                }
-                else
-                {
-                    G.Main.View = ViewType.Unknown;
-                }
-
-                // If neither spine item is checked, the screen scan and spine type keep their
-                // previous values.
-                if (GetCheckedMenuItem(mViewFullSpine))
-                {
-                    Global.ScreenScan = "31100003";
-                    G.Main.ScanSpineType = SpineType.FullSpine;
-                }
-                else if (GetCheckedMenuItem(mViewCervicalSpine))
-                {
-                    Global.ScreenScan = "31100001";
-                    G.Main.ScanSpineType = SpineType.Cervical;
-                }
-            });
-        }
-
         private void CheckedMenuItem_Clicked(object sender, EventArgs e)
         {
             Global.Safe(GetType().Name, async () =>
@@ -256,7 +192,7 @@ namespace PelriVan
                         case "mViewBarGraphDT":
                         case "mViewLinesDT":
                             // The line and bar graph items act as one radio group: the clicked
-                            // item stays checked and the other five are cleared, so UpdateView
+                            // item stays checked and the other five are cleared, so SetMenusOnViewChange
                             // finds exactly one graph view checked.
                             SetCheckedMenuItem(mViewLinesDelta, (menu == mViewLinesDelta));
                             SetCheckedMenuItem(mViewLinesLeft, (menu == mViewLinesLeft));
@@ -265,7 +201,7 @@ namespace PelriVan
                             SetCheckedMenuItem(mViewBarGraphDelta, (menu == mViewBarGraphDelta));
                             SetCheckedMenuItem(mViewBarGraphDT, (menu == mViewBarGraphDT));
 
-                            UpdateView();
+                            SetMenusOnViewChange();
                             RedrawScans();
                             break;
                     }
@@ -481,42 +417,6 @@ namespace PelriVan
                 await ShowPopupSafeAsync(popup);
             });
         }
-        #endregion
-
-        #region Next/Prev patient
-
-        private void TapGestureRecognizer_Tapped(object sender, TappedEventArgs e)
-        {
-            Global.Safe(GetType().Name, async () =>
-            {
-                // FindIndex returns -1 when the current patient is not in the list, for example
-                // when there is no patient; the range check below then ignores the tap.
-                int id = Global.AllPatients.FindIndex(x => x.PatId == Global.Patient?.PatID) + 0;
-                if ((id >= 0) && (id < Global.AllPatients.Count))
-                {
-                    if (((Image)sender).Source == Global.LeftArrow)
-                    {
-                        // The left arrow wraps from the first patient to the last. Moving right
-                        // from the last patient calls LoadPatient(true) instead of wrapping.
-                        if (id == 0)
-                            id = Global.AllPatients.Count - 1;
-                        else
-                            id--;
-                        LoadPatient(Global.AllPatients[id].PatId, Global.AllPatients[id].LastUpdate);
-                    }
-                    else if (id == Global.AllPatients.Count - 1)
-                    {
-                        LoadPatient(true);
-                    }
-                    else
-                    {
-                        id++;
-                        LoadPatient(Global.AllPatients[id].PatId, Global.AllPatients[id].LastUpdate);
-                    }
-                }
-            });
-        }
-
         #endregion
 
         #region Scans Grid Layout

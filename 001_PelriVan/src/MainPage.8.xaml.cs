@@ -1,3 +1,4 @@
+using System.ComponentModel;
 using System.Data.Common;
 using Flurl;
 using Flurl.Http;
@@ -10,7 +11,6 @@ using SkiaSharp;
 using SkiaSharp.Views.Maui;
 using SkiaSharp.Views.Maui.Controls;
 using SQLitePCL;
-using Ralmetra;
 using RenbeNex.Application.Contracts;
 using static PelriVan.G;
 using SKFilterMode = SkiaSharp.SKFilterMode;
@@ -22,7 +22,6 @@ using Timer = System.Timers.Timer;
 
 namespace PelriVan;
 
-[XamlFilePath("MainPage.xaml")]
 public partial class MainPage : ContentPage, INotifyPropertyChanged
 {
     public async Task SetupTimers()
@@ -32,7 +31,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
         // the ?. assignments allow for.
         G.Main.TScansDisplayHover = Dispatcher.CreateTimer();
         G.Main.TScansDisplayHover.Interval = TimeSpan.FromSeconds(0.5);
-        G.Main.TScansDisplayHover.Tick += tHover_Elapsed;
+        G.Main.TScansDisplayHover.Tick += TScansDisplayHover_Tick;
 
         Main.TRecoupDraw = Application.Current?.Dispatcher.CreateTimer();
         Main.TRecoupDraw?.Interval = TimeSpan.FromSeconds(1);
@@ -175,49 +174,6 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
     }
 
     // #### DB stuff
-
-    private sealed record OldPatient
-    {
-        /// <summary>
-        /// The legacy patient id is a long, where current patients use a Guid PatID.
-        /// </summary>
-        public long PatId { get; init; }
-        public bool Local { get; init; }
-        public string? LName { get; init; }
-        public string? FName { get; init; }
-        public string? UserId { get; init; }
-        public string? Email { get; init; }
-        public string? Listing { get; init; }
-        public string? Frequency { get; init; }
-        public string? Diagnosis { get; init; }
-        public string? Symptoms { get; init; }
-        public int ReEvalFreq { get; init; }
-        public DateOnly? ReEvalDate { get; init; }
-        public string? Doctor { get; init; }
-        public string? Technician { get; init; }
-        public string? Cssp { get; init; }
-        public DateTime LastUpdate { get; init; }
-
-        public void Deconstruct(out long PatId, out bool Local, out string? LName, out string? FName, out string? UserId, out string? Email, out string? Listing, out string? Frequency, out string? Diagnosis, out string? Symptoms, out int ReEvalFreq, out DateOnly? ReEvalDate, out string? Doctor, out string? Technician, out string? Cssp, out DateTime LastUpdate)
-        {
-            PatId = this.PatId;
-            Local = this.Local;
-            LName = this.LName;
-            FName = this.FName;
-            UserId = this.UserId;
-            Email = this.Email;
-            Listing = this.Listing;
-            Frequency = this.Frequency;
-            Diagnosis = this.Diagnosis;
-            Symptoms = this.Symptoms;
-            ReEvalFreq = this.ReEvalFreq;
-            ReEvalDate = this.ReEvalDate;
-            Doctor = this.Doctor;
-            Technician = this.Technician;
-            Cssp = this.Cssp;
-            LastUpdate = this.LastUpdate;
-        }
-    }
 
     private sealed class ScanCellView : SKCanvasView
     {

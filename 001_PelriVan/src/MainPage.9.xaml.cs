@@ -22,15 +22,8 @@ using System.Text.Json;
 using System.Text.Json.Nodes;
 using System.Text.Json.Serialization;
 using RenbeNex.Application.Contracts;
-using PelriVan.Util;
 using static PelriVan.MainPage;
-using static PelriVan.Util.Global;
-using static PelriVan.Util.LocalHelpers;
-using static PelriVan.Util.LocalHelpers.MeasureScanHelper;
-using static PelriVan.Util.LocalHelpers.SurveillanceHelper;
-using static PelriVan.Util.PDFProcsDLL;
-using static PelriVan.Util.RalmetraControl;
-using static PelriVan.Util.RalmetraControl.RalmetraModel;
+using static PelriVan.Global;
 using Colors = Microsoft.Maui.Graphics.Colors;
 using Font = Microsoft.Maui.Font;
 using TapGestureRecognizer = Microsoft.Maui.Controls.TapGestureRecognizer;
@@ -48,7 +41,7 @@ namespace PelriVan;
 
 public partial class MainPage : ContentPage, INotifyPropertyChanged
 {
-    async void TWorkerDBSync_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
+    async Task TWorkerDBSync_Elapsed(object sender, System.Timers.ElapsedEventArgs e)
     {
         try
         {
@@ -103,7 +96,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
                 scansUnsynced |= DBHelper.SQLite.ExecuteScalar() != null;
 
                 if (scansUnsynced && clinicID != Settings.ClinicID)
-                    newClinicAuth = !await MainThread.InvokeOnMainThreadAsync(ClinicAuthorizedCheck);
+                    newClinicAuth = !await MainThread.InvokeOnMainThreadAsync(ConfirmClinicMismatchUpload);
                 else
                     newClinicAuth = false;
 

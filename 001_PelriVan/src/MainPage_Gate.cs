@@ -52,7 +52,7 @@ namespace PelriVan
 
             _gateTcs = new TaskCompletionSource<GateResult>(TaskCreationOptions.RunContinuationsAsynchronously);
             _startupCts = new CancellationTokenSource();
-            SetGate(signingIn: true, true, "Checking sign-in…", "");
+            SetGate(visible: true, true, "Checking sign-in…", "");
 
             _ = CheckStoredTokenAsync(_startupCts.Token);
 
@@ -67,7 +67,7 @@ namespace PelriVan
                 return false;
             }
 
-            SetGate(signingIn: false, false, "", "");
+            SetGate(visible: false, false, "", "");
             SetMenusEnabled(true); // screening mode too
             return true;
         }
@@ -100,7 +100,7 @@ namespace PelriVan
             vm.GateButtonsEnabled = false;
             vm.GateErrorVisible = false;
             menuGateLogIn.IsVisible = false; // close the menu window too
-            SetGate(signingIn: true, true, "Opening browser to sign in…", "");
+            SetGate(visible: true, true, "Opening browser to sign in…", "");
 
             bool ok = await Auth0Session.LoginInteractiveAsync(forceLogin);
             if (ok) ok = await LoginFlow.ApplyUserDetailsAsync();
@@ -111,7 +111,7 @@ namespace PelriVan
             }
             else
                 // Cancelled or failed: show the reason, if any, on the gate.
-                SetGate(signingIn: true, false, "",
+                SetGate(visible: true, false, "",
                     Auth0Session.LastLoginError ?? "Sign-in was cancelled or failed. Please try again.");
         });
 
@@ -126,7 +126,7 @@ namespace PelriVan
             }
             else
                 // Nothing to screen with yet
-                SetGate(signingIn: true, false, "", "No local clinic data to work from. Sign in once while online first.");
+                SetGate(visible: true, false, "", "No local clinic data to work from. Sign in once while online first.");
         });
 
         // The username + password form the Screening Mode fallback opens - its Login and
@@ -149,7 +149,7 @@ namespace PelriVan
                     _gateTcs?.TrySetResult(GateResult.Screening);
                     break;
                 default:
-                    SetGate(signingIn: true, false, "", "");
+                    SetGate(visible: true, false, "", "");
                     break;
             }
         });
@@ -476,7 +476,7 @@ namespace PelriVan
             pGesture.PointerExited  += (s, e) => ScanCell_PointerExited(capturedCell);
             pGesture.PointerMoved   += (s, e) => ScanCell_PointerMoved(capturedCell, e);
             cell.GestureRecognizers.Add(pGesture);
-            AbsoluteLayout.SetLayoutFlags(cell, AbsoluteLayoutFlags.None);
+            AbsoluteLayout.SetLayoutFlags(cell, Microsoft.Maui.Layouts.AbsoluteLayoutFlags.None);
             scanContainer.Children.Add(cell);
             scanCellPool.Add(cell);
             return cell;
