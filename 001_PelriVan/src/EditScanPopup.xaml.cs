@@ -20,7 +20,7 @@ public partial class EditScanPopup : Popup
     /// </summary>
     bool _closing = false;
     readonly KeyboardBehavior keyboardBehavior = new KeyboardBehavior();
-    public EditScanPopup(string dateTime, bool pattern, string note, string listing, bool pre, string comment, bool showCheckboxes)
+    public EditScanPopup(string dateTime, bool pattern, string note, string listing, bool pre, string comment, bool showCheckboxes = false)
     {
         InitializeComponent();
 
@@ -40,7 +40,7 @@ public partial class EditScanPopup : Popup
 
     void Popup_Opened(object sender, EventArgs e)
     {
-        _ = Global.Safe(GetType().Name, async () =>
+        Global.Safe(GetType().Name, async () =>
         {
             // Unsubscribing first keeps a repeated Opened event from attaching the handler twice.
             keyboardBehavior.KeyUp -= OnKeyUp;
@@ -51,7 +51,7 @@ public partial class EditScanPopup : Popup
 
     void Popup_Closed(object sender, EventArgs e)
     {
-        _ = Global.Safe(GetType().Name, async () =>
+        Global.Safe(GetType().Name, async () =>
         {
             keyboardBehavior.KeyUp -= OnKeyUp;
             Behaviors.Remove(keyboardBehavior);
@@ -59,7 +59,7 @@ public partial class EditScanPopup : Popup
     }
     void OnKeyUp(object? sender, KeyPressedEventArgs args)
     {
-        _ = Global.Safe(GetType().Name, async () =>
+        Global.Safe(GetType().Name, async () =>
         {
             // Only the topmost popup reacts, so keys meant for a stacked popup do not confirm this
             // one.
@@ -75,8 +75,8 @@ public partial class EditScanPopup : Popup
                 OnOkClicked(sender!, EventArgs.Empty);
             }
 
-            // ArrowLeft cancels; other keys pass through unhandled.
-            if (args.Key == KeyboardKeys.ArrowLeft)
+            // Left cancels; other keys pass through unhandled.
+            if (args.Key == KeyboardKeys.Left)
             {
                 args.Handled = true;
                 OnCancelClicked(sender!, EventArgs.Empty);
@@ -86,7 +86,7 @@ public partial class EditScanPopup : Popup
 
     void Entry_Focused(object sender, FocusEventArgs e)
     {
-        _ = Global.Safe(GetType().Name, async () =>
+        Global.Safe(GetType().Name, async () =>
         {
             if (sender is Entry entry)
             {
@@ -100,7 +100,7 @@ public partial class EditScanPopup : Popup
 
     void OnOkClicked(object sender, EventArgs e)
     {
-        _ = Global.Safe(GetType().Name, async () =>
+        Global.Safe(GetType().Name, async () =>
         {
             // Results are copied from the controls only on OK, so after cancel they keep their
             // defaults.
@@ -123,7 +123,7 @@ public partial class EditScanPopup : Popup
 
     void OnCancelClicked(object sender, EventArgs e)
     {
-        _ = Global.Safe(GetType().Name, async () =>
+        Global.Safe(GetType().Name, async () =>
         {
             IsOkResult = false;
 

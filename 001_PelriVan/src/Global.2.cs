@@ -767,6 +767,24 @@ public static class Global
         }
     }
 
+    /// <summary> Temperature label without units, as TempStr(T, false, "0.0"). </summary>
+    public static string TempStr(float T) => TempStr(T, false, "0.0");
+
+    /// <summary> Temperature label without units, as TempStr(T, Relative, "0.0"). </summary>
+    public static string TempStr(float T, bool Relative) => TempStr(T, Relative, "0.0");
+
+    /// <summary> Distance label without units, as DistStr(D, Format, false). </summary>
+    public static string DistStr(float D, string Format) => DistStr(D, Format, false);
+
+    /// <summary>
+    /// Short labels used in the scan statistics line (with "^" for the maximum).
+    /// </summary>
+    public static class Strings
+    {
+        public const string SU_Min = "v";
+        public const string SU_Mean = "~";
+    }
+
     /// <summary>
     /// Converts cm to count using 6.4count = 1cm.
     /// </summary>

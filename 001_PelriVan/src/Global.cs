@@ -140,6 +140,10 @@ namespace PelriVan
         /// </summary>
         public byte[] Buf { get; set; }
         public long Length => fs.Length;
+        /// <summary>
+        /// The imported file's name, for the error log.
+        /// </summary>
+        public string Filename { get; set; } = "";
 
         public double GetDouble()
         {

@@ -86,7 +86,7 @@ namespace PelriVan
 							LastUpdate = DBHelper.ReaderSQLite.GetDateTime("lastUpdate");
 							CSSP = DBHelper.ReaderSQLite.GetString("cervicalScanStart") ?? "";
 							patOK = true;
-							Global.LogLocalAccess(nameof(DBHelper.SQLite.Patients), PatID, "VIEW");
+							Global.LogLocalAccess("Patients", PatID, "VIEW");
 
 						}
 						DBHelper.ReaderSQLite.Close();
@@ -690,8 +690,9 @@ namespace PelriVan
 			return BitConverter.ToSingle(len, 0);
 		}
 
-		public PatientClass(CImportAdapter importAdapter)
+		public PatientClass(CImportAdapter importAdapter, string filename)
 		{
+			importAdapter.Filename = filename;
 			Task.Run(async () => await Global.SafeWait(GetType().Name, async () => {
 				PatID = Guid.Empty;
 				LName = importAdapter.GetString(31);

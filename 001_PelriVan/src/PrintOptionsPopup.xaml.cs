@@ -89,8 +89,8 @@ namespace PelriVan
                 // does not also trigger this one.
                 if (!Global.IsTopmostPopup(this)) return;
 
-                // Return, NumPadEnter and At all act as Print, and Escape acts as Cancel.
-                if (args.Key == KeyboardKeys.Return || args.Key == KeyboardKeys.NumPadEnter || args.Key == KeyboardKeys.At)
+                // Enter, NumPadEnter and At all act as Print, and Escape acts as Cancel.
+                if (args.Key == KeyboardKeys.Enter || args.Key == KeyboardKeys.NumPadEnter || args.Key == KeyboardKeys.At)
                 {
                     args.Handled = true;
                     OnPrintClicked(sender!, EventArgs.Empty);

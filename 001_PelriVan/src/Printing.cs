@@ -727,7 +727,7 @@ public static class Printing
                 StrokeWidth = 3
             };
             SKRect mainRect = PrintBackground(canvas, w, h, false, "Spinal Thermography Report");
-            float wQ = (mainRect.Width - spacing * (Global.Settings!.PrintHistoryColumns - 1)) / Global.Settings.PrintHistoryColumns;
+            float wQ = (mainRect.Width - spacing * (Global.Settings.PrintHistoryColumns - 1)) / Global.Settings.PrintHistoryColumns;
             float fY = -f6.Metrics.Ascent + f6.Metrics.Descent;
             float fY2 = fY * Global.Settings.PrintoutComentLines;
             // Subtracts rows + 2 spacings: one gap above each row, plus room taken up by the
@@ -889,7 +889,7 @@ public static class Printing
             graphRect.Top += yM2;
             canvas.DrawRect(graphRect, fill);
             canvas.DrawRect(graphRect, line);
-            if (Global.Settings!.YoungbloodArea)
+            if (Global.Settings.YoungbloodArea)
             {
                 using SKPaint rec = new SKPaint
                 {

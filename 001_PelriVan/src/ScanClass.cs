@@ -1620,6 +1620,247 @@ namespace PelriVan
             Microsoft.Maui.Graphics.RectF barGraphRect;
             return DrawScan( st, canvas, strokeColor, len, x, y, w, h, lines, deltaDT, history, totalX, totalW, clip, drawBargraphLegend, alpha, out barGraphRect, Screen );
         }
+
+        /// <summary>
+        /// Short form for history cells and printed line graphs: no offsets, clipped to the
+        /// rectangle, no legend. lineGaph marks a printed graph, drawn with the print widths.
+        /// </summary>
+        public float DrawScan( ViewType st, SKCanvas canvas, SKColor strokeColor, int len, float x, float y, float w, float h,
+                        bool lines, bool deltaDT, bool history = false, bool lineGaph = false )
+        {
+            return DrawScan( st, canvas, strokeColor, len, x, y, w, h, lines, deltaDT, history, 0f, 0f, true, false, 1.0f, out _, !lineGaph );
+        }
+
+        /// <summary>
+        /// Draws the scan inside x, y, w, h. Line views (Left, Right, DT, Delta) run down the spine
+        /// from column 0 at the top, with len half-counts filling the height (0 means this scan's own
+        /// Length); there totalX and totalW are the scan's horizontal and vertical offsets in pixels.
+        /// Bar views (BarDelta, BarDT) draw the bars over the spine picture, with the legend across
+        /// totalX to totalX + totalW when drawBargraphLegend is set (never in a history cell).
+        /// Returns the legend height, which is 0 when no legend is drawn; barGraphRect is the picture
+        /// area of a bar view and the given rectangle otherwise.
+        /// </summary>
+        public float DrawScan( ViewType st, SKCanvas canvas, SKColor strokeColor,
+                        int len, float x, float y, float w, float h, bool lines,
+                        bool deltaDT, bool history, float totalX, float totalW, bool clip, bool drawBargraphLegend,
+                        float alpha, out Microsoft.Maui.Graphics.RectF barGraphRect, bool Screen )
+        {
+            float ret = 0;
+            Microsoft.Maui.Graphics.RectF rect = new Microsoft.Maui.Graphics.RectF( x, y, w, h );
+            Global.Safe( GetType( ).Name, async ( ) =>
+            {
+                if ( Data.Length == 0 )
+                    return;
+                canvas.Save( );
+                if ( st == ViewType.BarDelta || st == ViewType.BarDT )
+                    ret = DrawScanBars( st, canvas, strokeColor, x, y, w, h, history, totalX, totalW, clip, drawBargraphLegend, alpha, Screen, out rect );
+                else
+                {
+                    if ( clip )
+                        SetClip( canvas, rect );
+                    DrawScanLines( st, canvas, strokeColor, len, x, y, w, h, lines, deltaDT, totalX, totalW, clip, alpha, Screen );
+                }
+                canvas.Restore( );
+            } );
+            barGraphRect = rect;
+            return ret;
+        }
+
+        private static SKColor WithAlpha( SKColor c, float alpha )
+        {
+            return new SKColor( c.Red, c.Green, c.Blue, ( byte )( c.Alpha * alpha ) );
+        }
+
+        /// <summary>
+        /// Left, Right and DT map DTMin..DTMax across w; DT draws both sides, the right one dashed.
+        /// Delta maps right minus left over -2..2, so a hotter left side leans left. Off-scale parts
+        /// take the off-scale colour, pinned to the edge when clipping. With deltaDT each side is
+        /// coloured by its distance from its own mean, using the DeltaDT levels and colours.
+        /// </summary>
+        private void DrawScanLines( ViewType st, SKCanvas canvas, SKColor strokeColor, int len, float x, float y, float w, float h,
+                        bool lines, bool deltaDT, float offsetX, float offsetY, bool clip, float alpha, bool Screen )
+        {
+            int cols = Data.Length / 2;
+            if ( len == 0 )
+                len = Length;
+            // Column i sits i * 2 / (len - 2) of the height down, the scale ViewScans.CountToPixel
+            // uses, so the longest scan fills the rectangle.
+            float step = len > 2 ? 2f * h / ( len - 2 ) : h;
+            float range = Global.Settings.DTMax - Global.Settings.DTMin;
+            int[] sides = st == ViewType.Right ? new[] { 1 } : st == ViewType.DT ? new[] { 0, 1 } : new[] { 0 };
+            bool dtColors = deltaDT && st != ViewType.Delta;
+            using var paint = new SKPaint( ) { Style = SKPaintStyle.Stroke, IsAntialias = true, StrokeWidth = Screen ? 1 : 3 };
+
+            if ( dtColors )
+                CalcDeltaDT( );
+            if ( lines )
+            {
+                if ( st == ViewType.Delta )
+                {
+                    // Guides every 0.5 over the ±2 scale; the centre one has its own colour.
+                    for ( int i = -3; i <= 3; i++ )
+                    {
+                        paint.Color = i == 0 ? Global.Settings.ColorCenterLine : Global.Settings.ColorOtherLines;
+                        canvas.DrawLine( x + w / 2 + i * w / 8, y, x + w / 2 + i * w / 8, y + h, paint );
+                    }
+                }
+                else
+                {
+                    // One guide per whole degree inside the scale.
+                    paint.Color = Global.Settings.ColorOtherDTLines;
+                    for ( float t = ( float )Math.Floor( Global.Settings.DTMin ) + 1; t < Global.Settings.DTMax; t++ )
+                        canvas.DrawLine( x + ( t - Global.Settings.DTMin ) / range * w, y, x + ( t - Global.Settings.DTMin ) / range * w, y + h, paint );
+                }
+            }
+            if ( dtColors && Global.Settings.DeltaDTLines && DeltaDTAverage.Length == 2 )
+            {
+                // The band edges of the DeltaDT colours, around each shown side's mean.
+                foreach ( int side in sides )
+                    for ( int k = 1; k < 5; k++ )
+                    {
+                        paint.Color = Global.Settings.ColorDeltaDT[ 1, k ];
+                        float hot = x + offsetX + ( DeltaDTAverage[ side ] + Global.Settings.LevelDeltaDT[ 1, k ] - Global.Settings.DTMin ) / range * w;
+                        canvas.DrawLine( hot, y, hot, y + h, paint );
+                        paint.Color = Global.Settings.ColorDeltaDT[ 0, k ];
+                        float cold = x + offsetX + ( DeltaDTAverage[ side ] - Global.Settings.LevelDeltaDT[ 0, k ] - Global.Settings.DTMin ) / range * w;
+                        canvas.DrawLine( cold, y, cold, y + h, paint );
+                    }
+            }
+
+            // The second segment of a segmental scan is drawn after a gap as long as itself, as in
+            // Length.
+            float Y( int i ) => y + offsetY + ( SegmentalIndex > 0 && i >= SegmentalIndex ? i + cols - SegmentalIndex : i ) * step;
+            float Fraction( int side, int i ) => st == ViewType.Delta ? ( Data[ 1, i ] - Data[ 0, i ] + 2f ) / 4f : ( Data[ side, i ] - Global.Settings.DTMin ) / range;
+            float X( int side, int i ) => x + offsetX + ( clip ? Math.Clamp( Fraction( side, i ), 0f, 1f ) : Fraction( side, i ) ) * w;
+            bool Off( int side, int i ) => Fraction( side, i ) < 0f || Fraction( side, i ) > 1f;
+            SKColor SegmentColor( int side, int i )
+            {
+                if ( Off( side, i ) || Off( side, i + 1 ) )
+                    return WithAlpha( Screen ? Global.Settings.ColorOffScale : Global.Settings.ColorOffScalePrint, alpha );
+                if ( !dtColors || DeltaDTData.Length != Data.Length )
+                    return WithAlpha( strokeColor, alpha );
+                // The highest level reached picks the colour: hot above the mean, cold below it.
+                float d = DeltaDTData[ side, i ];
+                int row = d >= 0 ? 1 : 0;
+                int k = 4;
+                while ( k > 0 && Math.Abs( d ) < Global.Settings.LevelDeltaDT[ row, k ] )
+                    k--;
+                return WithAlpha( Global.Settings.ColorDeltaDT[ row, k ], alpha );
+            }
+
+            paint.StrokeWidth = Screen ? Global.Settings.LineGraphWidth : Global.Settings.LineGraphWidthPrint;
+            using var dash = SKPathEffect.CreateDash( new[] { paint.StrokeWidth * 3, paint.StrokeWidth * 2 }, 0 );
+            using var path = new SKPathBuilder( );
+            foreach ( int side in sides )
+            {
+                paint.PathEffect = st == ViewType.DT && side == 1 ? dash : null;
+                bool open = false;
+                SKColor runColor = strokeColor;
+                // Runs of one colour are drawn as one path, so a dash pattern carries on along them.
+                void Flush( )
+                {
+                    if ( !open )
+                        return;
+                    paint.Color = runColor;
+                    using SKPath run = path.Detach( );
+                    canvas.DrawPath( run, paint );
+                    open = false;
+                }
+                for ( int i = 0; i < cols - 1; i++ )
+                {
+                    if ( SegmentalIndex > 0 && i + 1 == SegmentalIndex )
+                    {
+                        Flush( );
+                        continue;
+                    }
+                    SKColor c = SegmentColor( side, i );
+                    if ( open && c != runColor )
+                        Flush( );
+                    if ( !open )
+                    {
+                        path.MoveTo( X( side, i ), Y( i ) );
+                        runColor = c;
+                        open = true;
+                    }
+                    path.LineTo( X( side, i + 1 ), Y( i + 1 ) );
+                }
+                Flush( );
+            }
+            paint.PathEffect = null;
+        }
+
+        /// <summary>
+        /// Left-hotter (row 0) and DT left bars grow left from the spine, right ones grow right.
+        /// Delta bars are full at 2 degrees and coloured by severity; DT bars span DTMin..DTMax.
+        /// Bars where nothing was scanned are skipped, and delta bars showing 0.00 unless
+        /// Show00Bars. Without a spine picture a plain column of vertebrae is drawn instead.
+        /// </summary>
+        private float DrawScanBars( ViewType st, SKCanvas canvas, SKColor strokeColor, float x, float y, float w, float h,
+                        bool history, float totalX, float totalW, bool clip, bool drawBargraphLegend, float alpha, bool Screen,
+                        out Microsoft.Maui.Graphics.RectF barGraphRect )
+        {
+            float legend = 0;
+            if ( drawBargraphLegend && !history )
+                legend = DrawBarGraphLegend( canvas, totalX, y, totalW, 24f, 16f, st == ViewType.BarDelta, Screen );
+            if ( clip )
+                SetClip( canvas, new Microsoft.Maui.Graphics.RectF( x, y, w, h ) );
+            CalcBars( );
+            int bars = BarsDelta.GetLength( 1 );
+            // A cervical scan (7 bars) shows only the top CervicalZoomFactor of the picture.
+            float zoom = bars == 7 ? Global.Settings.CervicalZoomFactor : 1f;
+            float imgH = Math.Max( 0f, Math.Min( h - legend, w * zoom / aspectImage ) );
+            float imgW = imgH * aspectImage / zoom;
+            SKRect img = SKRect.Create( x + ( w - imgW ) / 2, y + legend, imgW, imgH );
+            barGraphRect = new Microsoft.Maui.Graphics.RectF( img.Left, img.Top, img.Width, img.Height );
+            SKImage spine = Global.Settings.AltSpine ?? Global.Images.Spine;
+            if ( spine != null )
+                canvas.DrawImage( spine, new SKRect( 0, 0, spine.Width, spine.Height * zoom ), img, SKSamplingOptions.Default );
+
+            float range = Global.Settings.DTMax - Global.Settings.DTMin;
+            float gap = BarGraphCenter * imgW;
+            float strokeWidth = Screen ? 1 : 3;
+            SKColor text = WithAlpha( strokeColor, alpha );
+            using var paint = new SKPaint( ) { Style = SKPaintStyle.Fill, IsAntialias = true };
+            for ( int k = 0; k < bars; k++ )
+            {
+                // C1-C7, T1-T12, then L1-L5 and S1, as fractions of the full picture height.
+                float top = img.Top + ( k < 7 ? BarGraphCO + k * BarGraphCS : k < 19 ? BarGraphTO + ( k - 7 ) * BarGraphTS : BarGraphLO + ( k - 19 ) * BarGraphLS ) * imgH / zoom;
+                float bh = ( k < 7 ? BarGraphCH : k < 19 ? BarGraphTH : BarGraphLH ) * imgH / zoom;
+                using var font = new SKFont( SKTypeface.FromFamilyName( "Sans Serif" ), bh, 1, 0 );
+                if ( spine == null )
+                {
+                    DrawCurvedRectangle( canvas, WithAlpha( SKColors.Gray, alpha ), img.MidX - gap, top, gap * 2, bh );
+                    if ( !history )
+                        DrawStringCenter( canvas, k < 7 ? $"C{k + 1}" : k < 19 ? $"T{k - 6}" : k < 24 ? $"L{k - 18}" : "S1", font, text,
+                            img.MidX - gap, img.MidX + gap, top + ( bh - MeasureText( "T", font ).Height ) / 2, paint );
+                }
+                if ( BarsDT[ 0, k ] == 0 && BarsDT[ 1, k ] == 0 )
+                    continue;
+                for ( int side = 0; side < 2; side++ )
+                {
+                    float v = st == ViewType.BarDelta ? BarsDelta[ side, k ] : BarsDT[ side, k ];
+                    if ( st == ViewType.BarDelta && v < 0.005f && !Global.Settings.Show00Bars )
+                        continue;
+                    float fraction = Math.Clamp( st == ViewType.BarDelta ? v / 2f : ( v - Global.Settings.DTMin ) / range, 0f, 1f );
+                    float bw = ( BarGraphMinWidth + fraction * ( BarGraphWidth - BarGraphMinWidth ) ) * imgW;
+                    SKColor fill = st == ViewType.BarDelta ? DeltaBarColorSK( v, ( byte )( 255 * alpha ) ) : WithAlpha( Global.Settings.ColorBarGraphDT, alpha );
+                    if ( side == 0 )
+                        DrawRightFlatCurvedRectangle( canvas, fill, text, strokeWidth, img.MidX - gap - bw, top, bw, bh );
+                    else
+                        DrawLeftFlatCurvedRectangle( canvas, fill, text, strokeWidth, img.MidX + gap, top, bw, bh );
+                    if ( history )
+                        continue;
+                    string s = st == ViewType.BarDelta ? Global.TempStr( v, true, "0.00" ) : Global.TempStr( v, false, "0.0" );
+                    paint.Color = text;
+                    float baseline = top + ( bh - MeasureText( s, font ).Height ) / 2 - font.Metrics.Ascent;
+                    if ( side == 0 )
+                        canvas.DrawText( s, img.MidX - gap - bw - strokeWidth * 2, baseline, SKTextAlign.Right, font, paint );
+                    else
+                        canvas.DrawText( s, img.MidX + gap + bw + strokeWidth * 2, baseline, SKTextAlign.Left, font, paint );
+                }
+            }
+            return legend;
+        }
         /// <summary>
         /// Fills the bar arrays once, while BarsDelta is empty, so later changes to Data or to
         /// CenterBarGraph do not show until the arrays are cleared. Bars start at 0, so only

@@ -10,8 +10,10 @@ using System.Diagnostics.CodeAnalysis;
 using System.IO;
 using System.Text;
 using RenbeNex.Application.Contracts;
+#if WINDOWS
 using Windows.Storage;
 using Windows.Storage.Pickers;
+#endif
 using MauiApp = Microsoft.Maui.Controls.Application;
 
 namespace PelriVan;
@@ -336,10 +338,10 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                         await this.ShowPopupAsync(popup);
                     else
                         popup.Result = SaveCompositePopup.SaveCompositeResult.Cancel;
-                    // Continue saves the composite as a pattern scan. Any result other than Cancel
+                    // SaveAsPattern saves the composite as a pattern scan. Any result other than Cancel
                     // saves it. Cancel drops it from NewScans. In demo mode the dialog is skipped
                     // and treated as Cancel.
-                    if (popup.Result == SaveCompositePopup.SaveCompositeResult.Continue)
+                    if (popup.Result == SaveCompositePopup.SaveCompositeResult.SaveAsPattern)
                         CmpScan.Pat = true;
                     if (popup.Result != SaveCompositePopup.SaveCompositeResult.Cancel)
                     {
@@ -357,7 +359,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                     Global.NewScans[^1].Pre = IsLastScanPre();
                     Global.NewScans[^1].Listing = Global.Patient.Listing;
                     Global.NewScans[^1].Composite = false;
-                    if (Global.Settings.SaveMode != Global.SaveModes.SaveAll && !Global.Demo)
+                    if (Global.Settings.SaveMode != Global.SaveModes.AutoSave && !Global.Demo)
                     {
                         EditScanPopup popup = new EditScanPopup(Global.NewScans[^1].ScanDateTime.ToString(), false, "",
                             Global.Patient.Listing, Global.NewScans[^1].Pre, "");
@@ -390,7 +392,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                             Global.NewScans[^1].Note = "";
                             Global.NewScans[^1].Pre = true;
                             Global.NewScans[^1].Pat = false;
-                            if (Global.Settings.SaveMode != Global.SaveModes.SaveAll && !Global.Demo)
+                            if (Global.Settings.SaveMode != Global.SaveModes.AutoSave && !Global.Demo)
                             {
                                 EditScanPopup popup = new EditScanPopup(Global.NewScans[^1].ScanDateTime.ToString(), false, "",
                                     Global.Patient.Listing, Global.NewScans[^1].Pre, "");
@@ -571,8 +573,10 @@ public partial class ViewScans : ContentPage, IQueryAttributable
     /// </summary>
     private float PageDensity()
     {
+#if WINDOWS
         if (sScans?.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement element && element.XamlRoot != null && element.XamlRoot.RasterizationScale > 0d)
             return (float)element.XamlRoot.RasterizationScale;
+#endif
         float density = (float)DeviceDisplay.Current.MainDisplayInfo.Density;
         return density > 0f ? density : 1f;
     }
@@ -1689,6 +1693,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                         handled = true;
                         break;
                     case 'O':
+#if WINDOWS
                         FileSavePicker picker = new FileSavePicker();
                         WinRT.Interop.InitializeWithWindow.Initialize(picker, WinRT.Interop.WindowNative.GetWindowHandle((Window ?? Microsoft.Maui.Controls.Application.Current.Windows[0]).Handler.PlatformView!));
                         picker.SuggestedStartLocation = PickerLocationId.DocumentsLibrary;
@@ -1705,6 +1710,11 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                             else
                                 File.WriteAllText(file.Path, OutputScans(DisplayedScans));
                         }
+#else
+                        // The same export, saved through the toolkit's file saver.
+                        List<ScanClass> export = SelectedScan <= 0 ? DisplayedScans : SelectedScan <= DisplayedScans.Count ? [DisplayedScans[SelectedScan - 1]] : [Global.NewScans[SelectedScan - DisplayedScans.Count - 1]];
+                        await CommunityToolkit.Maui.Storage.FileSaver.Default.SaveAsync("scans.csv", new MemoryStream(Encoding.UTF8.GetBytes(OutputScans(export))));
+#endif
                         handled = true;
                         break;
                     case 'P':
@@ -1750,26 +1760,26 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                                 if (pop.BarGraphNarrative)
                                 {
                                     Printing.pages.Add(PageScans);
-                                    Printing.PagePrintModes.Add(View == ViewType.BarDT ? Printing.PrintModes.BarNiTable : Printing.PrintModes.BarNi);
+                                    Printing.PagePrintModes.Add(View == ViewType.BarDT ? Printing.PrintModes.BarGraphDT : Printing.PrintModes.BarGraph);
                                     Printing.pages.Add(PageScans);
                                     Printing.PagePrintModes.Add(Printing.PrintModes.Narrative);
                                 }
                                 if (pop.BarGraph)
                                 {
                                     Printing.pages.Add(PageScans);
-                                    Printing.PagePrintModes.Add(View == ViewType.BarDT ? Printing.PrintModes.BarNiTable : Printing.PrintModes.BarNi);
+                                    Printing.PagePrintModes.Add(View == ViewType.BarDT ? Printing.PrintModes.BarGraphDT : Printing.PrintModes.BarGraph);
                                 }
                                 if (pop.BarGraph2)
                                 {
                                     Printing.pages.Add(PageScans);
                                     if (View == ViewType.BarDT)
-                                        Printing.PagePrintModes.Add(scans == 1 && Chart ? Printing.PrintModes.BarTableChart : Printing.PrintModes.Table);
+                                        Printing.PagePrintModes.Add(scans == 1 && Chart ? Printing.PrintModes.ChartDT : Printing.PrintModes.BarGraph2DT);
                                     else
-                                        Printing.PagePrintModes.Add(scans == 1 && Chart ? Printing.PrintModes.BarBdChart : Printing.PrintModes.Bd);
+                                        Printing.PagePrintModes.Add(scans == 1 && Chart ? Printing.PrintModes.Chart : Printing.PrintModes.BarGraph2);
                                 }
                                 if (pop.BargraphHistory)
                                 {
-                                    Printing.PrintModes mode = View == ViewType.BarDT ? Printing.PrintModes.TableHistory : Printing.PrintModes.ListHistory;
+                                    Printing.PrintModes mode = View == ViewType.BarDT ? Printing.PrintModes.BarGraphHistoryDT : Printing.PrintModes.BarGraphHistory;
 
                                     // History pages are split into groups of rows times columns.
                                     // For example, 23 scans with 6 per page give 4 pages, the last
@@ -1783,13 +1793,13 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                                 if (pop.LinesNarrative)
                                 {
                                     Printing.pages.Add(PageScans);
-                                    Printing.PagePrintModes.Add(View == ViewType.DT ? Printing.PrintModes.LinesTNi : Printing.PrintModes.LinesNi);
+                                    Printing.PagePrintModes.Add(View == ViewType.DT ? Printing.PrintModes.LineOverlayDT : Printing.PrintModes.LineOverlay);
                                     Printing.pages.Add(PageScans);
                                     Printing.PagePrintModes.Add(Printing.PrintModes.Narrative);
                                 }
                                 if (pop.LineOverlay)
                                 {
-                                    Printing.PrintModes mode = View == ViewType.DT ? Printing.PrintModes.LinesTNi : Printing.PrintModes.LinesNi;
+                                    Printing.PrintModes mode = View == ViewType.DT ? Printing.PrintModes.LineOverlayDT : Printing.PrintModes.LineOverlay;
                                     // Line overlay pages hold at most ten scans each, matching the
                                     // ten overlay colours.
                                     for (int i = 0; i < (int)Math.Ceiling((float)PageScans.Count / 10.0); ++i)
@@ -1800,7 +1810,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                                 }
                                 if (pop.LineHistory)
                                 {
-                                    Printing.PrintModes mode = View == ViewType.DT ? Printing.PrintModes.LinesT : Printing.PrintModes.Lines;
+                                    Printing.PrintModes mode = View == ViewType.DT ? Printing.PrintModes.LineHistoryDT : Printing.PrintModes.LineHistory;
 
                                     for (int i = 0; i < (int)Math.Ceiling((float)PageScans.Count / (float)page); ++i)
                                     {
@@ -2029,6 +2039,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
     private void SScans_PointerPressed(object? sender, PointerEventArgs e)
     {
         Global.Safe(GetType().Name, async () => {
+#if WINDOWS
             Microsoft.UI.Xaml.Input.PointerRoutedEventArgs? args = e.PlatformArgs?.PointerRoutedEventArgs;
             if (args == null || e.GetPosition(sScans) is not Point point)
                 return;
@@ -2038,17 +2049,26 @@ public partial class ViewScans : ContentPage, IQueryAttributable
             if (properties.IsLeftButtonPressed)
                 (sScans.Handler?.PlatformView as Microsoft.UI.Xaml.UIElement)?.CapturePointer(args.Pointer);
             ScansPressedLogic(ToCanvasPixels(point), properties.IsLeftButtonPressed);
+#else
+            if (e.GetPosition(sScans) is Point point)
+                ScansPressedLogic(ToCanvasPixels(point), e.Button == ButtonsMask.Primary);
+#endif
         });
     }
 
     private void SScans_PointerReleased(object? sender, PointerEventArgs e)
     {
         Global.Safe(GetType().Name, async () => {
+#if WINDOWS
             Microsoft.UI.Xaml.Input.PointerRoutedEventArgs? args = e.PlatformArgs?.PointerRoutedEventArgs;
             if (args == null || e.GetPosition(sScans) is not Point point)
                 return;
             if (args.GetCurrentPoint(null).Properties.PointerUpdateKind == Microsoft.UI.Input.PointerUpdateKind.LeftButtonReleased)
                 ScansReleasedLogic(ToCanvasPixels(point), true, false);
+#else
+            if (e.Button == ButtonsMask.Primary && e.GetPosition(sScans) is Point point)
+                ScansReleasedLogic(ToCanvasPixels(point), true, false);
+#endif
         });
     }
 
@@ -2138,6 +2158,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
     private void SScans_PointerMoved(object? sender, PointerEventArgs e)
     {
         Global.Safe(GetType().Name, async () => {
+#if WINDOWS
             Microsoft.UI.Xaml.Input.PointerRoutedEventArgs? args = e.PlatformArgs?.PointerRoutedEventArgs;
             if (args != null)
             {
@@ -2148,6 +2169,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                     return;
                 }
             }
+#endif
             if (PointerPoint(e) is not SKPoint location)
                 return;
             UpdatePointerPage(e);
@@ -2191,6 +2213,23 @@ public partial class ViewScans : ContentPage, IQueryAttributable
         if (SelectedScan > 0 && (ModShift || ModCtrl))
             DragStart = new SKPoint(loc.X - ScanOffsets[SelectedScan - 1].X, loc.Y - ScanOffsets[SelectedScan - 1].Y);
         ScansDragLogic(loc, isLeft);
+    }
+
+    /// <summary>
+    /// With a scan selected, Shift drags it up or down along the spine and Ctrl drags it sideways
+    /// (Backspace and 'R' undo these). Otherwise, in the line views and outside break placing,
+    /// the left button moves measuring line 1 and the right button line 2 to the pointer depth.
+    /// </summary>
+    private void ScansDragLogic(SKPoint loc, bool isLeft)
+    {
+        if (SelectedScan > 0 && SelectedScan <= ScanOffsets.Count && (ModShift || ModCtrl))
+            ScanOffsets[SelectedScan - 1] = new SKPoint(ModCtrl ? loc.X - DragStart.X : ScanOffsets[SelectedScan - 1].X,
+                ModShift ? loc.Y - DragStart.Y : ScanOffsets[SelectedScan - 1].Y);
+        else if (!PlaceBreakLines && (Global.IsLines(View) || DisplayedScans.Count + Global.NewScans.Count > 10) && loc.Y > LineHeight)
+            LineLocation[isLeft ? 0 : 1] = OffsetToCount(loc.Y - LineHeight);
+        else
+            return;
+        DrawScans();
     }
 
     /// <summary>
