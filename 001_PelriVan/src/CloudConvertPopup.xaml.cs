@@ -182,7 +182,7 @@ public partial class CloudConvertPopup : Popup
     }
 
     private void Popup_Opened(object sender, EventArgs e) {
-        _ = Global.Safe(GetType().Name, async () => {
+        Global.Safe(GetType().Name, async () => {
             TbUserName.Focus();
         });
     }
@@ -282,10 +282,10 @@ public partial class CloudConvertPopup : Popup
         TbUserName.IsEnabled = TbPassword.IsEnabled = BtnConvert.IsEnabled = false;
         OverallProgressBar.Progress = 0;
         CurrentProgressBar.Progress = 0;
-        var overallProgress = new Progress<double>(v => OverallProgressBar.Progress = v);
+        IProgress<double> overallProgress = new Progress<double>(v => OverallProgressBar.Progress = v);
         // Progress<T> captures the UI thread's context when it is created here, so reports made on
         // the worker thread are posted back to it.
-        var currentProgress = new Progress<double>(v => CurrentProgressBar.Progress = v);
+        IProgress<double> currentProgress = new Progress<double>(v => CurrentProgressBar.Progress = v);
         if (!String.IsNullOrEmpty(TbUserName.Text))
         {
             string ret = "";
@@ -430,10 +430,10 @@ public partial class CloudConvertPopup : Popup
             if (csv.Read())
             {
                 var rec = csv.GetRecord<Clinics>()!;
-                var clinic = new HarmonicsAPISuite.Application.Contracts.ClinicImportDto(
-                    Id: "Import",
-                    ClinicsId: rec.ClinicsId,
-                    Name: rec.ClinicName ?? "",
+                var clinic = new RenbeNex.Application.Contracts.ClinicImportDto(
+                    CreatedBy: "Import",
+                    ClinicsRef: rec.ClinicsId,
+                    ClinicName: rec.ClinicName ?? "",
                     Address1: rec.Address1 ?? "",
                     Address2: rec.Address2 ?? "",
                     Email: rec.Email ?? "",
@@ -478,7 +478,7 @@ public partial class CloudConvertPopup : Popup
             while (csv.Read())
             {
                 var pat = csv.GetRecord<Patients>()!;
-                var dto = new HarmonicsAPISuite.Application.Contracts.PatientDto(
+                var dto = new RenbeNex.Application.Contracts.PatientDto(
                     Guid.Empty,
                     pat.LName ?? "",
                     pat.FName ?? "",
@@ -618,7 +618,7 @@ public partial class CloudConvertPopup : Popup
 
     void ConvertScans(IProgress<double>? progress = null) {
         LogText("Converting Scans...");
-        var scansByPat = new Dictionary<long, List<HarmonicsAPISuite.Application.Contracts.ScanDto>>();
+        var scansByPat = new Dictionary<long, List<RenbeNex.Application.Contracts.ScanDto>>();
         using (var reader = FixNulls(Path.Combine(tempDir, "scans.csv")))
         using (var csv = new CsvReader(reader, config))
         {
@@ -637,8 +637,8 @@ public partial class CloudConvertPopup : Popup
                     if (scan.ScanDateTime < DateTime.Parse("1900-01-01")) scan.ScanDateTime = DateTime.Parse("1900-01-01");
                     // ScannedBy is sent only when the legacy user id has an entry in userIDs;
                     // otherwise it is null. A null legacy value is looked up as 0.
-                    var dto = new HarmonicsAPISuite.Application.Contracts.ScanDto(
-                        Id: Guid.Empty,
+                    var dto = new RenbeNex.Application.Contracts.ScanDto(
+                        ScanId: Guid.Empty,
                         Comment: scan.Comment ?? "",
                         ScanDateTime: scan.ScanDateTime,
                         Fossa: scan.Fossa,
@@ -649,7 +649,7 @@ public partial class CloudConvertPopup : Popup
                         Listing: scan.Listing ?? "",
                         Note: scan.Note ?? "",
                         ScannedBy: userIDs.TryGetValue(scan.ScannedBy ?? 0, out Guid uid) ? uid : null,
-                        ScanData: scan.ScanData,
+                        Data: scan.ScanData,
                         Segmental: scan.Segmental,
                         ScannerSerial: scan.ScannerSerial,
                         UserComment: scan.UserComment ?? "",
@@ -658,7 +658,7 @@ public partial class CloudConvertPopup : Popup
                     // service in a single SaveScans call.
                     if (!scansByPat.TryGetValue(scan.PatId, out var list))
                     {
-                        list = new List<HarmonicsAPISuite.Application.Contracts.ScanDto>();
+                        list = new List<RenbeNex.Application.Contracts.ScanDto>();
                         scansByPat.Add(scan.PatId, list);
                     }
                     list.Add(dto);
@@ -778,15 +778,15 @@ public partial class CloudConvertPopup : Popup
                 // missing one throws and ends the remaining steps. ScanId is null when the message
                 // has none, since null is looked up as 0, or when its legacy scan id has no entry
                 // in scanIDs.
-                var dto = new HarmonicsAPISuite.Application.Contracts.MessageDto(
-                    Id: Guid.Empty,
+                var dto = new RenbeNex.Application.Contracts.MessageDto(
+                    MessageId: Guid.Empty,
                     PatId: patIDs[msg.PatId],
-                    Dir: msg.Dir,
-                    SentDateUtc: msg.SentDateUtc,
-                    ReadDateUtc: msg.ReadDateUtc,
-                    Author: "",
-                    Title: msg.Title ?? "",
-                    Body: body,
+                    ToDoctor: msg.Dir,
+                    SentDateTime: msg.SentDateUtc,
+                    ReadDateTime: msg.ReadDateUtc,
+                    PatName: "",
+                    Subject: msg.Title ?? "",
+                    Text: body,
                     ScanId: scanIDs.TryGetValue(msg.ScanId ?? 0, out Guid sid) ? sid : null
                 );
                 API.SendMessage(dto).GetAwaiter().GetResult();
@@ -829,8 +829,8 @@ public partial class CloudConvertPopup : Popup
                 string body = note.Body != null
                     ? note.Body.Replace("`", "\"").Replace(@"\r\n", "\r\n")
                     : "";
-                var dto = new HarmonicsAPISuite.Application.Contracts.NoteDto(
-                    Id: null,
+                var dto = new RenbeNex.Application.Contracts.NoteDto(
+                    NoteId: null,
                     NoteDateTime: note.NoteDateTime,
                     Title: note.Title ?? "",
                     Body: body
@@ -863,7 +863,7 @@ public partial class CloudConvertPopup : Popup
 
     void ConvertROMCP(IProgress<double>? progress = null) {
         LogText("Converting ROM Settings...");
-        var list = new List<HarmonicsAPISuite.Application.Contracts.RomSettingsCP>();
+        var list = new List<RenbeNex.Application.Contracts.RomSettingsCP>();
         using (var reader = FixNulls(Path.Combine(tempDir, "rom_c_p.csv")))
         using (var csv = new CsvReader(reader, config))
         {
@@ -873,9 +873,9 @@ public partial class CloudConvertPopup : Popup
             while (csv.Read())
             {
                 var rec = csv.GetRecord<RomCP>()!;
-                list.Add(new HarmonicsAPISuite.Application.Contracts.RomSettingsCP(
-                    RomPDId: romPDIDs[rec.RomPDId],
-                    RomGId: romGIDs[rec.RomGId],
+                list.Add(new RenbeNex.Application.Contracts.RomSettingsCP(
+                    RomPD: romPDIDs[rec.RomPDId],
+                    RomG: romGIDs[rec.RomGId],
                     OrderNo: rec.OrderNo));
             }
         }
@@ -918,7 +918,7 @@ public partial class CloudConvertPopup : Popup
         LogText("Converting ROM Data...");
         // Test results are read first and grouped by RomPRId so that each procedure row below can
         // be sent together with its tests in one call.
-        var _romTDByPR = new Dictionary<long, List<HarmonicsAPISuite.Application.Contracts.RomTestDataDto>>();
+        var _romTDByPR = new Dictionary<long, List<RenbeNex.Application.Contracts.RomTestDataDto>>();
         using (var reader = FixNulls(Path.Combine(tempDir, "rom_t_r.csv")))
         using (var csv = new CsvReader(reader, config))
         {
@@ -930,11 +930,11 @@ public partial class CloudConvertPopup : Popup
                 var rec = csv.GetRecord<RomTR>()!;
                 if (!_romTDByPR.TryGetValue(rec.RomPRId, out var list))
                 {
-                    list = new List<HarmonicsAPISuite.Application.Contracts.RomTestDataDto>();
+                    list = new List<RenbeNex.Application.Contracts.RomTestDataDto>();
                     _romTDByPR.Add(rec.RomPRId, list);
                 }
-                list.Add(new HarmonicsAPISuite.Application.Contracts.RomTestDataDto(
-                    TestId: romTDIDs[rec.RomTDId],
+                list.Add(new RenbeNex.Application.Contracts.RomTestDataDto(
+                    RomTD: romTDIDs[rec.RomTDId],
                     Tripple: rec.Tripple,
                     Part1a: rec.Part1a,
                     Part2a: rec.Part2a,
@@ -955,17 +955,17 @@ public partial class CloudConvertPopup : Popup
             while (csv.Read())
             {
                 var rec = csv.GetRecord<RomPR>()!;
-                var pro = new HarmonicsAPISuite.Application.Contracts.RomProcedureDataDto(
-                    TestProcedureId: romPDIDs[rec.RomPDId],
-                    RomGId: romGIDs[rec.RomGId],
+                var pro = new RenbeNex.Application.Contracts.RomProcedureDataDto(
+                    RomPD: romPDIDs[rec.RomPDId],
+                    RomG: romGIDs[rec.RomGId],
                     ProcedureDateTime: rec.ProcedureDateTime,
                     Comment: rec.Comment ?? "");
                 // A procedure with no test rows is still sent, with an empty list. Test rows whose
                 // RomPRId matches no procedure row are never sent.
                 var tests = _romTDByPR.TryGetValue(rec.RomPRId, out var testsForPR)
                     ? testsForPR
-                    : new List<HarmonicsAPISuite.Application.Contracts.RomTestDataDto>();
-                var dto = new HarmonicsAPISuite.Application.Contracts.RomSaveResultsDto(pro, tests);
+                    : new List<RenbeNex.Application.Contracts.RomTestDataDto>();
+                var dto = new RenbeNex.Application.Contracts.RomSaveResultsDto(pro, tests);
                 // The indexer requires the procedure's patient to be in patIDs; a missing one
                 // throws and ends the remaining steps.
                 API.SaveRomResults(dto, patIDs[rec.PatId]).GetAwaiter().GetResult();
@@ -1002,12 +1002,12 @@ public partial class CloudConvertPopup : Popup
                 // The clinic name, addresses and RecoupSuites come from the values kept by
                 // ConvertClinics, not from settings.csv. That is why ConvertClinics must run
                 // before this step.
-                var dto = new HarmonicsAPISuite.Application.Contracts.SettingsDto(
+                var dto = new RenbeNex.Application.Contracts.SettingsDto(
                     RecoupSuites: ImportedClinicRecoupSuites,
-                    Name: ImportedClinicName,
+                    ClinicName: ImportedClinicName,
                     Address1: ImportedClinicAddress1,
                     Address2: ImportedClinicAddress2,
-                    Settings: settingsJson);
+                    JSON: settingsJson);
                 API.SaveSettingsAsync(dto).GetAwaiter().GetResult();
                 rowIndex++;
                 if (progress is not null)

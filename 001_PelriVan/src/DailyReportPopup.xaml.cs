@@ -86,7 +86,7 @@ public partial class DailyReportPopup : Popup
         // Keys are ignored unless this popup is the topmost one, so a popup stacked above it keeps
         // its own keys.
         if (!Global.IsTopmostPopup(this)) return;
-        if (args.Key == KeyboardKeys.Enter || args.Key == KeyboardKeys.EnterNumPad || args.Key == KeyboardKeys.Y)
+        if (args.Key == KeyboardKeys.Enter || args.Key == KeyboardKeys.NumPadEnter || args.Key == KeyboardKeys.Y)
         {
             args.Handled = true;
             OnOkClicked(sender!, EventArgs.Empty);

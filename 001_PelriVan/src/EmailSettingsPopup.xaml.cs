@@ -40,8 +40,10 @@ public partial class EmailSettingsPopup : Popup
         {
             // Removing before adding keeps one subscription if the popup is opened again, so one
             // key press never fires OK or Cancel twice.
+#if MACCATALYST
             AppDelegate.KeyUp -= OnMacKeyUp;
             AppDelegate.KeyUp += OnMacKeyUp;
+#endif
         });    // function Popup_Opened
     }    // sub Popup_Opened
 
@@ -51,10 +53,13 @@ public partial class EmailSettingsPopup : Popup
         {
             // KeyUp is a static event, so without this the closed popup would stay reachable and
             // keep reacting to Enter and Escape.
+#if MACCATALYST
             AppDelegate.KeyUp -= OnMacKeyUp;
+#endif
         });    // function Popup_Closed
     }    // sub Popup_Closed
 
+#if MACCATALYST
     private void OnMacKeyUp(object sender, UIKit.UIKey key)
     {
         Global.Safe(GetType().Name, async () =>
@@ -71,6 +76,7 @@ public partial class EmailSettingsPopup : Popup
             }
         });    // function OnMacKeyUp
     }    // sub OnMacKeyUp
+#endif
 
     #endregion
 

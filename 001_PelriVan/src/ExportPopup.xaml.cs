@@ -65,7 +65,7 @@ public partial class ExportPopup : Popup
 				return;
 
 			// Return, Y and NumPad Enter all mean Export All, not Export Selected.
-			if (args.Key == Plugin.Maui.KeyListener.KeyboardKeys.Return || args.Key == Plugin.Maui.KeyListener.KeyboardKeys.Y
+			if (args.Key == Plugin.Maui.KeyListener.KeyboardKeys.Enter || args.Key == Plugin.Maui.KeyListener.KeyboardKeys.Y
 				|| args.Key == Plugin.Maui.KeyListener.KeyboardKeys.NumPadEnter)
 			{
 				args.Handled = true;

@@ -58,7 +58,7 @@ public partial class FindMyoVisionPopup : Popup
             // Key events are global, so only the popup on top reacts to Enter or Escape.
             if (!Global.IsTopmostPopup(this)) return;
 
-            if (args.Key is KeyboardKeys.Return or KeyboardKeys.NumpadEnter or KeyboardKeys.F12)
+            if (args.Key is KeyboardKeys.Enter or KeyboardKeys.NumPadEnter or KeyboardKeys.F12)
             {
                 args.Handled = true;
                 BtnOK_Click(sender, EventArgs.Empty);

@@ -140,6 +140,7 @@ namespace PelriVan
         /// </summary>
         public byte[] Buf { get; set; }
         public long Length => fs.Length;
+        public string Filename => (fs as FileStream)?.Name ?? "";
 
         public double GetDouble()
         {

@@ -91,7 +91,7 @@ public partial class ImportPopup : Popup
             if (header == "TY42")
             {
                 if (header == "TY42")
-                    Patient = new PatientClass(import, f);
+                    Patient = new PatientClass(import);
 
                 if (Patient == null || Patient.PatID == Guid.Empty)
                     info = "Error importing " + f;
@@ -341,12 +341,14 @@ public partial class ImportPopup : Popup
             {
                 Global.Velbevio22DBPath = @"C:\C3000\DB";
 
+#if WINDOWS
                 try
                 {
                     using RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"Software\Ralmetra\VertaTherm 98\Main");
                     Global.Velbevio22DBPath = key?.GetValue("DBPath") as string ?? Global.Velbevio22DBPath;
                 }
                 catch (Exception) { }
+#endif
             }
 
             //test connection 

@@ -125,7 +125,7 @@ namespace PelriVan
 
                 // Same keys as the print popup: Return, NumPadEnter and At restore the selection,
                 // and Escape closes.
-                if (args.Key == KeyboardKeys.Return || args.Key == KeyboardKeys.NumPadEnter || args.Key == KeyboardKeys.At)
+                if (args.Key == KeyboardKeys.Enter || args.Key == KeyboardKeys.NumPadEnter || args.Key == KeyboardKeys.At)
                 {
                     args.Handled = true;
                     BtnRestore_Click(sender!, EventArgs.Empty);
@@ -166,9 +166,9 @@ namespace PelriVan
                 foreach (var r in results)
                 {
                     if (r.ScanDateTime.Ticks % TimeSpan.TicksPerSecond != 0L)
-                        items.Add(new ScanDetails(r.ScanId, r.ScanDateTime.ToLocalTime(), r.Comment, r.Note));
+                        items.Add(new ScanDetails(r.ScanId, r.ScanDateTime.ToLocalTime(), r.Note, r.Comment));
                     else
-                        items.Add(new ScanDetails(r.ScanId, r.ScanDateTime.ToLocalTime(), r.Comment, r.Note));
+                        items.Add(new ScanDetails(r.ScanId, r.ScanDateTime, r.Note, r.Comment));
                 }
             }, nameof(LoadScanData));
         }

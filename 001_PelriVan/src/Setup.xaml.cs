@@ -1,11 +1,10 @@
 using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Storage;
-using DBHelper;
+using static PelriVan.DBHelper;
 using Microsoft.Maui;
 using Microsoft.Maui.Controls;
 using Microsoft.Maui.Devices;
 using Microsoft.Maui.Graphics;
-using Microsoft.Maui.Input;
 using Microsoft.Maui.Storage;
 using Plugin.BLE;
 using Plugin.BLE.Abstractions;
@@ -23,7 +22,7 @@ using System.Linq;
 using System.Threading;
 using System.Threading.Tasks;
 using RenbeNex.Application.Contracts;
-using static Global;
+using static PelriVan.Global;
 
 namespace PelriVan;
 
@@ -189,14 +188,14 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
                 // does not also accept Setup.
                 if (!IsTopmostPopup(this)) return;
                 // Enter and Y accept the dialog just like the OK button, including validation.
-                if (args.Key == KeyboardKeys.Keyboard_Enter ||
-                    args.Key == KeyboardKeys.Keyboard_Y ||
-                    args.Key == KeyboardKeys.Keyboard_NumPad_Return)
+                if (args.Key == KeyboardKeys.Enter ||
+                    args.Key == KeyboardKeys.Y ||
+                    args.Key == KeyboardKeys.NumPadEnter)
                 {
                     args.Handled = true;
                     OnOkClicked(sender!, EventArgs.Empty);
                 }
-                if (args.Key == KeyboardKeys.Keyboard_Escape)
+                if (args.Key == KeyboardKeys.Escape)
                 {
                     args.Handled = true;
                     // Escape does nothing in init mode, where Cancel is hidden, so the user cannot
@@ -487,9 +486,9 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
                 cbMultiPat.IsChecked = Global.Settings.PiercePattern;
                 cbCenterBarGraph.IsChecked = Global.Settings.CenterBarGraph;
                 cbDTLines.IsChecked = Global.Settings.DTLines;
-                cbScanSidebySide.IsChecked = Global.Settings.ScanSideBySide;
                 cbScanNCM.IsChecked = Global.Settings.ScanNCM;
                 cbScanChart.IsChecked = Global.Settings.ScanChart;
+                cbScanSidebySide.IsChecked = Global.Settings.ScanSideBySide;
                 cbDoubleEscape.IsChecked = Global.Settings.DoubleEscape;
                 cbDistanceOnScan.IsChecked = Global.Settings.DistanceOnScan;
                 cbScanDistanceBeep.IsEnabled = Global.Settings.DistanceOnScan;
@@ -984,6 +983,7 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
         {
             Safe(GetType().Name, async () =>
             {
+                await Global.AlertPage.ShowPopupAsync(new EmailSettingsPopup());
             });
         }
 

@@ -1,4 +1,3 @@
-using CommunativeHelpers;
 using CommunityToolkit.Maui.Extensions;
 using CommunityToolkit.Maui.Views;
 using Microsoft.Maui.Controls;
@@ -115,9 +114,9 @@ public partial class TCMessaging : ContentPage
 				switch (Char.ToUpper(args.KeyChar))
 				{
 					case 'B':
-						// From a line view 'B' switches to Bars. From any bar view it returns to
+						// From a line view 'B' switches to BarDelta. From any bar view it returns to
 						// DT.
-						_view = Global.IsLines(_view) ? ViewType.Bars : ViewType.DT;
+						_view = Global.IsLines(_view) ? ViewType.BarDelta : ViewType.DT;
 						sScan.InvalidateSurface();
 						break;
 					case 'D':
@@ -129,9 +128,8 @@ public partial class TCMessaging : ContentPage
 						}
 						else
 						{
-							// In a bar view 'D' turns BarDT into Bars and every other bar view
-							// into BarDelta.
-							_view = (_view == ViewType.BarDT) ? ViewType.Bars : ViewType.BarDelta;
+							// In a bar view 'D' turns BarDT and every other bar view into BarDelta.
+							_view = ViewType.BarDelta;
 						}
 						sScan.InvalidateSurface();
 						break;
@@ -460,7 +458,7 @@ public partial class TCMessaging : ContentPage
 				{
 					var lblMax = Global.TempStr(Global.Settings.DTMax, false, "0.0", true);
 					var lblMin = Global.TempStr(Global.Settings.DTMin, false, "0.0", true);
-					var x10 = Global.TempStr(2.0f, true);
+					var x10 = Global.TempStr(2.0f, true, "", true);
 
 					can.DrawText(lblMin, _left1, _topHeight - CF.ViewScans_ScanView.Metrics.Ascent, SKTextAlign.Left, CF.ViewScans_ScanView, textPaint);
 					can.DrawText(lblMax, _left2 - CF.ViewScans_ScanView.MeasureText(lblMax), _topHeight - CF.ViewScans_ScanView.Metrics.Ascent, SKTextAlign.Left, CF.ViewScans_ScanView, textPaint);
@@ -492,7 +490,7 @@ public partial class TCMessaging : ContentPage
 				{
 					var lblMax = Global.TempStr(Global.Settings.DTMax, false, "0.0", true);
 					var lblMin = Global.TempStr(Global.Settings.DTMin, false, "0.0", true);
-					var x10 = Global.TempStr(2.0f, true);
+					var x10 = Global.TempStr(2.0f, true, "", true);
 
 					can.DrawText(lblMin, _left1, _topHeight - CF.ViewScans_ScanView.Metrics.Ascent, SKTextAlign.Left, CF.ViewScans_ScanView, textPaint);
 					can.DrawText(lblMax, _left3 - CF.ViewScans_ScanView.MeasureText(lblMax), _topHeight - CF.ViewScans_ScanView.Metrics.Ascent, SKTextAlign.Left, CF.ViewScans_ScanView, textPaint);
