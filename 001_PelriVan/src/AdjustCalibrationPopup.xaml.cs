@@ -87,7 +87,7 @@ public partial class AdjustCalibrationPopup : Popup
                     break;
                 case KeyboardKeys.F4:
                 case KeyboardKeys.Y:
-                case KeyboardKeys.Return:
+                case KeyboardKeys.Enter:
                     OnOkClicked(sender!, EventArgs.Empty);
                     break;
                 case KeyboardKeys.Escape:

@@ -1,7 +1,7 @@
 namespace PelriVan;
 
 using Microsoft.Maui.Storage;
-using WinRT;
+using Plugin.Maui.KeyListener;
 
 public partial class C5ScanPage : ContentPage, IQueryAttributable
 {
@@ -195,8 +195,10 @@ public partial class C5ScanPage : ContentPage, IQueryAttributable
 
     private float PageDensity()
     {
+#if WINDOWS
         if (mainGrid?.Handler?.PlatformView is Microsoft.UI.Xaml.FrameworkElement fe && fe.XamlRoot != null && fe.XamlRoot.RasterizationScale > 0d)
             return (float)fe.XamlRoot.RasterizationScale;
+#endif
         var d = (float)DeviceDisplay.Current.MainDisplayInfo.Density;
         return d > 0f ? d : 1f;
     }

@@ -8,6 +8,6 @@ using RenbeNex.Application.Contracts;
 /// <summary>
 /// Popup used for adding or editing a serial scanner.
 /// </summary>
-public class AddEditSerialScannerPopup : Popup
+public partial class AddEditSerialScannerPopup : Popup
 {
 }

@@ -1,5 +1,3 @@
-using DBHelper;
-
 using FTD2XX_NET;
 
 using SkiaSharp;
@@ -9,7 +7,9 @@ using System;
 namespace PelriVan
 {
     //is for FTDI Driven Devices
+#if WINDOWS
     [global::WinRT.WinRTExposedType(typeof(WinRT.Ralmetra_CloudNextVtableClasses.PelriVan_SerialScannerWinRTTypeDetails))]
+#endif
     internal class FTDIScanner : Scanner, IDisposable
     {
         public static uint FTDIDevices = 0;
@@ -61,32 +61,7 @@ namespace PelriVan
                     LastCal = DateTime.FromBinary(BitConverter.ToInt64(buffer, 14));
 
 
-                    // Local adjustments count only if they were saved after the calibration date
-                    // stored in the unit's memory. If the unit was recalibrated after the
-                    // adjustments were saved, they are deleted, so the new calibration is used as
-                    // it stands.
-                    if (DateTime.TryParse(DBSQLite.GetSetting("Scanner" + Serial.ToString() + "AdjDateTime", ""), out adjTime))
-                    {
-                        if (adjTime > LastCal)
-                        {
-                            // A missing key falls back to "0", so that value is not adjusted. Text
-                            // that is not an integer makes int.Parse throw out of the constructor.
-                            sf[0] += int.Parse(DBSQLite.GetSetting("Scanner" + Serial.ToString() + "SF0Adj", "0"));
-                            sf[2] += int.Parse(DBSQLite.GetSetting("Scanner" + Serial.ToString() + "SF2Adj", "0"));
-                            os[0] += int.Parse(DBSQLite.GetSetting("Scanner" + Serial.ToString() + "OS0Adj", "0"));
-                            os[1] += int.Parse(DBSQLite.GetSetting("Scanner" + Serial.ToString() + "OS1Adj", "0"));
-                            os[2] += int.Parse(DBSQLite.GetSetting("Scanner" + Serial.ToString() + "OS2Adj", "0"));
-                        }
-                        else
-                        {
-                            DBSQLite.RemoveSetting("Scanner" + Serial.ToString() + "SF0Adj");
-                            DBSQLite.RemoveSetting("Scanner" + Serial.ToString() + "SF2Adj");
-                            DBSQLite.RemoveSetting("Scanner" + Serial.ToString() + "OS0Adj");
-                            DBSQLite.RemoveSetting("Scanner" + Serial.ToString() + "OS1Adj");
-                            DBSQLite.RemoveSetting("Scanner" + Serial.ToString() + "OS2Adj");
-                            DBSQLite.RemoveSetting("Scanner" + Serial.ToString() + "AdjDateTime");
-                        }
-                    }
+                    ApplyAdjustments();
 
                 }
                 else

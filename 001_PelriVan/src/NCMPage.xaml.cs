@@ -1,11 +1,9 @@
 using System.Globalization;
 using System.Runtime.InteropServices;
-using CF;
 using NAudio.Wave;
 using Plugin.Maui.KeyListener;
 using SkiaSharp;
 using SkiaSharp.Views.Maui;
-using static CF.Scanner;
 
 namespace PelriVan;
 
@@ -19,7 +17,12 @@ public partial class NCMPage : ContentPage, IQueryAttributable
         ResultCompletionSource { get; set; } = new TaskCompletionSource<NCMReturn>();
 
     private readonly KeyboardBehavior keyboardBehavior = new KeyboardBehavior();
+#if WINDOWS
     private readonly WaveOut waveOut = new WaveOut();
+#else
+    // WaveOut plays through winmm (Windows); elsewhere there is no tone player and no tone.
+    private readonly WaveOut? waveOut = null;
+#endif
     private readonly SineGenerator sine = new SineGenerator();
 
     private bool _closing = false;
@@ -87,7 +90,7 @@ public partial class NCMPage : ContentPage, IQueryAttributable
                 lLeft38.Text = Global.TempStr(38f, false, "0.0", true);
                 lRight30.Text = Global.TempStr(30f, false, "0.0", true);
                 lRight38.Text = Global.TempStr(38f, false, "0.0", true);
-                if (Global.Settings.NCMTones)
+                if (Global.Settings.NCMTones && waveOut != null)
                 {
                     waveOut.BufferMilliseconds = 50;
                     // The tone output is initialised only when tones are enabled. SetFrequency
@@ -131,7 +134,7 @@ public partial class NCMPage : ContentPage, IQueryAttributable
         Global.Safe(GetType().Name, async () =>
             {
                 // The tone stops once no line has arrived for 0.5 s.
-                if (waveOut.PlaybackState == PlaybackState.Playing && DateTime.Now - lastData > TimeSpan.FromSeconds(0.5))
+                if (waveOut?.PlaybackState == PlaybackState.Playing && DateTime.Now - lastData > TimeSpan.FromSeconds(0.5))
                     waveOut.Stop();
                 Scanner.UpdateScanners();
                 for (int counter = 0; counter < Global.Scanners.Count; counter++)
@@ -648,7 +651,7 @@ public partial class NCMPage : ContentPage, IQueryAttributable
                     sine.Frequency = (float)(261.62556530059896 * Math.Pow(2.0, ((temp - 30f) * 4f / 12.0)));
                 }
 
-                if (waveOut.PlaybackState != PlaybackState.Playing)
+                if (waveOut != null && waveOut.PlaybackState != PlaybackState.Playing)
                     waveOut.Play();
             }
         );

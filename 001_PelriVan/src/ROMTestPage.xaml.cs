@@ -6,7 +6,6 @@ using SkiaSharp;
 using SkiaSharp.Views.Maui;
 using Plugin.Maui.KeyListener;
 using RJCP.IO.Ports;
-using PelriVan.Classes;
 
 public partial class ROMTestPage : ContentPage
 {

@@ -192,7 +192,7 @@ namespace PelriVan
                                     }
                                     else
                                     {
-                                        t.Add(new RomTestDataDto(testResults[i].rom_t_dID, testResults[i].tripple, testResults[i].data[0, 0], testResults[i].data[1, 0]));
+                                        t.Add(new RomTestDataDto(testResults[i].rom_t_dID, testResults[i].tripple, testResults[i].data[0, 0], testResults[i].data[1, 0], null, null, null, null));
                                     }
                                 }
                                 RomSaveResultsDto save = new RomSaveResultsDto(p, t);
@@ -318,13 +318,14 @@ namespace PelriVan
                 {
                     if (testResults[i].tripple)
                     {
-                        DBHelper.SQLite.CommandText = "INSERT INTO rom_t_r (rom_t_dID, rom_p_rID, tripple, part1a, part2a, part1b, part2b, part1c, part2c) VALUES (@rom_t_dID, @procRID, @tripple, @part1a, @part2a, @part1b, @part2b, @part1c, @part2c)";
+                        DBHelper.SQLite.CommandText = "INSERT INTO rom_t_r (rom_t_rID, rom_t_dID, rom_p_rID, tripple, part1a, part2a, part1b, part2b, part1c, part2c) VALUES (@rom_t_rID, @rom_t_dID, @procRID, @tripple, @part1a, @part2a, @part1b, @part2b, @part1c, @part2c)";
                     }
                     else
                     {
-                        DBHelper.SQLite.CommandText = "INSERT INTO rom_t_r (rom_t_dID, rom_p_rID, tripple, part1a, part2a) VALUES (@rom_t_dID, @procRID, @tripple, @part1a, @part2a)";
+                        DBHelper.SQLite.CommandText = "INSERT INTO rom_t_r (rom_t_rID, rom_t_dID, rom_p_rID, tripple, part1a, part2a) VALUES (@rom_t_rID, @rom_t_dID, @procRID, @tripple, @part1a, @part2a)";
                     }
                     DBHelper.SQLite.ParametersClear();
+                    DBHelper.SQLite.ParametersAddWithValue("rom_t_rID", Guid.NewGuid().ToString());
                     DBHelper.SQLite.ParametersAddWithValue("rom_t_dID", testResults[i].rom_t_dID.ToString());
                     DBHelper.SQLite.ParametersAddWithValue("procRID", newRomProcResID.ToString());
                     DBHelper.SQLite.ParametersAddWithValue("tripple", testResults[i].tripple);

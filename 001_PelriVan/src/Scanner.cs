@@ -1,5 +1,6 @@
 using System.Text;
-using RenbeNex.Data;
+using RenbeNex.Application.Contracts;
+using static PelriVan.DBHelper;
 
 namespace PelriVan;
 
@@ -151,6 +152,67 @@ public abstract class Scanner
         return SBText.ToString();
     }
 
+    /// <summary>
+    /// Takes the calibration of a unit without its own calibration memory from the service's
+    /// record for its serial, then adds the local adjustments. False when no record is found.
+    /// </summary>
+    protected bool LoadCalibration(long serial)
+    {
+        CalibrationDto? cal;
+        try
+        {
+            cal = Task.Run(() => Global.API.GetCalibration(serial)).GetAwaiter().GetResult();
+        }
+        catch (Exception e)
+        {
+            Global.ErrorLog("Calibration-" + serial + " " + e.Message, true);
+            return false;
+        }
+        if (cal == null) return false;
+        Serial = serial;
+        serialStr = "TSN" + serial;
+        LastCal = cal.CalibratedUtc.ToLocalTime();
+        sf[0] = cal.SF0;
+        sf[2] = cal.SF2;
+        os[0] = cal.OS0;
+        os[1] = cal.OS1;
+        os[2] = cal.OS2;
+        basesf = (int[])sf.Clone();
+        baseos = (int[])os.Clone();
+        ApplyAdjustments();
+        return true;
+    }
+
+    protected void ApplyAdjustments()
+    {
+        // Local adjustments count only if they were saved after the calibration date
+        // (LastCal) of the unit. If the unit was recalibrated after the
+        // adjustments were saved, they are deleted, so the new calibration is used as
+        // it stands.
+        if (DateTime.TryParse(DBSQLite.GetSetting("Scanner" + Serial.ToString() + "AdjDateTime", ""), out adjTime))
+        {
+            if (adjTime > LastCal)
+            {
+                // A missing key falls back to "0", so that value is not adjusted. Text
+                // that is not an integer makes int.Parse throw to the caller.
+                sf[0] += int.Parse(DBSQLite.GetSetting("Scanner" + Serial.ToString() + "SF0Adj", "0"));
+                sf[2] += int.Parse(DBSQLite.GetSetting("Scanner" + Serial.ToString() + "SF2Adj", "0"));
+                os[0] += int.Parse(DBSQLite.GetSetting("Scanner" + Serial.ToString() + "OS0Adj", "0"));
+                os[1] += int.Parse(DBSQLite.GetSetting("Scanner" + Serial.ToString() + "OS1Adj", "0"));
+                os[2] += int.Parse(DBSQLite.GetSetting("Scanner" + Serial.ToString() + "OS2Adj", "0"));
+            }
+            else
+            {
+                DBSQLite.RemoveSetting("Scanner" + Serial.ToString() + "SF0Adj");
+                DBSQLite.RemoveSetting("Scanner" + Serial.ToString() + "SF2Adj");
+                DBSQLite.RemoveSetting("Scanner" + Serial.ToString() + "OS0Adj");
+                DBSQLite.RemoveSetting("Scanner" + Serial.ToString() + "OS1Adj");
+                DBSQLite.RemoveSetting("Scanner" + Serial.ToString() + "OS2Adj");
+                DBSQLite.RemoveSetting("Scanner" + Serial.ToString() + "AdjDateTime");
+            }
+        }
+    }
+
     public abstract void ReadData();
     public abstract void Write(string data);
     public abstract void Dispose();
@@ -170,8 +232,8 @@ public abstract class Scanner
             HIDScanner.OnDeviceListChanged(null, new HidSharp.DeviceListChangedEventArgs());
         });
     }
-    private const int VendorId = 0x04D8;
-    private const int ProductId = 0xE4FA;
+    protected const int VendorId = 0x04D8;
+    protected const int ProductId = 0xE4FA;
     static int repCount = 0;
     /// <summary>
     /// Returns true when the device list changed: a flagged Change, a removal, or new FTDI devices.
