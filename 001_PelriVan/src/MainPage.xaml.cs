@@ -31,7 +31,7 @@ static class LoginFlow
             // when empty.
             if (details.Id != null)
                 Global.Settings.UserID = details.Id.Value;
-            Global.Settings.Level = (ulong)details.UserLevel;
+            Global.Settings.Level2 = details.UserLevel;
             Global.Settings.ClinicID = details.Clinic;
             Global.Settings.ClinicRef = details.ClinicRef;
             Global.Settings.UserName = details.Email;
