@@ -91,7 +91,7 @@ public partial class ImportPopup : Popup
             if (header == "TY42")
             {
                 if (header == "TY42")
-                    Patient = new PatientClass(import);
+                    Patient = new PatientClass(import, f);
 
                 if (Patient == null || Patient.PatID == Guid.Empty)
                     info = "Error importing " + f;
