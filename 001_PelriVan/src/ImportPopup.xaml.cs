@@ -341,12 +341,14 @@ public partial class ImportPopup : Popup
             {
                 Global.Velbevio22DBPath = @"C:\C3000\DB";
 
+#if WINDOWS
                 try
                 {
                     using RegistryKey? key = Registry.CurrentUser.OpenSubKey(@"Software\Ralmetra\VertaTherm 98\Main");
                     Global.Velbevio22DBPath = key?.GetValue("DBPath") as string ?? Global.Velbevio22DBPath;
                 }
                 catch (Exception) { }
+#endif
             }
 
             //test connection 
