@@ -120,7 +120,7 @@ public sealed class Commands(Platform platform)
 				platform.Activate(n);
 				return "ok";
 		}
-		if (command is not ("close" or "menu" or "key" or "click" or "type" or "check" or "pick" or "tap" or "draw"))
+		if (command is not ("close" or "menu" or "key" or "click" or "type" or "check" or "pick" or "tap" or "draw" or "outside"))
 			return "error: unknown command " + command;
 		if (platform.Dialogs.Current is { } d) return $"error: {d.Kind} \"{Out.Esc(d.Title)}\" is open: answer it first";
 		if (platform.Files.IsOpen) return "error: a file picker is open: pickfile first";
@@ -128,6 +128,9 @@ public sealed class Commands(Platform platform)
 		var page = Platform.TopPage(window);
 		if (command == "menu") return Menu(window, page, rest);
 		if (page == null) return "error: the window shows no page";
+		if (command == "outside")
+			return page is not CommunityToolkit.Maui.Views.PopupPage popup ? "error: no popup is shown"
+				: popup.TapOutsideAsync() is { IsCompleted: true, Result: false } ? "error: the popup stays open" : "ok";
 		if (command == "key") return Result(Gestures.Key(page, rest));
 		var (name, arg) = Split(rest);
 		var element = Find(page, name);
@@ -152,7 +155,7 @@ public sealed class Commands(Platform platform)
 
 	static (string, string) Split(string rest)
 	{
-		int space = rest.IndexOf(' ');
+		int space = rest.StartsWith('"') && rest.IndexOf('"', 1) is > 0 and var close ? rest.IndexOf(' ', close) : rest.IndexOf(' ');
 		return space < 0 ? (rest, "") : (rest[..space], rest[(space + 1)..]);
 	}
 

@@ -25,6 +25,8 @@ static class Essentials
 		Set(typeof(Browser), "SetDefault", launcher);
 		Set(typeof(Share), "SetDefault", new HostShare());
 		Set(typeof(FilePicker), "SetDefault", platform.Files);
+		CommunityToolkit.Maui.Storage.FileSaver.ChoosePath = async suggested => (await platform.Files.Ask("save " + suggested))?[0];
+		CommunityToolkit.Maui.Storage.FolderPicker.ChooseFolder = async initial => (await platform.Files.Ask("folder " + initial))?[0];
 		Set(typeof(Screenshot), "SetDefault", new HostScreenshot(platform));
 		Set(typeof(Clipboard), "SetDefault", new HostClipboard());
 		var loop = platform.Loop;
@@ -194,7 +196,10 @@ sealed class HostShare : IShare
 	}
 }
 
-/// <summary>The file picker waits for the `pickfile` command; the result carries its content type (no platform lookup).</summary>
+/// <summary>
+/// The file picker, and the toolkit's save and folder dialogs (FileSaver.ChoosePath, FolderPicker.ChooseFolder), wait
+/// for the `pickfile` command; a picked file carries its content type (no platform lookup).
+/// </summary>
 public sealed class HostFilePicker : IFilePicker
 {
 	TaskCompletionSource<string[]?>? pending;
@@ -206,18 +211,27 @@ public sealed class HostFilePicker : IFilePicker
 
 	public Task<IEnumerable<FileResult>?> PickMultipleAsync(PickOptions? options = null) => Pick(options, true);
 
-	async Task<IEnumerable<FileResult>?> Pick(PickOptions? options, bool multiple)
+	async Task<IEnumerable<FileResult>?> Pick(PickOptions? options, bool multiple) =>
+		(await Ask(options?.PickerTitle + (multiple ? " (multiple)" : "")))?.Select(p => new FileResult(p, ContentType(p))).ToList() ?? (multiple ? [] : null);
+
+	/// <summary>A file dialog (open, save or folder): prints "filepicker: TITLE" and waits for `pickfile`; null = cancelled.</summary>
+	public async Task<string[]?> Ask(string title)
 	{
 		pending?.TrySetResult(null);
 		var tcs = pending = new TaskCompletionSource<string[]?>();
-		Out.Line($"filepicker: {Out.Esc(options?.PickerTitle)}{(multiple ? " (multiple)" : "")}");
+		Out.Line($"filepicker: {Out.Esc(title)}");
 		var paths = await tcs.Task;
 		if (pending == tcs) pending = null;
-		return paths?.Select(p => new FileResult(p, ContentType(p))).ToList() ?? (multiple ? [] : null);
+		return paths;
 	}
 
 	/// <summary>Answers the open picker with paths, or cancels it with none.</summary>
-	public bool Answer(string[] paths) => pending?.TrySetResult(paths.Length == 0 ? null : paths.Select(Path.GetFullPath).ToArray()) == true;
+	public bool Answer(string[] paths)
+	{
+		var tcs = pending;
+		pending = null;
+		return tcs?.TrySetResult(paths.Length == 0 ? null : paths.Select(Path.GetFullPath).ToArray()) == true;
+	}
 
 	static string ContentType(string path) => Path.GetExtension(path).ToLowerInvariant() switch
 	{

@@ -10,11 +10,17 @@
 //                     and SecureStorage files, and the user's local application data (XDG_DATA_HOME) that the
 //                     program's own files go under; default: the user's local application data, as it is.
 //   PELRIVAN_PACKAGE  the folder of the program's package files (FileSystem.OpenAppPackageFileAsync);
-//                     default: the folder of this program.
+//                     default: Raw/ next to this program (where the build puts the program's Resources/Raw).
+// The program's own settings point it at the stand-in services (stubs/CloudService): PELRIVAN_API_URL,
+// PELRIVAN_AUTH_URL, PELRIVAN_UPDATE_URL, PELRIVAN_MEDIA_URL. One program runs per TMPDIR: the program's
+// single-instance pipe lives there, and a second start hands its command line on to the first and ends.
 // Commands (one a line; each ends with a line "ok" or "error: ..."; see Commands.cs):
 //   show | click NAME | menu File/New Patient | type NAME TEXT | check NAME [on|off] | pick NAME ITEM|INDEX
-//   tap NAME [X Y] | key KEY [ctrl shift alt cmd] | answer TEXT|yes|no|INDEX | pickfile [PATH[|PATH...]]
-//   draw NAME FILE.png [W H] | window [N] | close | wait MS | waitfor TEXT|"TEXT" MS | quit
+//   key KEY [ctrl shift alt cmd] | answer TEXT|yes|no|INDEX | pickfile [PATH[|PATH...]]
+//   tap NAME [X Y] [right] | outside (a tap outside the popup) | draw NAME FILE.png | window [N] | close | wait MS
+//   waitfor TEXT|"TEXT" MS | quit
+// pickfile answers the open file, save (FileSaver) and folder (FolderPicker) dialogs; no path cancels.
+// A NAME or TEXT with blanks is quoted: click "Sign in".
 // Lines printed at any time: "alert: ...", "prompt: ...", "sheet: ...", "filepicker: ...", "launched: URI",
 // "shared: ...", "clipboard: ...", "window: opened|closed ...", "unhandled: ...".
 
@@ -26,9 +32,8 @@ public static class Program
 {
 	public static int Main() => Run(CreateApp);
 
-	// The program's own start. PelriVan.MauiProgram does not exist yet; once it does, this is the one line to switch:
-	static MauiApp CreateApp() => throw new InvalidOperationException("PelriVan.MauiProgram.CreateMauiApp() is not written yet");
-	// static MauiApp CreateApp() => PelriVan.MauiProgram.CreateMauiApp();
+	// The program's own start.
+	static MauiApp CreateApp() => PelriVan.MauiProgram.CreateMauiApp();
 
 	/// <summary>Runs the host with the given app factory (public so a test or a sample can start another app).</summary>
 	public static int Run(Func<MauiApp> createApp)
@@ -42,7 +47,7 @@ public static class Program
 		}
 		else
 			data = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData, Environment.SpecialFolderOption.Create), "PelriVan");
-		string package = Path.GetFullPath(Setting("PELRIVAN_PACKAGE") ?? AppContext.BaseDirectory);
+		string package = Path.GetFullPath(Setting("PELRIVAN_PACKAGE") ?? Path.Combine(AppContext.BaseDirectory, "Raw"));
 		Out.Line($"host: data={data} package={package}");
 
 		var loop = new UiLoop();
