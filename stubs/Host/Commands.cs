@@ -187,7 +187,7 @@ public sealed class Commands(Platform platform)
 		{
 			names.TryGetValue(e, out var name);
 			string? text = Text(e);
-			if ((name == null && string.IsNullOrEmpty(text)) || e is MenuItem) continue;
+			if ((name == null && string.IsNullOrEmpty(text) && e is not ActivityIndicator) || e is MenuItem) continue;
 			line($"el: name={name ?? "-"} type={e.GetType().Name}" + (text == null ? "" : $" text=\"{Out.Esc(text)}\"")
 				+ Extra(e) + (e is VisualElement { Width: >= 0 } v ? $" size={v.Width:0.#}x{v.Height:0.#}" : "") + $" enabled={YesNo(e is not VisualElement { IsEnabled: false })} visible={YesNo(Visible(e))}");
 			int n = 0;
@@ -266,6 +266,7 @@ public sealed class Commands(Platform platform)
 		Slider s => $" value={s.Value}",
 		Stepper s => $" value={s.Value}",
 		ProgressBar p => $" value={p.Progress}",
+		ActivityIndicator a => " running=" + YesNo(a.IsRunning),
 		Image i => $" source=\"{Out.Esc(i.Source?.ToString())}\"",
 		_ => "",
 	};

@@ -30,9 +30,9 @@ public class StartTests
             Seed = seed => seed["Clinics"]![0]!["Settings"] = """{ "RecoupTime1": 12 }""",
         });
 
-        string shown = app.SignIn();
+        app.SignIn();
+        string shown = app.WaitFor("window: 0 \"Ralmetra CloudNext - Main Street Clinic");
         shown = app.Show();
-        Assert.Contains("window: 0 \"Ralmetra CloudNext - Main Street Clinic", shown);
         Assert.Contains("visible=no", AppSession.Element(shown, "Sign in"));
         Assert.Contains("menu: File/New Patient enabled=yes", shown);
         Assert.Contains("text=\"1 12 min\"", AppSession.Element(shown, "lbl15Recoup"));

@@ -187,12 +187,16 @@ public sealed class AppSession : IDisposable
         }
     }
 
-    /// <summary>Signs in at the gate through the browser stand-in and waits until the gate is gone and the menus work.</summary>
+    /// <summary>
+    /// Signs in at the gate through the browser stand-in; waits until the gate is gone, the menus work and the
+    /// program's busy spinner has stopped (its start after sign-in is done). Returns that `show`.
+    /// </summary>
     public string SignIn()
     {
         ShowUntil(s => Element(s, "Sign in")?.Contains("enabled=yes visible=yes") == true);
         Click("Sign in");
-        return WaitFor("menu: File/Exit enabled=yes", 30000);
+        WaitFor("menu: File/Exit enabled=yes", 30000);
+        return ShowUntil(s => !s.Split('\n').Any(l => l.Contains(" type=ActivityIndicator ") && l.EndsWith("visible=yes")), 30000);
     }
 
     /// <summary>Sends one command; returns its output lines (not the echo nor the "ok").</summary>
