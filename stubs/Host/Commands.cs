@@ -120,7 +120,7 @@ public sealed class Commands(Platform platform)
 				platform.Activate(n);
 				return "ok";
 		}
-		if (command is not ("close" or "menu" or "key" or "click" or "type" or "check" or "pick" or "tap" or "draw"))
+		if (command is not ("close" or "menu" or "key" or "click" or "type" or "check" or "pick" or "tap" or "draw" or "outside"))
 			return "error: unknown command " + command;
 		if (platform.Dialogs.Current is { } d) return $"error: {d.Kind} \"{Out.Esc(d.Title)}\" is open: answer it first";
 		if (platform.Files.IsOpen) return "error: a file picker is open: pickfile first";
@@ -128,6 +128,9 @@ public sealed class Commands(Platform platform)
 		var page = Platform.TopPage(window);
 		if (command == "menu") return Menu(window, page, rest);
 		if (page == null) return "error: the window shows no page";
+		if (command == "outside")
+			return page is not CommunityToolkit.Maui.Views.PopupPage popup ? "error: no popup is shown"
+				: popup.TapOutsideAsync() is { IsCompleted: true, Result: false } ? "error: the popup stays open" : "ok";
 		if (command == "key") return Result(Gestures.Key(page, rest));
 		var (name, arg) = Split(rest);
 		var element = Find(page, name);
@@ -152,7 +155,7 @@ public sealed class Commands(Platform platform)
 
 	static (string, string) Split(string rest)
 	{
-		int space = rest.IndexOf(' ');
+		int space = rest.StartsWith('"') && rest.IndexOf('"', 1) is > 0 and var close ? rest.IndexOf(' ', close) : rest.IndexOf(' ');
 		return space < 0 ? (rest, "") : (rest[..space], rest[(space + 1)..]);
 	}
 
@@ -184,7 +187,7 @@ public sealed class Commands(Platform platform)
 		{
 			names.TryGetValue(e, out var name);
 			string? text = Text(e);
-			if ((name == null && string.IsNullOrEmpty(text)) || e is MenuItem) continue;
+			if ((name == null && string.IsNullOrEmpty(text) && e is not ActivityIndicator) || e is MenuItem) continue;
 			line($"el: name={name ?? "-"} type={e.GetType().Name}" + (text == null ? "" : $" text=\"{Out.Esc(text)}\"")
 				+ Extra(e) + (e is VisualElement { Width: >= 0 } v ? $" size={v.Width:0.#}x{v.Height:0.#}" : "") + $" enabled={YesNo(e is not VisualElement { IsEnabled: false })} visible={YesNo(Visible(e))}");
 			int n = 0;
@@ -263,6 +266,7 @@ public sealed class Commands(Platform platform)
 		Slider s => $" value={s.Value}",
 		Stepper s => $" value={s.Value}",
 		ProgressBar p => $" value={p.Progress}",
+		ActivityIndicator a => " running=" + YesNo(a.IsRunning),
 		Image i => $" source=\"{Out.Esc(i.Source?.ToString())}\"",
 		_ => "",
 	};
