@@ -741,8 +741,8 @@ namespace PelriVan
 				long scans = (importAdapter.Length - 600) / 1592;
 				// The condition "<= scans" runs one more time when scans is an exact multiple of
 				// chunkSize, which sends an empty batch. Every call to ImportPatient sends the
-				// full patient and its breaks, and PatID takes the value returned by the last
-				// call.
+				// full patient and its breaks; after the first call it carries the PatID that
+				// call returned, so every chunk lands on the same patient.
 				for (int chunk = 0; chunk * chunkSize <= scans; chunk++)
 				{
 					var chunkSend = new List<ScanDto>();
@@ -774,7 +774,7 @@ namespace PelriVan
 						}
 					}
 					PatID = Global.API.ImportPatient(new PatientImportDto(
-							new PatientDto(Guid.Empty, LName, FName, UserID, Email, Listing, Frequency, Diagnosis, Symptoms, ReevalFreq, DateOnly.FromDateTime(ReevalDate), Doctor, Tech, CSSP, LastUpdate, false),
+							new PatientDto(PatID, LName, FName, UserID, Email, Listing, Frequency, Diagnosis, Symptoms, ReevalFreq, DateOnly.FromDateTime(ReevalDate), Doctor, Tech, CSSP, LastUpdate, false),
 							Breaks,
 							chunkSend)).Result;
 				}
