@@ -262,7 +262,7 @@ public partial class AddEditPatientPopup : CommunityToolkit.Maui.Views.Popup
 					DBHelper.SQLite.CommandText = "SELECT patID FROM patients WHERE userID=@userID AND clinicID=@clinicID";
 					DBHelper.SQLite.ParametersClear();
 					DBHelper.SQLite.ParametersAddWithValue("userID", tbUserID.Text);
-					DBHelper.SQLite.ParametersAddWithValue("clinicID", Global.Settings.ClinicID);
+					DBHelper.SQLite.ParametersAddWithValue("clinicID", Global.Settings.ClinicID.ToString());
 					var exists = DBHelper.SQLite.ExecuteScalar();
 					if (exists != null) return "Duplicate File Number";
 				}
@@ -275,7 +275,7 @@ public partial class AddEditPatientPopup : CommunityToolkit.Maui.Views.Popup
 				DBHelper.SQLite.ParametersAddWithValue("userID", tbUserID.Text ?? "");
 				DBHelper.SQLite.ParametersAddWithValue("fName", tbFirstName.Text);
 				DBHelper.SQLite.ParametersAddWithValue("lName", tbLastName.Text);
-				DBHelper.SQLite.ParametersAddWithValue("clinicID", Global.Settings.ClinicID);
+				DBHelper.SQLite.ParametersAddWithValue("clinicID", Global.Settings.ClinicID.ToString());
 				var existsPatient = DBHelper.SQLite.ExecuteScalar();
 				if (existsPatient != null) return "Duplicate Name.";
 
