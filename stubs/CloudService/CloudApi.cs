@@ -367,12 +367,13 @@ public static class CloudApi
         });
 
         // ---- sync and audit ----
-        // Patients (deleted ones too) changed after LastUpdate, oldest first, 100 at a time: the program
-        // asks again from the last LastUpdate it got until the list comes back empty.
+        // The clinic's own patients (deleted ones too) changed after LastUpdate, oldest first, 100 at a time:
+        // the program keeps them under its own clinic and asks again from the last LastUpdate it got until
+        // the list comes back empty. Patients shared with it are loaded from the cloud when opened.
         Route("GET", "Sync/patients", c =>
         {
             DateTime since = c.D("LastUpdate");
-            return db.Patients.Where(p => c.Sees(p) && p.Dto.LastUpdate > since).OrderBy(p => p.Dto.LastUpdate).Take(100).Select(p => p.Dto).ToList();
+            return db.Patients.Where(p => p.ClinicId == c.ClinicId && p.Dto.LastUpdate > since).OrderBy(p => p.Dto.LastUpdate).Take(100).Select(p => p.Dto).ToList();
         });
         // Marks every patient the clinic sees as changed, so the next sync fetches them all again.
         Route("POST", "Sync/patients", c =>
