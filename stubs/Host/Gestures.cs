@@ -29,6 +29,13 @@ static class Gestures
 
 	public static string? Type(Element e, string text)
 	{
+		// A date picker takes the date its dialog would return (yyyy-MM-dd).
+		if (e is DatePicker dp)
+		{
+			if (!DateTime.TryParse(Commands.Unquote(text), System.Globalization.CultureInfo.InvariantCulture, out var date)) return $"not a date: {text}";
+			dp.Date = date;
+			return null;
+		}
 		if (e is not InputView input) return $"{e.GetType().Name} takes no typing";
 		if (input.IsReadOnly) return "it is read-only";
 		text = Commands.Unquote(text);
