@@ -118,14 +118,15 @@ namespace PelriVan
         // Work offline: display stuff straight from local data
         private void OnGateScreening_Clicked(object sender, EventArgs e) => Global.Safe(GetType().Name, async () =>
         {
-            // Screening mode also cancels the background stored-token check.
-            if (LoginFlow.TryEnterScreeningMode())
+            // Screening mode also cancels the background stored-token check. The local details must
+            // still be within the screening expiry before they are used.
+            if (LoginFlow.IsScreeningAvailable() && LoginFlow.TryEnterScreeningMode())
             {
                 _startupCts?.Cancel();
                 _gateTcs?.TrySetResult(GateResult.Screening);
             }
             else
-                // Nothing to screen with yet
+                // Nothing to screen with yet, or the local details have expired
                 SetGate(visible: true, false, "", "No local clinic data to work from. Sign in once while online first.");
         });
 
