@@ -321,10 +321,6 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 
 			// Command line layout: [0] is the command, [1] the first name, [2] the last name, [3]
 			// an optional numeric user ID, and [4] a save path, read only for "PIC".
-			if (args[0] == "PIC" && args.Length > 4)
-			{
-				Global.Settings.CmdLineSavePath = args[4];
-			}
 			long Uid = 0;
 			// The user ID is used only if it parses and is positive. Otherwise the patient is
 			// matched by first and last name.
@@ -396,6 +392,11 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 			// DateTime.MaxValue is passed as the last-update time when opening the patient named
 			// on the command line.
 			LoadPat(patID, DateTime.MaxValue);
+			// Set once LoadPat has cleared the previous patient's save path.
+			if (args[0] == "PIC" && args.Length > 4)
+			{
+				Global.Settings.CmdLineSavePath = args[4];
+			}
 			UpdatePatient(true);
 		}, "ProcessCmdLine");
 		return true;
@@ -520,12 +521,13 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 		{
 			if (PatID != Guid.Empty)
 			{
+				// Opening a patient clears any save path set by a "PIC" command line, before the
+				// first await, so a caller can set it again once LoadPat returns.
+				Global.Settings.CmdLineSavePath = "";
 				await ShowWait(true);
 			}
 			if (PatID != Guid.Empty)
 			{
-				Global.Settings.CmdLineSavePath = "";
-				// Opening a patient clears any save path set by a "PIC" command line.
 				Global.Patient = new PatientClass(PatID, lastUpdate);
 			}
 			else
