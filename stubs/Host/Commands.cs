@@ -116,8 +116,14 @@ public sealed class Commands(Platform platform)
 					? "ok" : "error: no file picker is open";
 			case "window":
 				if (rest == "") { for (int i = 0; i < platform.Windows.Count; i++) Out.Line(WindowLine(platform.Windows[i], i)); return "ok"; }
-				if (!int.TryParse(rest, out int n) || n < 0 || n >= platform.Windows.Count) return "error: no window " + rest;
-				platform.Activate(n);
+				var words = rest.Split(' ', StringSplitOptions.RemoveEmptyEntries);
+				if (!int.TryParse(words[0], out int n) || n < 0 || n >= platform.Windows.Count) return "error: no window " + words[0];
+				if (words.Length == 1) { platform.Activate(n); return "ok"; }
+				// window N W H [X Y]: the user resizes (and moves) the window.
+				var v = words[1..].Select(w => double.TryParse(w, System.Globalization.CultureInfo.InvariantCulture, out double d) ? d : double.NaN).ToArray();
+				if (v.Length is not (2 or 4) || v.Any(double.IsNaN)) return "error: window N W H [X Y]";
+				var target = platform.Windows[n];
+				platform.Frame(n, new Rect(v.Length == 4 ? v[2] : target.X, v.Length == 4 ? v[3] : target.Y, v[0], v[1]));
 				return "ok";
 		}
 		if (command is not ("close" or "menu" or "key" or "click" or "type" or "check" or "pick" or "tap" or "draw" or "outside"))
@@ -164,7 +170,7 @@ public sealed class Commands(Platform platform)
 	// ---- show ----
 
 	string WindowLine(Window w, int i) =>
-		$"window: {i} \"{Out.Esc(w.Title)}\" {w.GetType().Name}{(w == platform.TopWindow ? " top" : "")} size={platform.WindowSize(w).Width}x{platform.WindowSize(w).Height}";
+		$"window: {i} \"{Out.Esc(w.Title)}\" {w.GetType().Name}{(w == platform.TopWindow ? " top" : "")} size={platform.WindowSize(w).Width}x{platform.WindowSize(w).Height} at={w.X},{w.Y}";
 
 	void Show(Action<string> line)
 	{

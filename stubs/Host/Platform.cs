@@ -282,7 +282,8 @@ public sealed class Platform
 		window.Handler = new HostHandler(context, Command);
 		windows.Add((window, scope));
 		var size = WindowSize(window);
-		((IWindow)window).FrameChanged(new Rect(0, 0, size.Width, size.Height));
+		// The window opens where it asks to be (X/Y), as a desktop places it.
+		((IWindow)window).FrameChanged(new Rect(double.IsNaN(window.X) ? 0 : window.X, double.IsNaN(window.Y) ? 0 : window.Y, size.Width, size.Height));
 		((IWindow)window).Created();
 		Sync();
 		Activate(window);
@@ -303,6 +304,13 @@ public sealed class Platform
 	}
 
 	public void Activate(int index) { if (index >= 0 && index < windows.Count) Activate(windows[index].Window); }
+
+	/// <summary>The user moves or resizes a window: the platform reports its new frame.</summary>
+	public void Frame(int index, Rect frame)
+	{
+		((IWindow)windows[index].Window).FrameChanged(frame);
+		RequestLayout();
+	}
 
 	public void CloseWindow(Window window)
 	{

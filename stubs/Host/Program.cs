@@ -17,7 +17,7 @@
 // Commands (one a line; each ends with a line "ok" or "error: ..."; see Commands.cs):
 //   show | click NAME | menu File/New Patient | type NAME TEXT | check NAME [on|off] | pick NAME ITEM|INDEX
 //   key KEY [ctrl shift alt cmd] | answer TEXT|yes|no|INDEX | pickfile [PATH[|PATH...]]
-//   tap NAME [X Y] [right] | outside (a tap outside the popup) | draw NAME FILE.png | window [N] | close | wait MS
+//   tap NAME [X Y] [right] | outside (a tap outside the popup) | draw NAME FILE.png | window [N [W H [X Y]]] | close | wait MS
 //   waitfor TEXT|"TEXT" MS | quit
 // pickfile answers the open file, save (FileSaver) and folder (FolderPicker) dialogs; no path cancels.
 // A NAME or TEXT with blanks is quoted: click "Sign in".
