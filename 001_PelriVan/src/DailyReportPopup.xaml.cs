@@ -197,6 +197,7 @@ public partial class DailyReportPopup : Popup
                 daysSincePost = p.DaysSince,
             });
         }
+        Printing.pages.Clear();
         Printing.PagePrintModes.Clear();
         Printing.PagePrintModes.Add(Printing.PrintModes.Daily);
         // The sender decides the action: btnPrint maps to 0, btnShare to 3, and every other

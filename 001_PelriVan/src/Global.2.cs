@@ -1996,8 +1996,14 @@ public static class Global
             case PrintAction.Preview:
                 // Write to a temp file and open it with the default viewer.
                 string previewPath = WritePdfToTempFile(pdfBytes);
+#if WINDOWS
                 try { Process.Start(new ProcessStartInfo(previewPath) { UseShellExecute = true }); }
                 catch { }
+#else
+                // Elsewhere no shell opens files for the program: the platform's launcher does.
+                try { await Launcher.Default.OpenAsync(new OpenFileRequest("Ralmetra CloudNext Report", new ReadOnlyFile(previewPath))); }
+                catch { }
+#endif
                 break;
 
             case PrintAction.SavePDF:

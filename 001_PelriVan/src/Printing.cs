@@ -476,9 +476,9 @@ public static class Printing
         // before each run.
         if (daily && dailyPages == 0) dailyPages = CalcDailyPages(w, h);
 
-        // For non-daily pages the total is pages.Count, so the footer total follows the number of
-        // scan page groups and not PagePrintModes.
-        string page = daily ? ($"Page {currentPage} of {dailyPages}") : ($"Page {currentPage} of {pages.Count}");
+        // For non-daily pages the total is PagePrintModes.Count, one entry per page of every kind
+        // (ROM pages have no entry in pages).
+        string page = daily ? ($"Page {currentPage} of {dailyPages}") : ($"Page {currentPage} of {PagePrintModes.Count}");
         float r = f3.MeasureText(page);
         float message = yM3;
         canvas.DrawText(page, w - r, h - message - f3.Metrics.Ascent, f3, blackPaint);
@@ -1111,7 +1111,7 @@ public static class Printing
             }
             else
             {
-                if (CurrentPrintMode == PrintModes.BarGraphDT)
+                if (CurrentPrintMode == PrintModes.BarGraphDT || CurrentPrintMode == PrintModes.BarGraph2DT)
                     scans[0].DrawScan(ViewType.BarDT, canvas, linePaint.Color, 0, mainRect.Left, mainRect.Top, mainRect.Width, mainRect.Height, false, false, false, mainRect.Left, mainRect.Width, true, true, 1, false);
                 else
                     scans[0].DrawScan(ViewType.BarDelta, canvas, linePaint.Color, 0, mainRect.Left, mainRect.Top, mainRect.Width, mainRect.Height, false, false, false, mainRect.Left, mainRect.Width, true, true, 1, false);
@@ -1193,7 +1193,8 @@ public static class Printing
                 colParts.RemoveAt(colParts.Count - 1);
             ind += colParts.Count * rows;
         }
-        return pages;
+        // A day without patients still prints its one page.
+        return Math.Max(pages, 1);
     }
 
     private static bool PrintDailyPage(SKCanvas canvas, float w, float h)
@@ -1545,7 +1546,7 @@ public static class Printing
     {
         Global.Safe(nameof(Printing), async () =>
         {
-            string title = "Velbevio Thermography", page = $"Page {currentPage} of {pages.Count}";
+            string title = "Velbevio Thermography", page = $"Page {currentPage} of {PagePrintModes.Count}";
             using SKPaint linePaint = new SKPaint
             {
                 Style = SKPaintStyle.Stroke,

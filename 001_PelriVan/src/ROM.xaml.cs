@@ -337,6 +337,7 @@ public partial class ROM : ContentPage
             if (results.Count == 0)
                 return;
 
+            Printing.pages.Clear();
             Printing.pagesROM.Clear();
             Printing.PagePrintModes.Clear();
             if (results.Count == 1)

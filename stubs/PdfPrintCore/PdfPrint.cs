@@ -1,6 +1,7 @@
 // Stand-in for the PdfPrintCore printing package (not served here; no printers on this machine): only
-// the members the program calls. It has one printer, which "prints" each PDF it is sent as a file in
-// the folder named by the setting PELRIVAN_PRINTER_DIR (default: PelriVanPrinter in the temp folder).
+// the members the program calls. Its default printer "prints" each PDF it is sent as a file in the
+// folder named by the setting PELRIVAN_PRINTER_DIR (default: PelriVanPrinter in the temp folder); each
+// subfolder there is one more printer, by the subfolder's name, that keeps its PDFs in that subfolder.
 namespace PdfPrintCore;
 
 public static class PdfPrint
@@ -15,7 +16,9 @@ public static class PdfPrint
 
 public static class PrinterService
 {
-    public static List<string> ListPrinters() => new() { PdfPrint.PrinterName };
+    public static List<string> ListPrinters() =>
+        [PdfPrint.PrinterName, .. Directory.Exists(PdfPrint.OutputFolder)
+            ? Directory.GetDirectories(PdfPrint.OutputFolder).Select(Path.GetFileName).Order() : Enumerable.Empty<string?>()];
 }
 
 public sealed class PdfDocument : IDisposable
@@ -34,12 +37,13 @@ public sealed class PdfDocument : IDisposable
 
 public class PrintingService(PdfDocument document)
 {
-    /// <summary>Prints to the named printer; an empty name means the default (the only) printer.</summary>
+    /// <summary>Prints to the named printer; an empty name means the default printer.</summary>
     public async Task PrintAsync(string printerName)
     {
-        if (!string.IsNullOrEmpty(printerName) && printerName != PdfPrint.PrinterName)
+        if (string.IsNullOrEmpty(printerName)) printerName = PdfPrint.PrinterName;
+        if (!PrinterService.ListPrinters().Contains(printerName))
             throw new InvalidOperationException($"Printer '{printerName}' not found.");
-        string dir = PdfPrint.OutputFolder;
+        string dir = printerName == PdfPrint.PrinterName ? PdfPrint.OutputFolder : Path.Combine(PdfPrint.OutputFolder, printerName);
         Directory.CreateDirectory(dir);
         string path;
         int n = 0;
