@@ -69,12 +69,14 @@ namespace PelriVan
                 if (!Global.IsTopmostPopup(this))
                     return;
 
-                if (args.Key == KeyboardKeys.F6 || args.Key == KeyboardKeys.Y || args.Key == KeyboardKeys.Enter)
+                // Letters typed into the comment field must not submit or cancel: F6 and Enter
+                // submit and Escape cancels.
+                if (args.Key == KeyboardKeys.F6 || args.Key == KeyboardKeys.Enter)
                 {
                     args.Handled = true;
                     OnOkClicked(sender, EventArgs.Empty);
                 }
-                if (args.Key == KeyboardKeys.Q)
+                if (args.Key == KeyboardKeys.Escape)
                 {
                     args.Handled = true;
                     OnCancelClicked(sender, EventArgs.Empty);

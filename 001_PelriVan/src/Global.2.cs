@@ -2262,7 +2262,7 @@ public static class Global
         /// the DataGridSortDirection. -1 = unsorted (default page order);
         /// </summary>
         public static int RecoupSortIndex { get; set; } = -1;
-        public static int RecoupSortOrder { get; set; }// 0=Ascending, 1=Descending
+        public static int RecoupSortOrder { get; set; }// SortingOrder: 0=None, 1=Ascending, 2=Descending
         public static SKColor ColorPattern { get; set; }
         public static SKColor ColorPre { get; set; }
         public static SKColor ColorPost { get; set; }

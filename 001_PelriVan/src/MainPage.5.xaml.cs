@@ -408,7 +408,7 @@ namespace PelriVan
                         };
                         if (Global.Settings.RecoupInitials)
                         {
-                            recoupRow.Name = $"{recoup.FirstName[0]}. {recoup.LastName[0]}.";
+                            recoupRow.Name = $"{recoup.FirstName[..Math.Min(1, recoup.FirstName.Length)]}. {recoup.LastName[..Math.Min(1, recoup.LastName.Length)]}.";
                         }
                         else
                         {

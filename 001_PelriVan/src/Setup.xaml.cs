@@ -187,9 +187,9 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
                 // Keys are ignored while another popup sits on top, so Enter in a child dialog
                 // does not also accept Setup.
                 if (!IsTopmostPopup(this)) return;
-                // Enter and Y accept the dialog just like the OK button, including validation.
+                // Enter accepts the dialog just like the OK button, including validation; letters
+                // are typing in its fields, never shortcuts.
                 if (args.Key == KeyboardKeys.Enter ||
-                    args.Key == KeyboardKeys.Y ||
                     args.Key == KeyboardKeys.NumPadEnter)
                 {
                     args.Handled = true;

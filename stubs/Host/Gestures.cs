@@ -73,7 +73,7 @@ static class Gestures
 		if (index < 0) return $"no item \"{arg}\" ({texts.Count} items)";
 		switch (e)
 		{
-			case Picker p: p.SelectedIndex = index; return null;
+			case Picker p: p.SelectedIndex = index; p.IsOpen = false; return null;
 			case ListView lv: lv.NotifyRowTapped(index); return null;
 		}
 		var item = ((System.Collections.IEnumerable)e.GetType().GetProperty("ItemsSource")!.GetValue(e)!).Cast<object>().ElementAt(index);
@@ -91,9 +91,11 @@ static class Gestures
 		}
 	}
 
-	/// <summary>A tap at (x, y) in the element: a touch to a canvas view, then the tap gestures of it or its parents.</summary>
+	/// <summary>A tap at (x, y) in the element: a touch to a canvas view, then the tap gestures of it or its parents;
+	/// a tap on a picker opens its list (Opened).</summary>
 	public static string? Tap(Element e, string arg)
 	{
+		if (e is Picker picker) { picker.IsOpen = true; return null; }
 		var words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
 		bool right = words.Remove("right");
 		var xy = words.Select(s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();

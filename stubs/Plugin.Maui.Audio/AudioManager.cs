@@ -1,5 +1,6 @@
 // Stand-in for the Plugin.Maui.Audio package (not served here). There is no sound device: a player
-// reads the WAV it is given and "plays" it to no device for the length of its sound.
+// reads the WAV it is given and "plays" it to no device for the length of its sound, and says so on
+// standard output ("sound: played N s"), the way the host stand-in shows what a user would notice.
 using System.Text;
 
 namespace Plugin.Maui.Audio;
@@ -42,7 +43,11 @@ public class AudioManager
 
         public bool IsPlaying => DateTime.UtcNow < playEnd;
 
-        public void Play() => playEnd = DateTime.UtcNow.AddSeconds(Duration);
+        public void Play()
+        {
+            playEnd = DateTime.UtcNow.AddSeconds(Duration);
+            Console.Out.WriteLine(FormattableString.Invariant($"sound: played {Duration:0.###} s"));
+        }
 
         // RIFF/WAVE: after the 12-byte header come chunks of id (4), size (4) and data (padded to
         // an even size). "fmt " holds the byte rate at offset 8; "data" holds the samples.
