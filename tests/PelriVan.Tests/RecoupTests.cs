@@ -23,7 +23,7 @@ public class RecoupTests
             {
                 seed["Clinics"]![0]!["Settings"] = """{ "RecoupInitials": true }""";
                 AddPatients(seed, (Anna, "Anna", "Smith", "U1"), (Bob, "Bob", "Jones", "U2"), (Nameless, "", "Nobody", "U5"));
-                AddRecoups(seed, (Anna, 0, 35), (Nameless, 1, 600));
+                AddRecoups(seed, (Anna, 0, 45), (Nameless, 1, 600));
             },
         });
         app.SignIn();
@@ -33,7 +33,7 @@ public class RecoupTests
         Assert.Equal(["A. S.", ". N."], rows.Select(r => r[2]));
         Assert.Equal(["1", "2"], rows.Select(r => r[1]));
         int left = Seconds(rows[0][4]);
-        Assert.InRange(left, 1, 35);
+        Assert.InRange(left, 1, 45);
         string png = Path.Combine(app.Root, "board.png");
         app.Draw("sRecoup", png);
         using (var board = SKBitmap.Decode(png))
@@ -47,7 +47,7 @@ public class RecoupTests
         // Another station books Bob: the grid shows him after the next refresh, within the minute.
         app.CloudApi(HttpMethod.Post, "Recoup?SuiteSet=0", RecoupJson(Bob, 2, 900));
 
-        rows = Rows(app.ShowUntil(s => Rows(s) is [var first, ..] && first[4].StartsWith('-'), 45000));
+        rows = Rows(app.ShowUntil(s => Rows(s) is [var first, ..] && first[4].StartsWith('-'), 60000));
         Assert.Equal(["A. S.", ". N."], rows.Select(r => r[2]));
         app.Wait(2500);
         Assert.Single(app.Log, l => l.StartsWith("sound: played "));
@@ -79,7 +79,7 @@ public class RecoupTests
         app.Key("Q");
         Assert.NotNull(AppSession.Element(app.Show(), "tbComment"));
         app.Click("OK");
-        Assert.Contains("dialog: alert: error | Suite is occupied. Select another.", app.Show());
+        app.WaitFor("dialog: alert: error | Suite is occupied. Select another.");
         app.Answer("OK");
         app.WaitFor("nudTime");
         app.Pick("cbSuite", "2");

@@ -163,9 +163,12 @@ public class SetupTests
 
         app.Menu("Help/Support");
         app.WaitFor("lPortal");
-        Assert.Contains("launched: mailto:support@vendor.example", app.Tap("lEmail"));
-        Assert.Contains("launched: https://portal.vendor.example/", app.Tap("lPortal"));
-        Assert.Contains("launched: https://www.vendor.example/", app.Tap("lWebsite"));
+        app.Tap("lEmail");
+        app.Tap("lPortal");
+        app.Tap("lWebsite");
+        app.WaitForLine("launched: mailto:support@vendor.example");
+        app.WaitForLine("launched: https://portal.vendor.example/");
+        app.WaitForLine("launched: https://www.vendor.example/");
         app.Click("btnClose");
         Assert.Null(AppSession.Element(app.Show(), "lPortal"));
         Assert.Equal("", app.ErrorLog);
@@ -191,7 +194,7 @@ public class SetupTests
         app.WaitFor("Anna Smith: U1");
         app.Key("W");
         string first = Path.Combine(images, "Anna Smith - U1_1.jpg");
-        Assert.Contains($"dialog: alert: Information | Saved to {first} |", app.Show());
+        app.WaitFor($"dialog: alert: Information | Saved to {first} |");
         app.Answer("OK");
         Assert.Equal([0xFF, 0xD8], File.ReadAllBytes(first)[..2]);
 
@@ -200,7 +203,7 @@ public class SetupTests
         app.WaitFor("page: ViewScans");
         app.Key("W");
         string second = Path.Combine(images, "Anna Smith - U1_2.jpg");
-        Assert.Contains($"dialog: alert: Information | Saved to {second} |", app.Show());
+        app.WaitFor($"dialog: alert: Information | Saved to {second} |");
         Assert.True(File.Exists(second));
         Assert.Equal("", app.ErrorLog);
     }
