@@ -15,8 +15,9 @@ namespace PelriVan
 	{
 		int tcp;
 		public int TCP { 
-			// This getter always returns -1 and also writes -1 to the backing field.
-			get => tcp = -1;
+			// A patient invited to the portal (Cloud Portal > Invite Patient) has the e-mail the
+			// portal signs in with: 1 = enrolled, -1 = not registered.
+			get => tcp = string.IsNullOrEmpty(Email) ? -1 : 1;
 		}
 		public bool localLoad = false;
 		const int chunkSize=100;
