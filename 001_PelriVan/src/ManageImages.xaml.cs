@@ -146,7 +146,10 @@ public partial class ManageImages
             var result = await FilePicker.PickAsync(new PickOptions
             {
                 PickerTitle = "Select Image",
+#if WINDOWS || MACCATALYST
+                // The platform's image filter; a build for no platform has none.
                 FileTypes = FilePickerFileType.Images
+#endif
             });
 
             if (result == null) return;
@@ -154,7 +157,8 @@ public partial class ManageImages
             _loadedFilePath = result.FullPath;
             tbName.Text = Path.GetFileNameWithoutExtension(result.FileName);
 
-            await using var stream = await result.OpenReadAsync();
+            // Read from the path, as Reset does (a build for no platform has no OpenReadAsync).
+            await using var stream = File.OpenRead(result.FullPath);
             _editBitmap?.Dispose();
             _editBitmap = SKBitmap.Decode(stream);
             
@@ -238,7 +242,7 @@ public partial class ManageImages
 
                 // The initial frame matches the image width with the spine aspect and is centred
                 // vertically on the image; ty is negative when the frame is taller than the image.
-                float ty = -(_imgArea.Height - rH) / 2f;
+                float ty = (_imgArea.Height - rH) / 2f;
                 // _referenceRect is kept relative to _imgArea's top-left, so it follows the image
                 // when the view is resized.
                 _referenceRect = new SKRect(0, ty, rIw, ty + rH);
