@@ -714,6 +714,8 @@ namespace PelriVan
             {
                 await Task.Delay(100);
             }
+            // The first sync after the next sign-in checks the local clinic and local rows again.
+            G.Main.SyncInit = true;
 
             await Auth0Session.LogoutAsync();
         }

@@ -374,7 +374,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
                                 {
                                     dat = new(
                                         Guid.Parse(DBHelper.ReaderSQLite.GetString("rom_t_dID")),
-                                        true,
+                                        false,
                                         DBHelper.ReaderSQLite.GetFloat("part1a", 0),
                                         DBHelper.ReaderSQLite.GetFloat("part2a", 0),
                                         null, null, null, null);
