@@ -187,7 +187,7 @@ public sealed class Commands(Platform platform)
 		{
 			names.TryGetValue(e, out var name);
 			string? text = Text(e);
-			if ((name == null && string.IsNullOrEmpty(text) && e is not ActivityIndicator) || e is MenuItem) continue;
+			if ((name == null && string.IsNullOrEmpty(text) && e is not ActivityIndicator && !Items(e).Any()) || e is MenuItem) continue;
 			line($"el: name={name ?? "-"} type={e.GetType().Name}" + (text == null ? "" : $" text=\"{Out.Esc(text)}\"")
 				+ Extra(e) + (e is VisualElement { Width: >= 0 } v ? $" size={v.Width:0.#}x{v.Height:0.#}" : "") + $" enabled={YesNo(e is not VisualElement { IsEnabled: false })} visible={YesNo(Visible(e))}");
 			int n = 0;
@@ -293,7 +293,7 @@ public sealed class Commands(Platform platform)
 		if (source == null) yield break;
 		var template = e.GetType().GetProperty("ItemTemplate")?.GetValue(e) as DataTemplate;
 		object? selected = e.GetType().GetProperty("SelectedItem")?.GetValue(e);
-		var many = (e as SelectableItemsView)?.SelectedItems;
+		var many = (e as SelectableItemsView)?.SelectedItems ?? e.GetType().GetProperty("SelectedItems")?.GetValue(e) as IList<object>;
 		int n = 0;
 		foreach (var item in source)
 		{

@@ -64,6 +64,8 @@ static class Gestures
 	public static string? Pick(Element e, string arg)
 	{
 		arg = Commands.Unquote(arg.Trim());
+		// A picker's list drops down first (Opened), as a platform opens it when clicked.
+		if (e is Picker { IsOpen: false } opening) opening.IsOpen = true;
 		var texts = Commands.Items(e).Select(i => i.Text).ToList();
 		int index = texts.IndexOf(arg);
 		if (index < 0) index = texts.FindIndex(t => string.Equals(t, arg, StringComparison.OrdinalIgnoreCase));
@@ -73,7 +75,7 @@ static class Gestures
 		if (index < 0) return $"no item \"{arg}\" ({texts.Count} items)";
 		switch (e)
 		{
-			case Picker p: p.SelectedIndex = index; return null;
+			case Picker p: p.SelectedIndex = index; p.IsOpen = false; return null;
 			case ListView lv: lv.NotifyRowTapped(index); return null;
 		}
 		var item = ((System.Collections.IEnumerable)e.GetType().GetProperty("ItemsSource")!.GetValue(e)!).Cast<object>().ElementAt(index);
