@@ -200,7 +200,7 @@ public partial class ROMTestPage : ContentPage
         _closing = true;
         if (procedureResult != null)
         {
-            if (Global.Settings.SaveMode != 0 && procedureResult.comment == null)
+            if (Global.Settings.SaveMode != 0 && procedureResult.comment == "")
             {
                 var comment = await DisplayPromptAsync("ROM Comment", "Enter comment:");
                 if (comment != null)
@@ -399,6 +399,7 @@ public partial class ROMTestPage : ContentPage
                 state = TestState.Neutral;
                 curRep = 0;
                 SetTestIndex(curTest + 1);
+                UpdateState();
             }
             else
             {
@@ -839,7 +840,7 @@ public partial class ROMTestPage : ContentPage
     void OnUpdateProcedureClicked(object sender, EventArgs e) => Global.Safe(GetType().Name, async () =>
     {
         var sql =
-            $"UPDATE rom_p_d SET procedureName='{SqlText(tbProcedureName.Text)}', procedureDescription='{SqlText(tbProcedureDescription.Text)}' WHERE rom_p_dID={rom_p_dID}";
+            $"UPDATE rom_p_d SET procedureName='{SqlText(tbProcedureName.Text)}', procedureDescription='{SqlText(tbProcedureDescription.Text)}' WHERE rom_p_dID='{rom_p_dID}'";
         await Clipboard.SetTextAsync(sql);
         await DisplayAlertAsync("SQL", sql, "OK");
     });
@@ -860,7 +861,7 @@ public partial class ROMTestPage : ContentPage
             $"testDescription='{SqlText(tbTestDescription.Text)}', " +
             $"testAbv='{SqlText(tbAbbreviation.Text)}', " +
             $"a_Axis={cbUnitA.SelectedIndex + (cbInvertA.IsChecked ? 3 : 0)}, " +
-            $"b_Axis={cbUnitB.SelectedIndex + (cbInvertB.IsChecked ? 3 : 0)}, " +
+            $"b_Axis={cbUnitB.SelectedIndex + (cbInvertB.IsChecked ? 3 : 0) + (cbGlasses.IsChecked ? 6 : 0)}, " +
             $"neutralName='{SqlText(tbNeutralName.Text)}', " +
             $"neutralText='{SqlText(tbNeutralText.Text)}', " +
             $"neutralImgURL='{SqlText(tbNeutralImage.Text)}', " +
@@ -870,7 +871,7 @@ public partial class ROMTestPage : ContentPage
             $"part2Name='{SqlText(tbPart2Name.Text)}', " +
             $"part2Text='{SqlText(tbPart2Text.Text)}', " +
             $"part2ImgURL='{SqlText(tbPart2Image.Text)}' " +
-            $"WHERE rom_t_dID={tests[curTest].rom_t_dID}";
+            $"WHERE rom_t_dID='{tests[curTest].rom_t_dID}'";
         await Clipboard.SetTextAsync(sql);
         await DisplayAlertAsync("SQL", sql, "OK");
     });

@@ -798,7 +798,7 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
                     SKTypeface.FromFamilyName(lDetailFontExample.FontFamily),
                     (float)lDetailFontExample.FontSize);
                 #region ROM
-                // The serial port text is parsed only when it looks like "Description (COMn)"; the
+                // The serial port text is parsed only when it looks like "Description (port)"; the
                 // bare saved name shown at load has no ')' and leaves the port unchanged.
                 if (cbROMPort.SelectedItem != null)
                 {
@@ -807,13 +807,14 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
                         try
                         {
                             string l = cbROMPort.SelectedItem.ToString();
-                            // Takes the digits between the last "COM" and the last ")". For
-                            // example, "USB Serial (COM7)" gives 7. A description without "COM"
-                            // can throw on a bad span, and the catch below keeps the old port.
-                            if (Int32.TryParse(l.AsSpan(l.LastIndexOf("COM") + 3,
-                                    l.LastIndexOf(")") - l.LastIndexOf("COM") - 3).ToString(), out int port))
+                            // Takes the port name between the last "(" and the last ")". For
+                            // example, "USB Serial (COM7)" gives COM7 and "Serial port
+                            // (/dev/ttyUSB0)" gives /dev/ttyUSB0. A ")" before the last "(" throws
+                            // on the bad range, and the catch below keeps the old port.
+                            string port = l[(l.LastIndexOf('(') + 1)..l.LastIndexOf(')')];
+                            if (port != "")
                             {
-                                ROMCalInterface.SerialPort = "COM" + port;
+                                ROMCalInterface.SerialPort = port;
                                 ROMCalInterface.BLEDevice = "";
                             }
                         }
