@@ -345,6 +345,9 @@ public partial class ROMDisplay : ContentPage
                 {
                     // Media fetch failure is non-fatal — dial will omit the image
                 }
+                // Another result chosen while the image downloaded (the constructor's cascade of
+                // selections) has redrawn the panels; this older redraw stops here.
+                if (_resultItems.ElementAtOrDefault(_selectedResultIndex)?.Result != selected) return;
 
                 panels[t].TestName = testDef.testName;
                 panels[t].Part1Name = testDef.part1Name;
