@@ -128,8 +128,9 @@ public static class CloudApi
             return true;
         });
 
+        // Newest first, as the program lists them (its local copy is read in that order; a new result goes first).
         List<RomResultsDto> RomOf(Call c) => c.Patient(c.G("PatId")) is { } p
-            ? db.RomResults.Where(r => r.PatId == p.Dto.PatId).OrderBy(r => r.Dto.ProcedureData.ProcedureDateTime)
+            ? db.RomResults.Where(r => r.PatId == p.Dto.PatId).OrderByDescending(r => r.Dto.ProcedureData.ProcedureDateTime)
                 .SelectMany(r => r.Dto.TestDataList.Select((t, i) => new RomResultsDto(r.PatId, r.Dto.ProcedureData.RomPD,
                     r.Dto.ProcedureData.RomG, r.Dto.ProcedureData.ProcedureDateTime, r.Dto.ProcedureData.Comment, r.TestIds[i], t.RomTD, r.Id,
                     t.Tripple, t.Part1a, t.Part2a, t.Part1b, t.Part2b, t.Part1c, t.Part2c, i))).ToList()
