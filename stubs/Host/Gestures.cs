@@ -71,6 +71,8 @@ static class Gestures
 	public static string? Pick(Element e, string arg)
 	{
 		arg = Commands.Unquote(arg.Trim());
+		// A picker's list drops down first (Opened), as a platform opens it when clicked.
+		if (e is Picker { IsOpen: false } opening) opening.IsOpen = true;
 		var texts = Commands.Items(e).Select(i => i.Text).ToList();
 		int index = texts.IndexOf(arg);
 		if (index < 0) index = texts.FindIndex(t => string.Equals(t, arg, StringComparison.OrdinalIgnoreCase));
