@@ -1,7 +1,8 @@
 // Host stand-in (the platform's part on Linux): the user's hands and eyes. Reads typed commands on standard input,
 // one a line, does what a user would do on the top window's top page, popup or dialog, and prints what is shown.
 // Each command's output ends with a line "ok" or "error: ...".
-// Elements are found by name (x:Name, i.e. the page's generated field, or StyleId / AutomationId), else by their text.
+// Elements are found by name (x:Name, i.e. the page's generated field, or StyleId / AutomationId), else by their text
+// (TEXT#N: the N-th element showing that text).
 
 using System.Collections;
 using System.Reflection;
@@ -120,7 +121,7 @@ public sealed class Commands(Platform platform)
 				platform.Activate(n);
 				return "ok";
 		}
-		if (command is not ("close" or "menu" or "key" or "click" or "type" or "check" or "pick" or "tap" or "draw" or "outside"))
+		if (command is not ("close" or "menu" or "key" or "click" or "type" or "check" or "pick" or "tap" or "drag" or "hover" or "draw" or "outside"))
 			return "error: unknown command " + command;
 		if (platform.Dialogs.Current is { } d) return $"error: {d.Kind} \"{Out.Esc(d.Title)}\" is open: answer it first";
 		if (platform.Files.IsOpen) return "error: a file picker is open: pickfile first";
@@ -147,6 +148,8 @@ public sealed class Commands(Platform platform)
 			"check" => Result(Gestures.Check(element, arg)),
 			"pick" => Result(Gestures.Pick(element, arg)),
 			"tap" => Result(Gestures.Tap(element, arg)),
+			"drag" => Result(Gestures.Drag(element, arg)),
+			"hover" => Result(Gestures.Hover(element, arg)),
 			_ => Result(Gestures.Draw(element, arg)),
 		};
 	}
@@ -238,6 +241,10 @@ public sealed class Commands(Platform platform)
 		var tree = Tree(page).ToList();
 		var byName = Names(page).Where(kv => kv.Value == name).Select(kv => kv.Key)
 			.FirstOrDefault(e => e is MenuItem || tree.Contains(e));
+		// TEXT#N: the N-th shown element with that text (for texts shown more than once).
+		int hash = name.LastIndexOf('#');
+		if (byName == null && hash > 0 && int.TryParse(name[(hash + 1)..], out int nth) && nth > 0)
+			return tree.Where(e => Text(e) == name[..hash] && Visible(e)).Skip(nth - 1).FirstOrDefault();
 		return byName ?? tree.FirstOrDefault(e => Text(e) == name && Visible(e) && e is not Label)
 			?? tree.FirstOrDefault(e => Text(e) == name && Visible(e));
 	}

@@ -91,41 +91,165 @@ static class Gestures
 		}
 	}
 
-	/// <summary>A tap at (x, y) in the element: a touch to a canvas view, then the tap gestures of it or its parents.</summary>
+	/// <summary>
+	/// A tap at (x, y) in the element (at a given point: on the visible element under it): a touch to a canvas view,
+	/// a press and release to its pointer gestures, then the tap gestures of it or its parents for that button
+	/// (double: two taps, then the double-tap gestures).
+	/// </summary>
 	public static string? Tap(Element e, string arg)
 	{
-		var words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
-		bool right = words.Remove("right");
-		var xy = words.Select(s => float.Parse(s, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
-		var ve = e as VisualElement;
-		var point = xy.Length >= 2 ? new Point(xy[0], xy[1]) : new Point(Math.Max(ve?.Width ?? 0, 0) / 2, Math.Max(ve?.Height ?? 0, 0) / 2);
-		bool done = Touch(e, point, right ? SKMouseButton.Right : SKMouseButton.Left);
-		if (right) return done ? null : $"{e.GetType().Name} takes no right click";
-		for (Element? v = e; v != null && v is not Page; v = v.Parent)
+		var (target, point, words) = Target(e, arg);
+		bool right = words.Contains("right"), twice = words.Contains("double");
+		var button = right ? ButtonsMask.Secondary : ButtonsMask.Primary;
+		bool done = false;
+		for (int n = twice ? 2 : 1; n > 0; n--)
 		{
-			var taps = (v as View)?.GestureRecognizers.OfType<TapGestureRecognizer>().Where(t => t.NumberOfTapsRequired <= 1).ToList();
-			if (taps is not { Count: > 0 }) continue;
-			var send = typeof(TapGestureRecognizer).GetMethod("SendTapped", Any)!;
-			foreach (var t in taps) send.Invoke(t, [v, new Func<IElement?, Point?>(_ => point)]);
-			return null;
+			done |= Touch(target, point, right ? SKMouseButton.Right : SKMouseButton.Left);
+			done |= Pointer(target, point, "Pressed", button) | Pointer(target, point, "Released", button);
+			done |= Tapped(target, point, button, 1);
 		}
-		return done ? null : $"{e.GetType().Name} takes no click or tap";
+		if (twice) done |= Tapped(target, point, button, 2);
+		return done ? null : $"{target.GetType().Name} takes no {(right ? "right click" : "click or tap")}";
 	}
 
-	/// <summary>Touch on an SKCanvasView, as its handler delivers a mouse click: pressed, then released.</summary>
-	static bool Touch(Element e, Point at, SKMouseButton button)
+	/// <summary>A press at (x1, y1), moves to (x2, y2) and a release there, as a mouse drag (right: right button): touches
+	/// and pointer events to the element under (x1, y1), the pan gestures of it or its nearest parent that has any.</summary>
+	public static string? Drag(Element e, string arg)
+	{
+		var (target, from, words) = Target(e, arg);
+		var xy = Xy(arg);
+		if (xy.Length < 4) return "drag needs X1 Y1 X2 Y2";
+		bool right = words.Contains("right");
+		var button = right ? ButtonsMask.Secondary : ButtonsMask.Primary;
+		var sk = right ? SKMouseButton.Right : SKMouseButton.Left;
+		var to = new Point(from.X + xy[2] - xy[0], from.Y + xy[3] - xy[1]);
+		var pans = new List<(IPanGestureController Pan, Element On)>();
+		for (Element? v = target; v != null && v is not Page && pans.Count == 0; v = v.Parent)
+			foreach (var g in (v as View)?.GestureRecognizers.OfType<PanGestureRecognizer>().ToList() ?? [])
+				pans.Add((g, v));
+		bool done = Touch(target, from, sk, SKTouchAction.Pressed) | Pointer(target, from, "Pressed", button) | pans.Count > 0;
+		foreach (var (pan, on) in pans) pan.SendPanStarted(on, 1);
+		for (int i = 1; i <= 4; i++)
+		{
+			var at = new Point(from.X + (to.X - from.X) * i / 4, from.Y + (to.Y - from.Y) * i / 4);
+			done |= Touch(target, at, sk, SKTouchAction.Moved) | Pointer(target, at, "Moved", button);
+			foreach (var (pan, on) in pans) pan.SendPan(on, at.X - from.X, at.Y - from.Y, 1);
+		}
+		done |= Touch(target, to, sk, SKTouchAction.Released) | Pointer(target, to, "Released", button);
+		foreach (var (pan, on) in pans) pan.SendPanCompleted(on, 1);
+		return done ? null : $"{target.GetType().Name} takes no drag";
+	}
+
+	static Element? hovered;
+
+	/// <summary>The mouse rests at (x, y) in the element: the pointer leaves what it was over and enters and moves there.</summary>
+	public static string? Hover(Element e, string arg)
+	{
+		var (target, point, _) = Target(e, arg);
+		if (hovered != null && hovered != target) Pointer(hovered, point, "Exited", ButtonsMask.Primary);
+		bool done = hovered != target && Pointer(target, point, "Entered", ButtonsMask.Primary);
+		hovered = target;
+		done |= Pointer(target, point, "Moved", ButtonsMask.Primary);
+		return done ? null : $"{target.GetType().Name} takes no pointer";
+	}
+
+	static double[] Xy(string arg) => arg.Split(' ', StringSplitOptions.RemoveEmptyEntries)
+		.Where(w => double.TryParse(w, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _))
+		.Select(w => double.Parse(w, System.Globalization.CultureInfo.InvariantCulture)).ToArray();
+
+	/// <summary>The element a point (the first X Y of arg; none = the middle) falls on, the point in its units, the other words.</summary>
+	static (Element Target, Point At, List<string> Words) Target(Element e, string arg)
+	{
+		var words = arg.Split(' ', StringSplitOptions.RemoveEmptyEntries).ToList();
+		var xy = Xy(arg);
+		if (xy.Length >= 2) words.RemoveRange(words.FindIndex(w => double.TryParse(w, System.Globalization.NumberStyles.Float, System.Globalization.CultureInfo.InvariantCulture, out _)), 2);
+		if (xy.Length < 2)
+		{
+			var ve = e as VisualElement;
+			return (e, new Point(Math.Max(ve?.Width ?? 0, 0) / 2, Math.Max(ve?.Height ?? 0, 0) / 2), words);
+		}
+		var (target, at) = Hit(e, new Point(xy[0], xy[1]));
+		return (target, at, words);
+	}
+
+	/// <summary>The deepest visible element under a point of e (in e's units, scrolled content included), and the point in its units.</summary>
+	static (Element, Point) Hit(Element e, Point p)
+	{
+		var scroll = e is ScrollView sv ? new Point(sv.ScrollX, sv.ScrollY) : Point.Zero;
+		foreach (var child in ((IVisualTreeElement)e).GetVisualChildren().OfType<VisualElement>().Reverse())
+		{
+			if (!child.IsVisible || child.InputTransparent) continue;
+			var q = new Point(p.X + scroll.X - child.Frame.X - child.TranslationX, p.Y + scroll.Y - child.Frame.Y - child.TranslationY);
+			if (q.X >= 0 && q.Y >= 0 && q.X < child.Frame.Width && q.Y < child.Frame.Height) return Hit(child, q);
+		}
+		return (e, p);
+	}
+
+	/// <summary>Where an element's top left sits on its page.</summary>
+	static Point Origin(Element? e)
+	{
+		double x = 0, y = 0;
+		for (; e is VisualElement v && e is not Page; e = e.Parent)
+		{
+			x += v.Frame.X + v.TranslationX;
+			y += v.Frame.Y + v.TranslationY;
+			if (e.Parent is ScrollView s) { x -= s.ScrollX; y -= s.ScrollY; }
+		}
+		return new Point(x, y);
+	}
+
+	/// <summary>A point of the target, as GetPosition(relativeTo) answers it (relativeTo null: the page).</summary>
+	static Func<IElement?, Point?> Position(Element target, Point at)
+	{
+		var o = Origin(target);
+		return rel => { var r = Origin(rel as Element); return new Point(o.X + at.X - r.X, o.Y + at.Y - r.Y); };
+	}
+
+	/// <summary>Raises a pointer event (Entered, Exited, Moved, Pressed, Released) on the pointer gestures of the target and its parents.</summary>
+	static bool Pointer(Element target, Point at, string what, ButtonsMask button)
+	{
+		bool any = false;
+		var send = typeof(PointerGestureRecognizer).GetMethod("SendPointer" + what, Any)!;
+		for (Element? v = target; v != null && v is not Page; v = v.Parent)
+			foreach (var g in (v as View)?.GestureRecognizers.OfType<PointerGestureRecognizer>().ToList() ?? [])
+			{
+				send.Invoke(g, [v, Position(target, at), null, button]);
+				any = true;
+			}
+		return any;
+	}
+
+	/// <summary>The tap gestures (for that button and number of taps) of the target or its nearest parent that has any.</summary>
+	static bool Tapped(Element target, Point at, ButtonsMask button, int taps)
+	{
+		for (Element? v = target; v != null && v is not Page; v = v.Parent)
+		{
+			var list = (v as View)?.GestureRecognizers.OfType<TapGestureRecognizer>()
+				.Where(t => (taps == 1 ? t.NumberOfTapsRequired <= 1 : t.NumberOfTapsRequired == taps) && (t.Buttons & button) != 0).ToList();
+			if (list is not { Count: > 0 }) continue;
+			var send = typeof(TapGestureRecognizer).GetMethod("SendTapped", Any)!;
+			foreach (var t in list) send.Invoke(t, [v, Position(target, at)]);
+			return true;
+		}
+		return false;
+	}
+
+	/// <summary>Touch on an SKCanvasView, as its handler delivers a mouse click (pressed, then released) or one step of a drag.</summary>
+	static bool Touch(Element e, Point at, SKMouseButton button, SKTouchAction? only = null)
 	{
 		if (e is not SKCanvasView { EnableTouchEvents: true } canvas) return false;
 		var point = new SKPoint((float)at.X, (float)at.Y);
-		canvas.SendTouch(new SKTouchEventArgs(SKTouchAction.Pressed, button, point, true));
-		canvas.SendTouch(new SKTouchEventArgs(SKTouchAction.Released, button, point, false));
+		foreach (var action in only is { } a ? [a] : new[] { SKTouchAction.Pressed, SKTouchAction.Released })
+			canvas.SendTouch(new SKTouchEventArgs(action, button, point, action != SKTouchAction.Released));
 		return true;
 	}
 
 	/// <summary>Paints an SKCanvasView at its laid-out size into a PNG file (the stand-in's Snapshot).</summary>
 	public static string? Draw(Element e, string arg)
 	{
-		string file = Commands.Unquote(arg.Trim());
+		var (target, _, words) = Target(e, arg);
+		e = target;
+		string file = Commands.Unquote(string.Join(" ", words));
 		if (file == "") return "draw needs a file name";
 		if (e is not SKCanvasView canvas) return $"{e.GetType().Name} is not an SKCanvasView";
 		using var image = canvas.Snapshot();
@@ -145,7 +269,10 @@ static class Gestures
 		if (!onPage.Any(v => v.Behaviors.OfType<KeyboardBehavior>().Any())) return $"no KeyboardBehavior listens on {page.GetType().Name}";
 		string name = words[0].ToLowerInvariant() switch { "return" => "Enter", "esc" => "Escape", "del" => "Delete", var w => w };
 		if (name.Length == 1 && char.IsDigit(name[0])) name = "Number" + name;
-		if (!Enum.TryParse(name, true, out KeyboardKeys key) || int.TryParse(name, out _)) return $"no key \"{words[0]}\"";
+		// A punctuation key the program names by its character only (- = ...): a key without a name here, with that character.
+		char keyChar = name.Length == 1 && (char.IsPunctuation(name[0]) || char.IsSymbol(name[0])) ? name[0] : '\0';
+		KeyboardKeys key = default;
+		if (keyChar == '\0' && (!Enum.TryParse(name, true, out key) || int.TryParse(name, out _))) return $"no key \"{words[0]}\"";
 		KeyboardModifiers modifiers = default;
 		foreach (var m in words.Skip(1))
 			modifiers |= m.ToLowerInvariant() switch
@@ -153,7 +280,7 @@ static class Gestures
 				"ctrl" or "control" => KeyboardModifiers.Ctrl, "shift" => KeyboardModifiers.Shift, "alt" => KeyboardModifiers.Alt,
 				"cmd" or "command" => KeyboardModifiers.Command, _ => throw new ArgumentException($"no modifier \"{m}\" (ctrl shift alt cmd)"),
 			};
-		KeyboardBehavior.SendKey(key, modifiers, '\0', onPage.Contains);
+		KeyboardBehavior.SendKey(key, modifiers, keyChar, onPage.Contains);
 		return null;
 	}
 }

@@ -16,8 +16,9 @@
 // single-instance pipe lives there, and a second start hands its command line on to the first and ends.
 // Commands (one a line; each ends with a line "ok" or "error: ..."; see Commands.cs):
 //   show | click NAME | menu File/New Patient | type NAME TEXT | check NAME [on|off] | pick NAME ITEM|INDEX
-//   key KEY [ctrl shift alt cmd] | answer TEXT|yes|no|INDEX | pickfile [PATH[|PATH...]]
-//   tap NAME [X Y] [right] | outside (a tap outside the popup) | draw NAME FILE.png | window [N] | close | wait MS
+//   key KEY|CHAR [ctrl shift alt cmd] | answer TEXT|yes|no|INDEX | pickfile [PATH[|PATH...]]
+//   tap NAME [X Y] [right] [double] | drag NAME X1 Y1 X2 Y2 [right] | hover NAME X Y | outside (a tap outside the
+//   popup) | draw NAME FILE.png [X Y] | window [N] | close | wait MS
 //   waitfor TEXT|"TEXT" MS | quit
 // pickfile answers the open file, save (FileSaver) and folder (FolderPicker) dialogs; no path cancels.
 // A NAME or TEXT with blanks is quoted: click "Sign in".

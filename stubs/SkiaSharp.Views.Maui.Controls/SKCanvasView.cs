@@ -26,6 +26,13 @@ public class SKCanvasView : View
         using SKImage? frame = Snapshot();
     }
 
+    /// A platform paints a view again when it gets a new size (as when it is first shown).
+    protected override void OnSizeAllocated(double width, double height)
+    {
+        base.OnSizeAllocated(width, height);
+        InvalidateSurface();
+    }
+
     /// The platform's part: paints the view into a new raster surface of Width x Height pixels
     /// (density 1) by raising PaintSurface, and returns the picture; null while the view has no size.
     /// A repaint asked for by a PaintSurface handler of this view is skipped.
