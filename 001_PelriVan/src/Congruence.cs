@@ -57,9 +57,9 @@ namespace PelriVan
             {
                 double curR = 0;
                 // Keeps every window inside both scans: i - n >= 0 in A and i - off - n >= 0 in B.
-                // Length / 2 is used as the sample count.
+                // Data.Length / 2 is the sample count (a segmental scan's Length also counts its gap).
                 int start = Math.Max(n, off + n);
-                int end = Math.Min(ScanA.Length / 2 - n - 1, ScanB.Length / 2 + off - n - 1);
+                int end = Math.Min(ScanA.Data.Length / 2 - n - 1, ScanB.Data.Length / 2 + off - n - 1);
 
                 double covered = 0;
                 for (int i = start; i < end; i++)

@@ -57,7 +57,7 @@ public partial class CongruencePopup : Popup
             return;
 
         // Longer scan's sample count; sets the vertical scale so both scans fit.
-        _length = Math.Max(_scanA.Length / 2, _scanB.Length / 2);
+        _length = Math.Max(_scanA.Data.Length / 2, _scanB.Data.Length / 2);
 
         // Only the offset is used; the returned coverage is recomputed below with the same bounds
         // as MaxR.
@@ -66,7 +66,7 @@ public partial class CongruencePopup : Popup
         _start = Math.Max(Congruence.n, _offset + Congruence.n);
         // Same bounds as MaxR, so the fraction shown below matches the one the offset was chosen
         // by.
-        _end = Math.Min(_scanA.Length / 2 - Congruence.n - 1, _scanB.Length / 2 + _offset - Congruence.n - 1);
+        _end = Math.Min(_scanA.Data.Length / 2 - Congruence.n - 1, _scanB.Data.Length / 2 + _offset - Congruence.n - 1);
 
         if (_end <= _start)
         {
@@ -250,7 +250,7 @@ public partial class CongruencePopup : Popup
 
             // ScanA (red)
             linePaint.Color = SKColors.Red;
-            for (int i = 1; i < _scanA.Length / 2; i++)
+            for (int i = 1; i < _scanA.Data.Length / 2; i++)
             {
                 canvas.DrawLine(
                     Map(_scanA, i - 1),
@@ -262,7 +262,7 @@ public partial class CongruencePopup : Popup
 
             // ScanB (green)
             linePaint.Color = SKColors.Lime;
-            for (int i = 1; i < _scanB.Length / 2; i++)
+            for (int i = 1; i < _scanB.Data.Length / 2; i++)
             {
                 canvas.DrawLine(
                     Map(_scanB, i - 1),

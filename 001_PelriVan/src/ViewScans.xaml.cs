@@ -134,6 +134,9 @@ public partial class ViewScans : ContentPage, IQueryAttributable
     public required IDispatcherTimer tPbScansHover;
     public required IDispatcherTimer tScanners;
     private bool EatFirstMove = true;
+#if !WINDOWS
+    private ButtonsMask? PressedButton;
+#endif
 
     public void SetupTimers()
     {
@@ -2051,7 +2054,11 @@ public partial class ViewScans : ContentPage, IQueryAttributable
             ScansPressedLogic(ToCanvasPixels(point), properties.IsLeftButtonPressed);
 #else
             if (e.GetPosition(sScans) is Point point)
+            {
+                // The button held down, for the moves that follow until its release.
+                PressedButton = e.Button;
                 ScansPressedLogic(ToCanvasPixels(point), e.Button == ButtonsMask.Primary);
+            }
 #endif
         });
     }
@@ -2066,6 +2073,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
             if (args.GetCurrentPoint(null).Properties.PointerUpdateKind == Microsoft.UI.Input.PointerUpdateKind.LeftButtonReleased)
                 ScansReleasedLogic(ToCanvasPixels(point), true, false);
 #else
+            PressedButton = null;
             if (e.Button == ButtonsMask.Primary && e.GetPosition(sScans) is Point point)
                 ScansReleasedLogic(ToCanvasPixels(point), true, false);
 #endif
@@ -2168,6 +2176,12 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                     ScansDragLogic(ToCanvasPixels(point), properties.IsLeftButtonPressed);
                     return;
                 }
+            }
+#else
+            if (PressedButton is ButtonsMask held && e.GetPosition(sScans) is Point point)
+            {
+                ScansDragLogic(ToCanvasPixels(point), held == ButtonsMask.Primary);
+                return;
             }
 #endif
             if (PointerPoint(e) is not SKPoint location)
