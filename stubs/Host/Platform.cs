@@ -455,7 +455,8 @@ public sealed class Dialogs(Platform platform)
 
 	/// <summary>
 	/// Answers the dialog shown. Alert: yes/accept/OK-text or no/cancel/cancel-text. Prompt: the text typed (the cancel
-	/// button's text cancels). Sheet: a button's index or text, or the cancel/destruction text.
+	/// button's text cancels). Sheet: a button's index or text, or the cancel/destruction text ("cancel" dismisses a
+	/// sheet that has no cancel button).
 	/// </summary>
 	public string? Answer(string answer)
 	{
@@ -479,6 +480,8 @@ public sealed class Dialogs(Platform platform)
 			default:
 				if (int.TryParse(answer, out int i) && i >= 0 && i < d.Buttons.Length) result = d.Buttons[i];
 				else result = d.Buttons.Concat(new[] { d.Cancel, d.Destruction }).FirstOrDefault(b => b != null && Is(answer, b));
+				// A sheet without a cancel button is dismissed (Esc, a click outside it): no choice.
+				if (result == null && d.Cancel == null && Is(answer, "cancel")) break;
 				if (result == null) return $"no button \"{answer}\" in the sheet";
 				break;
 		}
