@@ -625,7 +625,13 @@ public partial class MainPage : ContentPage
                     }
                     string r = await DisplayActionSheetAsync("Select Scan to Overlay", null, null, sl.ToArray());
                     int idx = sl.IndexOf(r);
-                    if (idx < 0) { G.Main.TOShow = false; return; }
+                    if (idx < 0)
+                    {
+                        G.Main.TOShow = false;
+                        mTransparentOverlayShow.Text = "Show Pattern";
+                        mScansTransparentOverlay.Text = "Transparent Overlay";
+                        return;
+                    }
                     G.Main.TOScan = Global.Patient.Scans[idx];
                 }
                 else

@@ -1170,7 +1170,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                                         if (totalX != 0f)
                                         {
                                             float totalWidth = StatFont.MeasureText(total);
-                                            float firstBreak = CountToPixel(Global.Patient.Breaks[column][0]);
+                                            float firstBreak = CountToPixel(Global.CmToCount(Global.Patient.Breaks[column][0]));
                                             // The total goes beside the first break when that
                                             // break is near the top. Otherwise it is stacked one
                                             // text line per stat type from count 0.
@@ -1690,7 +1690,8 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                             DisplayedScans.Add(Global.Patient.Scans[^1]);
                             if (Maxlen == 0)
                                 Maxlen = Global.Patient.Scans[^1].Length;
-                            ScanOffsets.Add(new SKPoint(0f, 0f));
+                            // Its offset goes after the displayed scans' ones, ahead of the new scans'.
+                            ScanOffsets.Insert(DisplayedScans.Count - 1, new SKPoint(0f, 0f));
                             DrawScans();
                         }
                         handled = true;
