@@ -479,7 +479,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
         for (int i = 0; i < scans.Count; ++i)
         {
             output.Append((i > 0 ? ",," : "") + scans[i].GetDetailString());
-            Maxlen = Math.Max(scans[i].Length, Maxlen);
+            Maxlen = Math.Max(scans[i].Data.Length, Maxlen);
         }
         output.Append(Environment.NewLine);
         for (int j = 0; j < Maxlen / 2; ++j)
@@ -488,7 +488,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
             {
                 if (i > 0)
                     output.Append(',');
-                if (j < scans[i].Length / 2)
+                if (j < scans[i].Data.Length / 2)
                     output.Append(scans[i].Data[0, j].ToString() + "," + scans[i].Data[1, j].ToString());
                 else
                     output.Append(',');
