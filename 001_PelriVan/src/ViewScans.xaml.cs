@@ -1498,7 +1498,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                             int start = 0;
                             for (int i = 0; i < scans.Count; ++i)
                             {
-                                end = Math.Min(scans[i].Length / 2 + (int)OffsetToCount(ScanOffsets[i].Y), end);
+                                end = Math.Min(scans[i].Data.Length / 2 + (int)OffsetToCount(ScanOffsets[i].Y), end);
                                 start = (int)Math.Max(OffsetToCount(ScanOffsets[i].Y), start);
                             }
                             for (int graph = 0; graph < 3; ++graph)

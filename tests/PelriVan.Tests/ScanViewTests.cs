@@ -180,6 +180,9 @@ public class ScanViewTests
         // Pat + All Full: the pattern and one scan of the history at a time; C steps on; O exports what is shown.
         app.Click("btnPatPlusAllFull");
         Assert.Contains("C:segmental", Export(app, "first"));
+        // A places breaks where the shown scans run alike (here with a segmental one) and saves them.
+        app.Key("A");
+        Assert.NotEmpty(Until(() => app.CloudStore()["Breaks"]?[PatId]?.AsArray())[2]!.AsArray());
         app.Key("C");
         string csv = Export(app, "second");
         Assert.Contains("C:pattern,,", csv);
