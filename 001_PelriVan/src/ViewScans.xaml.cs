@@ -134,6 +134,9 @@ public partial class ViewScans : ContentPage, IQueryAttributable
     public required IDispatcherTimer tPbScansHover;
     public required IDispatcherTimer tScanners;
     private bool EatFirstMove = true;
+#if !WINDOWS
+    private ButtonsMask? PressedButton;
+#endif
 
     public void SetupTimers()
     {
@@ -476,7 +479,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
         for (int i = 0; i < scans.Count; ++i)
         {
             output.Append((i > 0 ? ",," : "") + scans[i].GetDetailString());
-            Maxlen = Math.Max(scans[i].Length, Maxlen);
+            Maxlen = Math.Max(scans[i].Data.Length, Maxlen);
         }
         output.Append(Environment.NewLine);
         for (int j = 0; j < Maxlen / 2; ++j)
@@ -485,7 +488,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
             {
                 if (i > 0)
                     output.Append(',');
-                if (j < scans[i].Length / 2)
+                if (j < scans[i].Data.Length / 2)
                     output.Append(scans[i].Data[0, j].ToString() + "," + scans[i].Data[1, j].ToString());
                 else
                     output.Append(',');
@@ -1167,7 +1170,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                                         if (totalX != 0f)
                                         {
                                             float totalWidth = StatFont.MeasureText(total);
-                                            float firstBreak = CountToPixel(Global.Patient.Breaks[column][0]);
+                                            float firstBreak = CountToPixel(Global.CmToCount(Global.Patient.Breaks[column][0]));
                                             // The total goes beside the first break when that
                                             // break is near the top. Otherwise it is stacked one
                                             // text line per stat type from count 0.
@@ -1495,7 +1498,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                             int start = 0;
                             for (int i = 0; i < scans.Count; ++i)
                             {
-                                end = Math.Min(scans[i].Length / 2 + (int)OffsetToCount(ScanOffsets[i].Y), end);
+                                end = Math.Min(scans[i].Data.Length / 2 + (int)OffsetToCount(ScanOffsets[i].Y), end);
                                 start = (int)Math.Max(OffsetToCount(ScanOffsets[i].Y), start);
                             }
                             for (int graph = 0; graph < 3; ++graph)
@@ -1687,7 +1690,8 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                             DisplayedScans.Add(Global.Patient.Scans[^1]);
                             if (Maxlen == 0)
                                 Maxlen = Global.Patient.Scans[^1].Length;
-                            ScanOffsets.Add(new SKPoint(0f, 0f));
+                            // Its offset goes after the displayed scans' ones, ahead of the new scans'.
+                            ScanOffsets.Insert(DisplayedScans.Count - 1, new SKPoint(0f, 0f));
                             DrawScans();
                         }
                         handled = true;
@@ -2051,7 +2055,11 @@ public partial class ViewScans : ContentPage, IQueryAttributable
             ScansPressedLogic(ToCanvasPixels(point), properties.IsLeftButtonPressed);
 #else
             if (e.GetPosition(sScans) is Point point)
+            {
+                // The button held down, for the moves that follow until its release.
+                PressedButton = e.Button;
                 ScansPressedLogic(ToCanvasPixels(point), e.Button == ButtonsMask.Primary);
+            }
 #endif
         });
     }
@@ -2066,6 +2074,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
             if (args.GetCurrentPoint(null).Properties.PointerUpdateKind == Microsoft.UI.Input.PointerUpdateKind.LeftButtonReleased)
                 ScansReleasedLogic(ToCanvasPixels(point), true, false);
 #else
+            PressedButton = null;
             if (e.Button == ButtonsMask.Primary && e.GetPosition(sScans) is Point point)
                 ScansReleasedLogic(ToCanvasPixels(point), true, false);
 #endif
@@ -2168,6 +2177,12 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                     ScansDragLogic(ToCanvasPixels(point), properties.IsLeftButtonPressed);
                     return;
                 }
+            }
+#else
+            if (PressedButton is ButtonsMask held && e.GetPosition(sScans) is Point point)
+            {
+                ScansDragLogic(ToCanvasPixels(point), held == ButtonsMask.Primary);
+                return;
             }
 #endif
             if (PointerPoint(e) is not SKPoint location)
