@@ -3,6 +3,9 @@
 // action sheets (answered by typed commands) through the keyed services MAUI's AlertManager reads.
 
 using System.Collections.Concurrent;
+using System.Collections.ObjectModel;
+using System.Collections.Specialized;
+using System.Runtime.CompilerServices;
 using System.Reflection;
 using Microsoft.Extensions.DependencyInjection;
 using Microsoft.Maui.Controls.Internals;
@@ -240,7 +243,8 @@ public sealed class Platform
 
 	/// <summary>
 	/// Commands elements send their handler: the Application's OpenWindow, CloseWindow, ActivateWindow, Terminate;
-	/// a view's InvalidateMeasure (a layout pass follows), Focus / Unfocus and a scroll view's RequestScrollTo, as a
+	/// a view's InvalidateMeasure (a layout pass follows), a NavigationPage's RequestNavigation (shown, then finished),
+	/// Focus / Unfocus and a scroll view's RequestScrollTo, as a
 	/// platform view answers them; a window's display density (1).
 	/// </summary>
 	void Command(IElement element, string command, object? args)
@@ -252,6 +256,10 @@ public sealed class Platform
 			case "ActivateWindow": if (args is Window a) Activate(a); break;
 			case "Terminate": Quit(); break;
 			case "InvalidateMeasure": RequestLayout(); break;
+			case "RequestNavigation" when element is IStackNavigation stack && args is NavigationRequest request:
+				Sync();
+				Loop.Dispatch(() => stack.NavigationFinished(request.NavigationStack));
+				break;
 			case "RequestDisplayDensity": (args as RetrievePlatformValueRequest<float>)?.TrySetResult(1f); break;
 			case "Focus" when element is IView view:
 				if (focused != view && focused != null) focused.IsFocused = false;
@@ -337,10 +345,39 @@ public sealed class Platform
 					foreach (var section in item.Items)
 						foreach (var page in section.Stack.Skip(1)) Attach(page, context);
 				break;
-			case NavigationPage nav: foreach (var p in nav.Navigation.NavigationStack) Attach(p, context); break;
+			case NavigationPage nav:
+				foreach (var p in nav.Navigation.NavigationStack) Attach(p, context);
+				LayOutBeforeLoaded(nav, context);
+				break;
 			case FlyoutPage fp: if (fp.Flyout != null) Attach(fp.Flyout, context); if (fp.Detail != null) Attach(fp.Detail, context); break;
 			case TabbedPage tp: foreach (var p in tp.Children) Attach(p, context); break;
 		}
+	}
+
+	readonly ConditionalWeakTable<NavigationPage, object> laidOutFirst = new();
+
+	/// <summary>
+	/// A platform lays a pushed page out before it raises the page's Loaded (WinUI: after the layout pass); MAUI
+	/// raises Loaded as soon as the NavigationPage takes the page in. So the pages a NavigationPage takes in get
+	/// their handlers and the window's size first (a handler that runs before MAUI's own).
+	/// </summary>
+	void LayOutBeforeLoaded(NavigationPage nav, IMauiContext context)
+	{
+		if (laidOutFirst.TryGetValue(nav, out _)) return;
+		laidOutFirst.Add(nav, new());
+		var children = ((IPageController)nav).InternalChildren;
+		var field = typeof(ObservableCollection<Element>).GetField(nameof(children.CollectionChanged), BindingFlags.Instance | BindingFlags.NonPublic)!;
+		NotifyCollectionChangedEventHandler first = (_, e) =>
+		{
+			foreach (var page in e.NewItems?.OfType<Page>() ?? [])
+			{
+				Attach(page, context);
+				var size = nav.Window != null ? WindowSize(nav.Window) : new Size(nav.Width, nav.Height);
+				((IView)page).Measure(size.Width, size.Height);
+				((IView)page).Arrange(new Rect(Point.Zero, size));
+			}
+		};
+		field.SetValue(children, Delegate.Combine(first, (Delegate?)field.GetValue(children)));
 	}
 
 	/// <summary>

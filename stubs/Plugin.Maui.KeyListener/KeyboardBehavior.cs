@@ -28,7 +28,8 @@ public class KeyboardBehavior : Behavior<VisualElement>
     /// The platform's part: one press of a key, raised as KeyDown and then KeyUp on every behavior
     /// attached to an element that `to` accepts (all when null), in the order they were attached; a
     /// behavior detached meanwhile gets no more events. Without keyChar, letters give their upper-case
-    /// character (as their virtual-key code does), digit keys their digit and Space a blank.
+    /// character (as their virtual-key code does), digit keys their digit, Space a blank, and Enter,
+    /// Escape and Backspace their control characters.
     /// Returns whether a handler set Handled before returning.
     public static bool SendKey(KeyboardKeys key, KeyboardModifiers modifiers = default, char keyChar = '\0',
         Func<VisualElement, bool>? to = null)
@@ -40,6 +41,9 @@ public class KeyboardBehavior : Behavior<VisualElement>
                 >= KeyboardKeys.Number0 and <= KeyboardKeys.Number9 => (char)('0' + (key - KeyboardKeys.Number0)),
                 >= KeyboardKeys.NumPad0 and <= KeyboardKeys.NumPad9 => (char)('0' + (key - KeyboardKeys.NumPad0)),
                 KeyboardKeys.Space => ' ',
+                KeyboardKeys.Enter or KeyboardKeys.NumPadEnter => '\r',
+                KeyboardKeys.Escape => '\u001B',
+                KeyboardKeys.Backspace => '\b',
                 _ => '\0',
             };
         List<(KeyboardBehavior Behavior, VisualElement Element)> targets;
