@@ -154,14 +154,22 @@ public abstract class Scanner
 
     /// <summary>
     /// Takes the calibration of a unit without its own calibration memory from the service's
-    /// record for its serial, then adds the local adjustments. False when no record is found.
+    /// record for its serial (screening mode: from the copy kept in the settings when it was last
+    /// loaded), then adds the local adjustments. False when no record is found.
     /// </summary>
     protected bool LoadCalibration(long serial)
     {
         CalibrationDto? cal;
         try
         {
-            cal = Task.Run(() => Global.API.GetCalibration(serial)).GetAwaiter().GetResult();
+            if (Global.Screening)
+                cal = System.Text.Json.JsonSerializer.Deserialize<CalibrationDto>(DBSQLite.GetSetting($"Scanner{serial}Calibration", "null"));
+            else
+            {
+                cal = Task.Run(() => Global.API.GetCalibration(serial)).GetAwaiter().GetResult();
+                if (cal != null)
+                    DBSQLite.SetSetting($"Scanner{serial}Calibration", System.Text.Json.JsonSerializer.Serialize(cal));
+            }
         }
         catch (Exception e)
         {
