@@ -1250,6 +1250,26 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
                     await (Global.AlertPage?.DisplayAlertAsync("Error", "Duplicate Scanner.", "OK") ?? Task.CompletedTask);
                     return;
                 }
+                if (popup.Serial != ss.Serial)
+                {
+                    // Another serial is another unit: it takes this one's place as Add adds it, and
+                    // this one's record goes.
+                    Scanner.AddSerialScanner(popup.Serial, popup.PortName);
+                    SerialScanner ns = SerialScanner.LoadScanner(popup.Serial);
+                    if (ns == null)
+                    {
+                        await (Global.AlertPage?.DisplayAlertAsync("Error",
+                            $"Scanner #{popup.Serial} not found in database.", "OK") ?? Task.CompletedTask);
+                        Scanner.RemoveSerialScanner(popup.Serial);
+                        return;
+                    }
+                    ss.Close();
+                    Scanner.RemoveSerialScanner(ss.Serial);
+                    ns.Open();
+                    Global.Scanners[scannerIdx] = ns;
+                    UpdateScanners();
+                    return;
+                }
                 if (popup.PortName != ss.PortName)
                 {
                     string oldPort = ss.PortName;
