@@ -206,7 +206,7 @@ public partial class AdjustCalibrationPopup : Popup
     private void OnResetClicked(object sender, EventArgs e) => Global.Safe(GetType().Name, async () =>
     {
         // Suppression keeps the five entry changes from each writing a partly reset set of values
-        // to the scanner before all entries hold the baseline.
+        // to the scanner before all entries hold the baseline; the whole set is written after.
         SuppressChanges = true;
         SetEntry(entrySF0, Global.Scanners[scannerIdx].basesf[0]);
         SetEntry(entrySF2, Global.Scanners[scannerIdx].basesf[2]);
@@ -214,6 +214,8 @@ public partial class AdjustCalibrationPopup : Popup
         SetEntry(entryOS1, Global.Scanners[scannerIdx].baseos[1]);
         SetEntry(entryOS2, Global.Scanners[scannerIdx].baseos[2]);
         SuppressChanges = false;
+        waitUpdate = true;
+        OnNudChanged(entrySF0, null!);
         UpdateSetting();
     });
 
