@@ -365,8 +365,8 @@ namespace PelriVan
                 ReturnToMain();
 
                 // When the scan window reports a new scan, the cached recoup data for the patient
-                // is cleared before the list is rebuilt.
-                if(newScan)
+                // is cleared before the list is rebuilt (the service's; screening mode has none).
+                if(newScan && !Global.Screening)
                     await ClearRecoupTolerant(Global.Patient?.PatID);
 
                 UpdateScans(newScan);

@@ -458,7 +458,9 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                 DisplayedScans.Add(Global.NewScans[^1]);
                 Global.NewScans.RemoveAt(Global.NewScans.Count - 1);
                 G.Main.MainPage?.UpdateScans(true);
-                G.Main.MainPage?.RecoupCommand(0);
+                // Recoup is kept by the service only, so screening mode has none to clear.
+                if (!Global.Screening)
+                    G.Main.MainPage?.RecoupCommand(0);
                 NewScan = true;
             }
         });
