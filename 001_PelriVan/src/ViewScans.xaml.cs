@@ -187,7 +187,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                     return;
                 // Counts the pattern scans, which are expected to sit at the front of the Scans
                 // list. Browsing starts just after them.
-                while (Global.Patient.Scans[PatternCount].Pat)
+                while (PatternCount < Global.Patient.Scans.Count && Global.Patient.Scans[PatternCount].Pat)
                     ++PatternCount;
                 CurrentScan = PatternCount;
                 GetNextScans();
