@@ -160,6 +160,31 @@ public class RecoupTests
         Assert.Equal("", app.ErrorLog);
     }
 
+    [Fact]
+    public void A_new_scan_saved_with_Enter_clears_the_patients_suite_on_the_service_and_the_board()
+    {
+        using var dev = new ScannerTests.Device();
+        using var app = ScannerTests.Start(dev);
+        app.CloudApi(HttpMethod.Post, "Recoup?SuiteSet=0", RecoupJson(ScannerTests.Patient, 1, 600));
+        app.SignIn();
+        ScannerTests.OpenScanners(app);
+        ScannerTests.AddScanner(app, 31234);
+        app.Click("OK");
+        ScannerTests.LoadPatient(app);
+        Assert.Equal(["A", "2", "Jane Doe"], Rows(app.ShowUntil(s => Rows(s).Length == 1))[0][..3]);
+
+        dev.Send("press");
+        app.WaitFor("page: C5ScanPage");
+        app.WaitFor("page: ViewScans", 20000);
+        app.Key("Enter");
+        app.Key("Escape");
+        app.WaitFor("page: MainPage");
+        app.ShowUntil(s => Rows(s).Length == 0);
+        Assert.Empty(app.CloudStore()["Recoups"]!.AsArray());
+        Assert.Single(app.CloudStore()["Scans"]!.AsArray());
+        Assert.DoesNotContain(app.Log, l => l.StartsWith("unhandled:") || l.StartsWith("alert:"));
+    }
+
     // ---- helpers ----
 
     static void AddPatients(JsonObject seed, params (string Id, string First, string Last, string UserId)[] patients)

@@ -10,7 +10,7 @@ namespace PelriVan.Tests;
 // pseudo-terminal that the program reaches as COM7 (and COM8; COM9 is no serial device).
 public class ScannerTests
 {
-    const string Patient = "0b9f4c1e-7a43-4a39-9a1e-4c7d8e5f6a70";
+    internal const string Patient = "0b9f4c1e-7a43-4a39-9a1e-4c7d8e5f6a70";
     const string AddTitle = "name=lblTitle type=Label text=\"Add Scanner\"";
 
     [Fact]
@@ -319,7 +319,7 @@ public class ScannerTests
 
     // ---- helpers ----
 
-    static AppSession Start(Device dev) => AppSession.Start(new()
+    internal static AppSession Start(Device dev) => AppSession.Start(new()
     {
         Seed = seed =>
         {
@@ -336,14 +336,14 @@ public class ScannerTests
         Host = { ["PELRIVAN_SERIAL_PORTS"] = $"COM7={dev.Link};COM8={dev.Link};COM9=/dev/null" },
     });
 
-    static void OpenScanners(AppSession app)
+    internal static void OpenScanners(AppSession app)
     {
         app.Click("btnSetup");
         app.WaitFor("Add Scanner");
         app.Tap("  Scanners");
     }
 
-    static void AddScanner(AppSession app, long serial)
+    internal static void AddScanner(AppSession app, long serial)
     {
         app.Click("Add Scanner");
         app.WaitFor(AddTitle);
@@ -353,7 +353,7 @@ public class ScannerTests
         app.WaitFor($"Scanner #{serial}");
     }
 
-    static void LoadPatient(AppSession app)
+    internal static void LoadPatient(AppSession app)
     {
         app.Click("btnLoadPatient");
         app.WaitFor("item: name=dgPatients 0");
@@ -389,7 +389,7 @@ public class ScannerTests
     }
 
     /// <summary>The serial scanner stand-in (stubs/Devices) on a pseudo-terminal linked from a temp folder.</summary>
-    sealed class Device : IDisposable
+    internal sealed class Device : IDisposable
     {
         readonly Process process;
         readonly string dir = Directory.CreateTempSubdirectory("pelrivan-scanner-").FullName;
