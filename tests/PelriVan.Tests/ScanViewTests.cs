@@ -214,6 +214,17 @@ public class ScanViewTests
     }
 
     [Fact]
+    public void Pat_plus_All_opens_the_viewer_for_a_patient_whose_only_scan_is_a_pattern()
+    {
+        using var app = Open(patternOnly: true);
+        app.Click("btnPatPlusAllFull");
+        Assert.Contains("\"Line Graph: Sam Scanner: F100\" ScanWindow top", app.Window());
+        Assert.Contains("C:pattern", Export(app, "pattern"));
+        Assert.DoesNotContain(app.Log, l => l.StartsWith("alert:"));
+        Clean(app);
+    }
+
+    [Fact]
     public void The_transparent_overlay_shows_its_congruence_over_each_scan_and_opens_the_congruence_popup()
     {
         using var app = Open(twoPatterns: true);
@@ -354,9 +365,13 @@ public class ScanViewTests
     // ---- helpers ----
 
     /// <summary>Signs in and loads the patient Sam Scanner, whose scans the seed holds.</summary>
-    static AppSession Open(bool twoPatterns = false, bool breaks = false)
+    static AppSession Open(bool twoPatterns = false, bool breaks = false, bool patternOnly = false)
     {
-        var app = AppSession.Start(new() { Seed = seed => Seed(seed, twoPatterns, breaks) });
+        var app = AppSession.Start(new() { Seed = seed =>
+        {
+            Seed(seed, twoPatterns, breaks);
+            if (patternOnly) seed["Scans"] = new JsonArray(seed["Scans"]![0]!.DeepClone());
+        } });
         try
         {
             app.SignIn();
