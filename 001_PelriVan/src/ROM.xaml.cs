@@ -138,7 +138,7 @@ public partial class ROM : ContentPage
             // dialog do not start a test or close the page.
             if (!Global.IsTopmostPopup(this)) return;
             // D and Y start the test type chosen by the ROMSingleTestDefault setting.
-            if (args.Key == KeyboardKeys.D || args.Key == KeyboardKeys.Y || args.Key == KeyboardKeys.Y)
+            if (args.Key == KeyboardKeys.D || args.Key == KeyboardKeys.Y)
             {
                 args.Handled = true;
                 OnTestClicked(Global.Settings.ROMSingleTestDefault ? btnSingleTest : btnTripleTest, EventArgs.Empty);
