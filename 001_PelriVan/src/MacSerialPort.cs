@@ -34,7 +34,7 @@ public class MacSerialPort
     public void Open(string portName, uint baudRate)
     {
         // Updated open flags to include Mac non-blocking constant
-        _fd = PosixSerial.Open(portName, PosixSerial.O_RDWR | PosixSerial.O_NOCTTY | PosixSerial.O_NONBLOCK);
+        _fd = PosixSerial.Open(portName, PosixSerial.OpenFlags);
 
         // The descriptor is negative only when open fails, so no cleanup is needed before throwing
         // here.

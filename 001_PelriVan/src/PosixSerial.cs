@@ -8,9 +8,7 @@ internal static class PosixSerial
 
     // O_RDWR | O_NONBLOCK | O_NOCTTY
     public const int OpenFlags = 131078;
-    public const int O_RDWR = 0x2;
     public const int O_NONBLOCK = 0x4;
-    public const int O_NOCTTY = 0x20000;
     public const int F_GETFL = 3;
     public const int F_SETFL = 4;
     public const int TCSANOW = 0;
