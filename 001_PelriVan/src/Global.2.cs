@@ -712,7 +712,7 @@ public static class Global
     /// <param name="Relative">If true will not add 32 in Fahrenheit mode.</param>
     /// <param name="Format">Format string.</param>
     /// <returns>A string</returns>
-    public static string TempStr(float T, bool Relative, string Format)
+    public static string TempStr(float T, bool Relative = false, string Format = "0.0")
     {
 
         if (Settings.SI) return T.ToString(Format); // it's already in C
@@ -759,7 +759,7 @@ public static class Global
     /// <param name="Format">Format string.</param>
     /// <param name="Units">If true will add "cm" or "in".</param>
     /// <returns>A string</returns>
-    public static string DistStr(float D, string Format, bool Units)
+    public static string DistStr(float D, string Format, bool Units = false)
     {
         if (Units)
         {
@@ -772,15 +772,6 @@ public static class Global
             else return (D / 2.54).ToString(Format); // in
         }
     }
-
-    /// <summary> Temperature label without units, as TempStr(T, false, "0.0"). </summary>
-    public static string TempStr(float T) => TempStr(T, false, "0.0");
-
-    /// <summary> Temperature label without units, as TempStr(T, Relative, "0.0"). </summary>
-    public static string TempStr(float T, bool Relative) => TempStr(T, Relative, "0.0");
-
-    /// <summary> Distance label without units, as DistStr(D, Format, false). </summary>
-    public static string DistStr(float D, string Format) => DistStr(D, Format, false);
 
     /// <summary>
     /// Short labels used in the scan statistics line (with "^" for the maximum).
