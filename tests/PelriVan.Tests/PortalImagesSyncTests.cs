@@ -257,15 +257,7 @@ public class PortalImagesSyncTests
     /// <summary>Runs SQL on the program's local database (its key from the host's secure storage); returns column 0.</summary>
     static List<object?> Local(AppSession app, string sql)
     {
-        SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_sqlite3mc());
-        string key = JsonNode.Parse(File.ReadAllText(Path.Combine(app.DataDir, "securestorage.json")))!["tc_local_db_key"]!.GetValue<string>();
-        using var db = new SqliteConnection(new SqliteConnectionStringBuilder
-        {
-            DataSource = "file:" + Path.Combine(app.ProgramDir, "TC.data") + "?cipher=sqlcipher&legacy=4",
-            Password = key,
-            Pooling = false,
-        }.ToString());
-        db.Open();
+        using var db = app.OpenLocalDb();
         using var cmd = db.CreateCommand();
         cmd.CommandText = sql;
         cmd.Parameters.AddWithValue("@id", Guid.NewGuid().ToString());

@@ -409,14 +409,7 @@ public class RomTests
     /// </summary>
     static void SetLocalSetting(AppSession app, string key, string value)
     {
-        string password = JsonNode.Parse(File.ReadAllText(Path.Combine(app.DataDir, "securestorage.json")))!["tc_local_db_key"]!.GetValue<string>();
-        SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_sqlite3mc());
-        using var db = new SqliteConnection(new SqliteConnectionStringBuilder
-        {
-            DataSource = "file:" + Path.Combine(app.ProgramDir, "TC.data") + "?cipher=sqlcipher&legacy=4",
-            Password = password,
-        }.ToString());
-        db.Open();
+        using var db = app.OpenLocalDb();
         using var command = db.CreateCommand();
         command.CommandText = "INSERT INTO settings (key, value) VALUES (@key, @value) ON CONFLICT(key) DO UPDATE SET value=@value";
         command.Parameters.AddWithValue("@key", key);

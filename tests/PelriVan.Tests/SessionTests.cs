@@ -281,15 +281,7 @@ public class SessionTests
     // Makes the local clinic details an online run wrote that old, with their code still matching.
     static void AgeLocalDetails(AppSession app, TimeSpan age)
     {
-        SQLitePCL.Batteries_V2.Init();
-        string key = JsonNode.Parse(File.ReadAllText(Path.Combine(app.DataDir, "securestorage.json")))!["tc_local_db_key"]!.GetValue<string>();
-        using var db = new SqliteConnection(new SqliteConnectionStringBuilder
-        {
-            DataSource = "file:" + Path.Combine(app.ProgramDir, "TC.data") + "?cipher=sqlcipher&legacy=4",
-            Password = key,
-            Pooling = false,
-        }.ToString());
-        db.Open();
+        using var db = app.OpenLocalDb();
         using var command = db.CreateCommand();
         DateTime lastRun = DateTime.Now - age;
         command.CommandText = "UPDATE localDetails SET lastRun=@lastRun, code=@code";

@@ -380,6 +380,21 @@ public sealed class AppSession : IDisposable
         return port;
     }
 
+    /// <summary>Opens the program's encrypted local database (its key is in the host's secure storage).</summary>
+    public Microsoft.Data.Sqlite.SqliteConnection OpenLocalDb()
+    {
+        SQLitePCL.raw.SetProvider(new SQLitePCL.SQLite3Provider_sqlite3mc());
+        string key = JsonNode.Parse(File.ReadAllText(Path.Combine(DataDir, "securestorage.json")))!["tc_local_db_key"]!.GetValue<string>();
+        var db = new Microsoft.Data.Sqlite.SqliteConnection(new Microsoft.Data.Sqlite.SqliteConnectionStringBuilder
+        {
+            DataSource = "file:" + Path.Combine(ProgramDir, "TC.data") + "?cipher=sqlcipher&legacy=4",
+            Password = key,
+            Pooling = false,
+        }.ToString());
+        db.Open();
+        return db;
+    }
+
     static string Built(string project, string dll)
     {
         string path = Path.Combine(RepoRoot, "stubs", project, "bin", Configuration, "net10.0", dll);
