@@ -20,9 +20,11 @@ public class SKCanvasView : View
 
     public event EventHandler<SKTouchEventArgs>? Touch;
 
-    /// Paints the view now (a platform paints on its next frame).
+    /// Paints the view now (a platform paints on its next frame), only while it is shown: on a page in a window.
     public void InvalidateSurface()
     {
+        if (Window is null)
+            return;
         using SKImage? frame = Snapshot();
     }
 

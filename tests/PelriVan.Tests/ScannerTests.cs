@@ -152,6 +152,39 @@ public class ScannerTests
     }
 
     [Fact]
+    public void The_infant_scan_keeps_the_first_pass_on_the_right_and_the_second_on_the_left()
+    {
+        using var dev = new Device();
+        using var app = Start(dev);
+        app.SignIn();
+        OpenScanners(app);
+        AddScanner(app, 31234);
+        app.Click("OK");
+        LoadPatient(app);
+
+        app.Key("S");
+        app.WaitFor("page: ViewScans");
+        app.Click("btnInfant");
+        app.WaitFor("page: C5ScanPage");
+        dev.Send("press");
+        dev.WaitFor("< G (no press");
+        app.Wait(1500);
+        string flat = Path.Combine(app.Root, "flat.profile");
+        File.WriteAllText(flat, "point 0 31.0 31.0\npoint 40 31.0 31.0\n");
+        dev.Send("load " + flat);
+        dev.Send("press");
+        app.WaitFor("page: ViewScans", 20000);
+        app.Key("Enter");
+        var data = Convert.FromBase64String((string)WaitForScan(app)["Data"]!);
+        var temps = Enumerable.Range(0, data.Length / 4).Select(i => BitConverter.ToSingle(data, i * 4)).ToArray();
+        var (left, right) = (temps[..(temps.Length / 2)], temps[(temps.Length / 2)..]);
+        Assert.All(left, t => Assert.InRange(t, 30.9f, 31.1f));
+        Assert.InRange(right.Max(), 34.1f, 34.3f);
+        Assert.Contains("page: ViewScans", app.Show());
+        Assert.Equal("", app.ErrorLog);
+    }
+
+    [Fact]
     public void In_screening_mode_the_scanner_works_from_its_kept_calibration_and_scans_are_saved_locally()
     {
         using var dev = new Device();
