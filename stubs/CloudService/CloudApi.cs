@@ -306,8 +306,10 @@ public static class CloudApi
             db.Touch(db.Patients.First(p => p.Dto.PatId == scan.PatId));
             return true;
         }
+        // Pattern first, then newest first, as the program lists them (its local query: ORDER BY pat DESC, scanDateTime DESC).
         List<ScanDto> ScansOf(Call c) => c.Patient(c.G("PatId")) is { } p
-            ? db.Scans.Where(s => s.PatId == p.Dto.PatId && !s.Dto.IsDeleted).Select(s => s.Dto).OrderBy(s => s.ScanDateTime).ToList()
+            ? db.Scans.Where(s => s.PatId == p.Dto.PatId && !s.Dto.IsDeleted).Select(s => s.Dto)
+                .OrderByDescending(s => s.Pat).ThenByDescending(s => s.ScanDateTime).ToList()
             : [];
         Route("GET", "Scans", ScansOf);
         Route("GET", "Sync/scans", ScansOf);

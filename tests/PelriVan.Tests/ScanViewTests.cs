@@ -303,6 +303,26 @@ public class ScanViewTests
     }
 
     [Fact]
+    public void A_patient_loaded_again_after_Toggle_Pattern_lists_the_new_pattern_first_and_O_overlays_it()
+    {
+        using var app = Open();
+        app.Tap("pScanDisplay", Column[2], Row, right: true);
+        app.Menu("pScanDisplay/Toggle Pattern");
+        app.Answer("yes");
+        Until(() => Scan(app, 3)["Pat"]!.GetValue<bool>());
+
+        app.Click("btnLoadPatient");
+        app.WaitFor("Sam");
+        app.Pick("dgPatients", "Scanner");
+        app.Click("OK");
+        app.WaitFor("Sam Scanner: F100");
+        Assert.Equal(["C:cervical", "C:segmental", "C:after", "C:before", "C:pattern"], Tips(app));
+        app.Key("O");
+        Assert.Matches("text=\"\\d+\\.\\d\\d% .*C:cervical", Label(app, "lTO"));
+        Clean(app);
+    }
+
+    [Fact]
     public void Scan_utilities_edits_toggles_deletes_moves_views_and_exports_the_scans()
     {
         using var app = Open();
