@@ -700,6 +700,8 @@ namespace PelriVan
             
             G.Main.TScanners?.Stop(); // scanners heartbeat
 
+            G.Main.TRecoupDraw?.Stop(); // recoup board; UpdateRecoup starts it again after sign-in
+
             // Cancel the async sync worker if it is running
             if (G.Main.WorkerDBSync.IsBusy || G.Main.Worker22Upload.IsBusy)
             {

@@ -161,6 +161,29 @@ public class RecoupTests
     }
 
     [Fact]
+    public void After_Logout_the_board_asks_the_service_nothing_and_counts_down_again_after_the_next_sign_in()
+    {
+        using var app = AppSession.Start(new()
+        {
+            Seed = seed =>
+            {
+                AddPatients(seed, (Anna, "Anna", "Smith", "U1"));
+                AddRecoups(seed, (Anna, 0, 600));
+            },
+        });
+        app.SignIn();
+        app.Menu("File/Logout");
+        app.ShowUntil(s => AppSession.Element(s, "Sign in")?.Contains("enabled=yes visible=yes") == true);
+        app.Wait(65000);
+        Assert.DoesNotContain(app.Log, l => l.StartsWith("alert:"));
+        Assert.Equal("", app.ErrorLog);
+
+        app.SignIn();
+        int left = Seconds(Rows(app.ShowUntil(s => Rows(s).Length == 1))[0][4]);
+        app.ShowUntil(s => Rows(s) is [var row] && Seconds(row[4]) < left);
+    }
+
+    [Fact]
     public void A_new_scan_saved_with_Enter_clears_the_patients_suite_on_the_service_and_the_board()
     {
         using var dev = new ScannerTests.Device();
