@@ -139,7 +139,8 @@ public partial class NCMPage : ContentPage, IQueryAttributable
                 Scanner.UpdateScanners();
                 for (int counter = 0; counter < Global.Scanners.Count; counter++)
                 {
-                    if (Global.Scanners[counter].FoundT())
+                    bool pressed = Global.Scanners[counter].FoundT();
+                    if (pressed)
                     {
                         // Each trigger moves a stepped mode on by one phase. None is never
                         // advanced, so normal mode ignores phases.
@@ -170,9 +171,10 @@ public partial class NCMPage : ContentPage, IQueryAttributable
                     }
 
                     // Seeded with a non-empty value so the read loop runs at least once. The loop
-                    // drains lines until Readln returns "".
+                    // drains lines until Readln returns "", or, when no press was handled above, until
+                    // a press arrives: its T stays in the buffer for the next tick.
                     line = "-";
-                    while (line != "")
+                    while (line != "" && (pressed || !Global.Scanners[counter].FoundT()))
                     {
                         try
                         {
