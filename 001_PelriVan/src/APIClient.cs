@@ -77,9 +77,9 @@ namespace PelriVan
 
         /// <summary>
         /// Runs the action until it succeeds or the attempts run out. The action is a factory, so
-        /// each attempt builds and sends a fresh request. Every FlurlHttpException is retried,
-        /// whatever its status, including 4xx replies and timeouts. Any other exception type
-        /// escapes on the first attempt.
+        /// each attempt builds and sends a fresh request. Every FlurlHttpException except a timeout
+        /// is retried, whatever its status, including 4xx replies. A timeout and any other exception
+        /// type escape on the first attempt.
         /// </summary>
         private static async Task<T> PostWithRetryAsync<T>(Func<Task<T>> action)
         {
@@ -93,7 +93,7 @@ namespace PelriVan
                     // loop then never needs the UI thread to be free.
                     return await action().ConfigureAwait(false);
                 }
-                catch (FlurlHttpException) when (attempt < PostRetryAttempts)
+                catch (FlurlHttpException ex) when (attempt < PostRetryAttempts && ex is not FlurlHttpTimeoutException)
                 {
                     // Linear backoff: 250 ms after the first failure and 500 ms after the second.
                     // That adds 750 ms of waiting before the third and last try.
