@@ -61,9 +61,8 @@ public partial class AddEditPatientPopup : CommunityToolkit.Maui.Views.Popup
 			// Only respond when this popup is the foreground one.
 			if (!Global.IsTopmostPopup(this)) return;
 
-			// Space also confirms. Handled stops the key from reaching other handlers.
+			// Handled stops the key from reaching other handlers.
 			if (args.Key == Plugin.Maui.KeyListener.KeyboardKeys.Enter ||
-				args.Key == Plugin.Maui.KeyListener.KeyboardKeys.Space ||
 				args.Key == Plugin.Maui.KeyListener.KeyboardKeys.NumPadEnter)
 			{
 				args.Handled = true;
@@ -225,7 +224,7 @@ public partial class AddEditPatientPopup : CommunityToolkit.Maui.Views.Popup
 				Technician = tbTechnician.Text?.Trim() ?? ""
 			};
 
-			// Both Enter/Space and the buttons can trigger a close. The flag makes sure CloseAsync
+			// Both Enter and the buttons can trigger a close. The flag makes sure CloseAsync
 			// runs only once per popup.
 			if (!_closing)
 			{
@@ -259,8 +258,9 @@ public partial class AddEditPatientPopup : CommunityToolkit.Maui.Views.Popup
 				// Check if sample number already exists
 				if (!string.IsNullOrWhiteSpace(tbUserID.Text))
 				{
-					DBHelper.SQLite.CommandText = "SELECT patID FROM patients WHERE userID=@userID AND clinicID=@clinicID";
+					DBHelper.SQLite.CommandText = "SELECT patID FROM patients WHERE userID=@userID AND clinicID=@clinicID AND patID<>@patID";
 					DBHelper.SQLite.ParametersClear();
+					DBHelper.SQLite.ParametersAddWithValue("patID", editID.ToString());
 					DBHelper.SQLite.ParametersAddWithValue("userID", tbUserID.Text);
 					DBHelper.SQLite.ParametersAddWithValue("clinicID", Global.Settings.ClinicID.ToString());
 					var exists = DBHelper.SQLite.ExecuteScalar();
@@ -268,8 +268,9 @@ public partial class AddEditPatientPopup : CommunityToolkit.Maui.Views.Popup
 				}
 
 				// Check if patient already exists
-				DBHelper.SQLite.CommandText = "SELECT patID FROM patients WHERE fName=@fName AND lName=@lName AND userID=@userID AND clinicID=@clinicID";
+				DBHelper.SQLite.CommandText = "SELECT patID FROM patients WHERE fName=@fName AND lName=@lName AND userID=@userID AND clinicID=@clinicID AND patID<>@patID";
 				DBHelper.SQLite.ParametersClear();
+				DBHelper.SQLite.ParametersAddWithValue("patID", editID.ToString());
 				// Null is sent as an empty string so the name query can match records stored with
 				// no file number.
 				DBHelper.SQLite.ParametersAddWithValue("userID", tbUserID.Text ?? "");
