@@ -181,9 +181,9 @@ namespace PelriVan
         {
             Global.Safe(GetType().Name, async () =>
             {
-                if (!uint.TryParse(entrySerial.Text, out uint s)) return;
-                // Keyboard shortcuts reach this handler even while OK is disabled, so a missing
-                // port is checked again here. The serial range is not rechecked.
+                if (!uint.TryParse(entrySerial.Text, out uint s) || s < 30000 || s > 90000) return;
+                // Keyboard shortcuts reach this handler even while OK is disabled, so the serial
+                // range and a missing port are checked again here.
                 if ((pickerPort.SelectedItem?.ToString() ?? "") == "") return;
 
                 Serial   = s;
