@@ -112,17 +112,15 @@ public partial class App : Application
                 await server.WaitForConnectionAsync();
                 using var reader = new StreamReader(server, Encoding.UTF8);
                 string? incomingArgs = await reader.ReadToEndAsync();
-                if (!string.IsNullOrWhiteSpace(incomingArgs))
+                Application.Current?.Dispatcher.Dispatch(() =>
                 {
-                    Application.Current?.Dispatcher.Dispatch(() =>
+                    if (Application.Current is App app)
                     {
-                        if (Application.Current is App app)
-                        {
+                        if (!string.IsNullOrWhiteSpace(incomingArgs))
                             Global.Settings.CmdLine = incomingArgs;
-                            ActivateWindow();
-                        }
-                    });
-                }
+                        ActivateWindow();
+                    }
+                });
             }
             catch
             {
