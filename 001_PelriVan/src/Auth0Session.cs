@@ -41,6 +41,9 @@ public static class Auth0Session
     /// </summary>
     private static readonly SemaphoreSlim _refreshLock = new(1, 1);
 
+    /// <summary>The loopback listener of the most recent interactive sign-in.</summary>
+    private static HttpListener? _activeListener;
+
     // ============================================================
     // Public surface
     // ============================================================
@@ -180,12 +183,23 @@ public static class Auth0Session
 
         using var listener = new HttpListener();
         listener.Prefixes.Add(request.RedirectUri);
+        // An earlier sign-in whose callback never came still holds the port; close it first.
+        Interlocked.Exchange(ref _activeListener, listener)?.Close();
         listener.Start();
 
         await Microsoft.Maui.ApplicationModel.Launcher.OpenAsync(new Uri(request.Url)).ConfigureAwait(false);
         // Only the first request that reaches the prefix is handled; the listener is stopped right
         // after.
-        var context = await listener.GetContextAsync().ConfigureAwait(false);
+        HttpListenerContext context;
+        try
+        {
+            context = await listener.GetContextAsync().ConfigureAwait(false);
+        }
+        catch (Exception ex) when (ex is HttpListenerException or ObjectDisposedException)
+        {
+            // The listener was closed by a later sign-in attempt.
+            return false;
+        }
         var query = context.Request.QueryString;
         var receivedState = query["state"];
         var code = query["code"];
