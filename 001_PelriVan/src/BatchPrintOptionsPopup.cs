@@ -105,7 +105,7 @@ public partial class BatchPrintOptionsPopup : Popup
             // Keys are ignored while another popup is above this one, so a keypress does not act
             // on a hidden dialog.
             if (!Global.IsTopmostPopup(this)) return;
-            if ((args.Key == KeyboardKeys.E) || (args.Key == KeyboardKeys.Y) || (args.Key == KeyboardKeys.I))
+            if (!edComment.IsFocused && ((args.Key == KeyboardKeys.E) || (args.Key == KeyboardKeys.Y) || (args.Key == KeyboardKeys.I)))
             {
                 args.Handled = true;
                 OnPrintClicked(sender, EventArgs.Empty);
@@ -446,6 +446,7 @@ public partial class BatchPrintOptionsPopup : Popup
             // The history chart has a fixed grid of columns times rows per page. Only the overlay
             // chart uses the user's per-page count.
             int scansPerPage = (rbLineOverlay.IsChecked) ? overlayScans : (Global.Settings.PrintHistoryColumns * Global.Settings.PrintHistoryRows);
+            scansPerPage = Math.Max(scansPerPage, patterns.Count + 1);
             //Add pages until all checked scans have been printed, including the patterns
             while (index < filteredScans.Count)
             {
@@ -461,8 +462,8 @@ public partial class BatchPrintOptionsPopup : Popup
                     index++;
                 }
 
-                // A pass over only unchecked rows leaves an empty page, and it is dropped here.
-                if (page.Count > 0)
+                // A pass over only unchecked rows leaves a page with no new scans, and it is dropped here.
+                if (page.Count > patterns.Count)
                 {
                     Printing.pages.Add(page);
                     // PagePrintModes runs parallel to pages, so each entry at an index belongs to
