@@ -389,6 +389,7 @@ public partial class C5ScanPage : ContentPage, IQueryAttributable
             // paint must run after the page disappears.
             scanDone = true;
             abort = true;
+            ResultCompletionSource?.TrySetResult(false);
 
             needlePaint?.Dispose();
 
@@ -419,7 +420,7 @@ public partial class C5ScanPage : ContentPage, IQueryAttributable
             if (Global.Settings.Sound)
             {
                 if (Global.Settings.AltSound)
-                    await Task.Run(Console.Beep).ConfigureAwait(false);
+                    await Task.Run(Console.Beep);
                 else
                     Global.Sounds.BeepSound2.Play();
             }
@@ -432,7 +433,7 @@ public partial class C5ScanPage : ContentPage, IQueryAttributable
 
             // Beep after warmup (before the scan readings start)
             if (Global.Settings.Sound && Global.Settings.AltSound)
-                await Task.Run(Console.Beep).ConfigureAwait(false);
+                await Task.Run(Console.Beep);
 
             scanningState = "Scanning...";
             messageColor = SKColors.Green;
@@ -724,6 +725,11 @@ public partial class C5ScanPage : ContentPage, IQueryAttributable
             // already collected, and then waits for power again.
             lefts.Clear();
             rights.Clear();
+            if (segmenalBreak > 0)
+                scanType = ScanTypes.SegmentalPart1;
+            else if (scanType == ScanTypes.InfantPart2)
+                scanType = ScanTypes.InfantPart1;
+            segmenalBreak = 0;
             scanDone = false;
             WaitForPower();
         });
@@ -733,11 +739,15 @@ public partial class C5ScanPage : ContentPage, IQueryAttributable
     {
         Global.Safe(GetType().Name, async () =>
         {
-            // Done reports true without building a new CompletedScan, so the caller gets whatever
-            // CompletedScan currently holds.
+            // Done ends a running scan, so the read loop builds and reports the result. With no
+            // scan running there is nothing to report, so false is returned.
+            CompletedScan = null;
             scanDone = true;
-            ResultCompletionSource?.TrySetResult(true);
-            await NavigateBackAsync();
+            if (scannerIdx < 0)
+            {
+                ResultCompletionSource?.TrySetResult(false);
+                await NavigateBackAsync();
+            }
         });
     }
 
