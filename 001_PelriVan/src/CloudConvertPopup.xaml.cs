@@ -336,6 +336,9 @@ public partial class CloudConvertPopup : Popup
                 }
                 catch (Exception ex)
                 {
+                    BtnConvert.Text = "Convert";
+                    TbUserName.IsEnabled = TbPassword.IsEnabled = BtnConvert.IsEnabled = true;
+                    BtnExit.IsVisible = true;
                     await ShowAlertAsync("Error", ex.ToString());
                     return;
                 }
@@ -396,6 +399,9 @@ public partial class CloudConvertPopup : Popup
                 catch (Exception ex)
                 {
                     StatusLabel.Text = "Error: " + ex.Message;
+                    BtnConvert.Text = "Convert";
+                    TbUserName.IsEnabled = TbPassword.IsEnabled = BtnConvert.IsEnabled = true;
+                    BtnExit.IsVisible = true;
                     await ShowAlertAsync("Error", ex.Message);
                 }
             }
