@@ -318,6 +318,7 @@ internal static class DBHelper
             DefaultTimeout = 30,
             Pooling = false,
         }.ToString();
+        bool originalDeleted = false;
         try
         {
             using (var conn = new SqliteConnection(cs))
@@ -344,16 +345,20 @@ internal static class DBHelper
                 SafeDelete(path + suffix);
             }
             // There is no atomic replace here. If File.Move fails after this delete, only the
-            // ".migrating" copy remains, and the catch below deletes it too.
+            // ".migrating" copy remains, and the catch below keeps it.
             File.Delete(path);
+            originalDeleted = true;
             File.Move(tmp, path);
         }
         catch
         {
             // Leave the plaintext original untouched if anything failed.
-            foreach (var suffix in new[] { "", "-wal", "-shm" })
+            if (!originalDeleted)
             {
-                SafeDelete(tmp + suffix);
+                foreach (var suffix in new[] { "", "-wal", "-shm" })
+                {
+                    SafeDelete(tmp + suffix);
+                }
             }
             throw;
         }
