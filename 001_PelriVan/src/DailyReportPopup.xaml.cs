@@ -30,6 +30,7 @@ public partial class DailyReportPopup : Popup
 
     private Microsoft.Maui.Controls.ContentPage? context;
     private bool _closing;
+    private int _loadVersion;
     private readonly KeyboardBehavior keyboardBehavior = new();
     private readonly bool initDone;
 
@@ -113,12 +114,15 @@ public partial class DailyReportPopup : Popup
 
     private void UpdateList() => Global.Safe(GetType().Name, async () =>
     {
+        int version = ++_loadVersion;
         Patients.Clear();
         DateTime day = (dpDay.Date ?? DateTime.Today).Date;  // strip time
         // The local midnight is converted to UTC and then marked Unspecified, so the API receives
         // the UTC clock value without a Kind attached.
         DateTime dayUtc = DateTime.SpecifyKind(day.ToUniversalTime(), DateTimeKind.Unspecified);
         var rows = await API.GetDailyReport(dayUtc);
+        // Only the most recent request fills the list.
+        if (version != _loadVersion) return;
         foreach (var p in rows)
         {
             Patients.Add(new DailyReportRow
