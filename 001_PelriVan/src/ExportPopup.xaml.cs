@@ -290,9 +290,11 @@ public partial class ExportPopup : Popup
 	{
 		Global.Safe(nameof(ExportPopup), async () =>
 		{
-			// The length prefix is a UInt16, so longer strings cannot be encoded.
+			// A missing value is written as an empty string. The length prefix is a UInt16, so
+			// longer strings are cut to fit and the field layout stays intact.
+			str ??= "";
 			if (str.Length > UInt16.MaxValue)
-				throw new ArgumentOutOfRangeException("str.Length");
+				str = str.Substring(0, UInt16.MaxValue);
 
 			WriteStream(s, (UInt16)str.Length);
 			// The text is one byte per char with no terminator, for example "Ann" is written as 03
