@@ -93,6 +93,12 @@ namespace PelriVan
         {
             if (disposed) return;
 
+            if (disposing)
+            {
+                _Image?.Dispose();
+                _Image = null;
+            }
+
             // Note disposing has been done.
             disposed = true;
         }
