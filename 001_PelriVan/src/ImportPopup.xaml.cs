@@ -401,6 +401,7 @@ public partial class ImportPopup : Popup
                     DataTable dt = new();
                     SqlDataAdapter sda = new(cmd);
                     sda.Fill(dt);
+                    cancelImport = false;
 
                     for (int i = 0; i < dt.Rows.Count; i++)
                     {
