@@ -45,7 +45,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 				// current patient, never in the middle of one.
 				while (dr.Read() && !G.Main.Worker22Upload.CancellationPending)
 				{
-					Global.Safe(GetType().Name, async () =>
+					Global.SafeWait(GetType().Name, async () =>
 					{
 						// Rows arrive highest SysID first. Any row at or above the saved marker
 						// was already uploaded in an earlier run and is stepped over, so a resumed
@@ -71,7 +71,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 						// the next lower SysID instead of starting over.
 						DBSQLite.SetSetting("Last22UploadSysID", dr.GetInt32(0).ToString());
 						await Task.Delay(1);
-					}, "Worker22Upload_DoWork");
+					}, "Worker22Upload_DoWork").GetAwaiter().GetResult();
 				}
 			}
 			// The marker is reset only when the reader is exhausted without a cancel, so the next
