@@ -591,9 +591,9 @@ public partial class MainPage : ContentPage
                     checkEmail = email.Contains('@') && email.Contains('.') && email.IndexOf('@') < email.LastIndexOf('.');
                 }
                 await ShowWait(true);
-                // The API is called only when the address differs from the stored one, so
-                // re-confirming the same address sends nothing.
-                if (Global.Patient != null && email != null && email != Global.Patient.Email)
+                // The API is called for every confirmed address, including the stored one, so
+                // re-confirming the same address still sends the invite.
+                if (Global.Patient != null && email != null)
                 {
                     await Global.API.UpdatePatientEmail(Global.Patient.PatID, email);
                     Global.Patient.Email = email;
