@@ -92,9 +92,9 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
         mViewBarGraphDT.IsEnabled = xw;
 
         // Disabled for either bar-graph view or when there are no scans; SetMenusOnViewChange
-        // applies the same rule after the view changes. Unlike the other checks, this reads
-        // Patient.Scans without null guards, so a patient with a null Scans list throws here.
-        mTransparentOverlayShow.IsEnabled = G.Main.View != ViewType.BarDelta && G.Main.View != ViewType.BarDT && Global.Patient != null && Global.Patient.Scans.Count > 0;
+        // applies the same rule after the view changes. Like the other checks, this guards
+        // Patient.Scans against null, so a patient with a null Scans list leaves it disabled.
+        mTransparentOverlayShow.IsEnabled = G.Main.View != ViewType.BarDelta && G.Main.View != ViewType.BarDT && Global.Patient != null && Global.Patient.Scans?.Count > 0;
 
         mRecoup.IsEnabled = !Global.Screening && !Global.Demo;
         mRecoupAdd15Min.IsEnabled = xw;
@@ -170,7 +170,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
             mScansTransparentOverlay.Text = "Transparent Overlay";
         }
 
-        mTransparentOverlayShow.IsEnabled = !xb && Global.Patient != null && Global.Patient.Scans.Count > 0;
+        mTransparentOverlayShow.IsEnabled = !xb && Global.Patient != null && Global.Patient.Scans?.Count > 0;
     }
 
     // #### DB stuff
