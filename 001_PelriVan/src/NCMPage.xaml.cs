@@ -205,6 +205,7 @@ public partial class NCMPage : ContentPage, IQueryAttributable
                         }
                         catch (Exception)
                         {
+                            line = "";
                         }
                     }
                 }
