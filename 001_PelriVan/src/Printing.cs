@@ -493,7 +493,7 @@ public static class Printing
         float liWl = 160 * liR;
 
         if (Global.Images.VelbevioLogo != null)
-            canvas.DrawImage(Global.Images.VelbevioLogo, new SKRect(0, DailyNameSpace, 160, DailyNameSpace + 160 * liR), SKSamplingOptions.Default);
+            canvas.DrawImage(Global.Images.VelbevioLogo, new SKRect(0, DailyNameSpace, liWl, DailyNameSpace + 160), SKSamplingOptions.Default);
         DrawStringDropShadow(canvas, "Ralmetra Cloud", f1, blackPaint, liWl, yM1 * 0.7f, 3);
         DrawStringDropShadow(canvas, "Next", f2, blackPaint, liWl + f1.MeasureText("Ralmetra Cloud"), yM1 * 0.7f, 3);
         DrawStringDropShadow(canvas, title, f1, blackPaint, liWl, yM1 * 1.8f, 3);
@@ -1878,15 +1878,15 @@ public static class Printing
             };
 
             //results
-            drawRedLine((e1-90)*m2, 2, 0.95f);
+            drawRedLine(e1 * m2 - 90, 2, 0.95f);
             // A zero e2 is taken to mean the test has no second direction.
-            if (e2 != 0) drawRedLine((-e2-90) * m2, 2, 0.95f);
+            if (e2 != 0) drawRedLine(-e2 * m2 - 90, 2, 0.95f);
 
             //normals
-            if (e1 < normals[0]) drawRedLine((normals[0] - 90) * m2, 2, 1.05f);
+            if (e1 < normals[0]) drawRedLine(normals[0] * m2 - 90, 2, 1.05f);
             if (e2 != 0)
             {
-                if (e2 < normals[1]) drawRedLine((-normals[1] - 90) * m2, 2, 1.05f);
+                if (e2 < normals[1]) drawRedLine(-normals[1] * m2 - 90, 2, 1.05f);
             }
         }, nameof(DrawROMSingleDial));
     }
