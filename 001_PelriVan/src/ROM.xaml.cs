@@ -141,7 +141,9 @@ public partial class ROM : ContentPage
             if (args.Key == KeyboardKeys.D || args.Key == KeyboardKeys.Y)
             {
                 args.Handled = true;
-                OnTestClicked(Global.Settings.ROMSingleTestDefault ? btnSingleTest : btnTripleTest, EventArgs.Empty);
+                var testButton = Global.Settings.ROMSingleTestDefault ? btnSingleTest : btnTripleTest;
+                if (testButton.IsEnabled)
+                    OnTestClicked(testButton, EventArgs.Empty);
             }
             if (args.Key == KeyboardKeys.Left)
             {
