@@ -398,7 +398,9 @@ public partial class ROMTestPage : ContentPage
             {
                 state = TestState.Neutral;
                 curRep = 0;
+                if (testDetailsChanged) SaveTestDetails(curTest);
                 SetTestIndex(curTest + 1);
+                FillTestDetails();
                 UpdateState();
             }
             else
@@ -811,6 +813,7 @@ public partial class ROMTestPage : ContentPage
     {
         if (curTest > 0)
         {
+            if (testDetailsChanged) SaveTestDetails(curTest);
             SetTestIndex(curTest - 1);
             FillTestDetails();
             curRep = 0;
@@ -823,6 +826,7 @@ public partial class ROMTestPage : ContentPage
     {
         if (curTest < tests.Count - 1)
         {
+            if (testDetailsChanged) SaveTestDetails(curTest);
             SetTestIndex(curTest + 1);
             FillTestDetails();
             curRep = 0;
