@@ -1249,9 +1249,8 @@ namespace PelriVan
                         mean += Data[ 0, i ] - Data[ 1, i ];
                     }
                 }
-                // The divisor is Length / 2, which equals the column count for non-segmental
-                // scans.
-                mean = ( mean / ( Length / 2 ) );
+                // The divisor is the column count, Data.Length / 2.
+                mean = ( mean / ( Data.Length / 2 ) );
                 if ( !Global.Settings.SI )
                 {
                     max = max * 9 / 5;
