@@ -539,9 +539,9 @@ namespace PelriVan
                 // below can still read it.
                 using var sw = new StreamWriter(ms, leaveOpen: true);
                 sw.WriteLine("Date/Time,Composite,Pat,Note,Listing,Full,Pre/Post,Fossa,MCT,Comment");
-                // Only Comment is escaped. The other cells are written as they are.
+                // Note, Listing and Comment are escaped. The other cells are written as they are.
                 foreach (var r in Scans)
-                    sw.WriteLine($"{r.DateTimeStr},{r.CompositeDisplay},{r.PatDisplay},{r.Note},{r.Listing},{r.FullDisplay},{r.PrePost},{r.FossaDisplay},{r.MCTDisplay},{EscapeCsv(r.Comment)}");
+                    sw.WriteLine($"{r.DateTimeStr},{r.CompositeDisplay},{r.PatDisplay},{EscapeCsv(r.Note)},{EscapeCsv(r.Listing)},{r.FullDisplay},{r.PrePost},{r.FossaDisplay},{r.MCTDisplay},{EscapeCsv(r.Comment)}");
 
                 // The writer buffers, so it is flushed and the stream rewound to the start.
                 // Without this the saved file could be empty or cut short.
@@ -596,35 +596,38 @@ namespace PelriVan
             });
         }
 
-        private async void mniSharePatient_Clicked(object sender, EventArgs e)
+        private void mniSharePatient_Clicked(object sender, EventArgs e)
         {
-            if (Global.Patient == null) return;
-            var clinics = await Global.API.GetClinics();
-            // Names follow the order of clinics, so the chosen index maps straight back to the
-            // clinic's Id.
-            var clinicNames = new string[clinics.Count];
-            for (int i = 0; i < clinics.Count; i++)
-                clinicNames[i] = clinics[i].ClinicRef + "\t\t" + clinics[i].Name;
-
-            var selected = await DisplayActionSheetAsync("Clinics", "Cancel",
-                null, clinicNames);
-            if (string.IsNullOrEmpty(selected)) return;
-
-            int idx = Array.IndexOf(clinicNames, selected);
-            // Cancel returns text that is not among the clinic names, so IndexOf gives -1 and
-            // nothing is shared.
-            if (idx < 0) return;
-
-            if (await Global.API.SharePatient(Global.Patient.PatID, clinics[idx].Id))
+            Global.Safe(GetType().Name, async () =>
             {
-                await DisplayAlertAsync("Success", "Patient shared successfully.", "OK");
-                mniUnsharePatient.IsEnabled = true;
-                mniShowClinics.IsEnabled = true;
-            }
-            else
-            {
-                await DisplayAlertAsync("Error", "Failed to share patient.", "OK");
-            }
+                if (Global.Patient == null) return;
+                var clinics = await Global.API.GetClinics();
+                // Names follow the order of clinics, so the chosen index maps straight back to the
+                // clinic's Id.
+                var clinicNames = new string[clinics.Count];
+                for (int i = 0; i < clinics.Count; i++)
+                    clinicNames[i] = clinics[i].ClinicRef + "\t\t" + clinics[i].Name;
+
+                var selected = await DisplayActionSheetAsync("Clinics", "Cancel",
+                    null, clinicNames);
+                if (string.IsNullOrEmpty(selected)) return;
+
+                int idx = Array.IndexOf(clinicNames, selected);
+                // Cancel returns text that is not among the clinic names, so IndexOf gives -1 and
+                // nothing is shared.
+                if (idx < 0) return;
+
+                if (await Global.API.SharePatient(Global.Patient.PatID, clinics[idx].Id))
+                {
+                    await DisplayAlertAsync("Success", "Patient shared successfully.", "OK");
+                    mniUnsharePatient.IsEnabled = true;
+                    mniShowClinics.IsEnabled = true;
+                }
+                else
+                {
+                    await DisplayAlertAsync("Error", "Failed to share patient.", "OK");
+                }
+            });
         }
     }
 }
