@@ -35,6 +35,8 @@ public partial class TCMessaging : ContentPage
 
 	private readonly KeyboardBehavior _keyboardBehavior = new KeyboardBehavior();
 
+	private int _selectionSeq;
+
 	public TCMessaging()
 	{
 		InitializeComponent();
@@ -122,14 +124,14 @@ public partial class TCMessaging : ContentPage
 					case 'D':
 						if (Global.IsLines(_view))
 						{
-							// In a line view 'D' keeps DT as DT and turns any other line view into
-							// BarDT.
-							_view = (_view == ViewType.DT) ? ViewType.DT : ViewType.BarDT;
+							// In a line view 'D' turns DT into Delta and any other line view into
+							// DT.
+							_view = (_view == ViewType.DT) ? ViewType.Delta : ViewType.DT;
 						}
 						else
 						{
-							// In a bar view 'D' turns BarDT and every other bar view into BarDelta.
-							_view = ViewType.BarDelta;
+							// In a bar view 'D' turns BarDT into BarDelta and BarDelta into BarDT.
+							_view = (_view == ViewType.BarDT) ? ViewType.BarDelta : ViewType.BarDT;
 						}
 						sScan.InvalidateSurface();
 						break;
@@ -239,6 +241,7 @@ public partial class TCMessaging : ContentPage
 	{
 		Global.Safe(GetType().Name, async () =>
 		{
+			var seq = ++_selectionSeq;
 			if (msg != null)
 			{
 				lMessage.Text = msg.Text;
@@ -251,6 +254,10 @@ public partial class TCMessaging : ContentPage
 				if (msg.scanID != null)
 				{
 					RenbeNex.Application.Contracts.ScanDto? scanDto = await Global.API.Get1Scan(msg.scanID ?? Guid.Empty);
+					if (seq != _selectionSeq)
+					{
+						return;
+					}
 					if (scanDto != null)
 					{
 						_msgScan = new ScanClass
@@ -292,7 +299,12 @@ public partial class TCMessaging : ContentPage
 							}
 						}
 						// The breaks belong to the message's patient, not to Global.Patient.
-						_breaks = await Global.API.GetBreaks(msg.PatID);
+						var breaks = await Global.API.GetBreaks(msg.PatID);
+						if (seq != _selectionSeq)
+						{
+							return;
+						}
+						_breaks = breaks;
 					}
 				}
 			}
@@ -352,7 +364,7 @@ public partial class TCMessaging : ContentPage
 			// The sent time is nudged off a whole second so that LoadMessages, which converts only
 			// timestamps with a sub-second part, treats this message's time like other server
 			// timestamps when it is read back.
-			var when = DateTime.Now;
+			var when = DateTime.UtcNow;
 			if (when.Ticks % TimeSpan.TicksPerSecond == 0)
 			{
 				when = when.AddMicroseconds(1);
