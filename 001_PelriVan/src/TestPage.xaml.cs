@@ -55,6 +55,12 @@ public partial class TestPage : ContentPage
         Global.Safe(GetType().Name, async () =>
         {
             ResultCompletionSource?.TrySetResult(true);
+            if (_isConnected)
+            {
+                _isConnected = false;
+                _readCts.Cancel();
+                _serialPort.Close();
+            }
             await Shell.Current.GoToAsync("..");
         }, nameof(Close));
     }
@@ -158,7 +164,15 @@ public partial class TestPage : ContentPage
         // A newline is appended so the device receives a line-terminated command. An empty entry
         // still sends just "\n".
         string text = commandEntry.Text + "\n";
-        _serialPort.Write(Encoding.UTF8.GetBytes(text));
+        try
+        {
+            _serialPort.Write(Encoding.UTF8.GetBytes(text));
+        }
+        catch (Exception ex)
+        {
+            AppendTerminalText($"> Write failed: {ex.Message}\n");
+            return;
+        }
 
         AppendTerminalText("> TX: " + text);
         commandEntry.Text = string.Empty;
@@ -184,6 +198,7 @@ public partial class TestPage : ContentPage
                 else if (read < 0)
                 {
                     AppendTerminalText($"> Read returned {read}\n");
+                    break;
                 }
             }
             catch (Exception ex)
