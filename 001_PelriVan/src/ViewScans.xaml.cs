@@ -275,10 +275,10 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                 if (!CmpScan.Pat)
                     while (PatternCount < Global.Patient.Scans.Count && Global.Patient.Scans[PatternCount].Pat)
                         ++PatternCount;
-                // Inserts NewScans[^1] and then removes CmpScan by reference. This relies on the
-                // composite being the last entry in NewScans at this point.
-                Global.Patient.Scans.Insert(PatternCount, Global.NewScans[^1]);
-                DisplayedScans.Add(Global.NewScans[^1]);
+                // Inserts CmpScan and then removes it from NewScans by reference, wherever it
+                // sits in that list.
+                Global.Patient.Scans.Insert(PatternCount, CmpScan);
+                DisplayedScans.Add(CmpScan);
                 Global.NewScans.Remove(CmpScan);
                 CmpScan = null;
             }
@@ -653,12 +653,16 @@ public partial class ViewScans : ContentPage, IQueryAttributable
             if (CmpScan != null && DisplayedScans.Count + Global.NewScans.Count > 1)
             {
                 List<ScanClass> scans = DisplayedScans.ToList();
+                List<SKPoint> offsets = ScanOffsets.GetRange(0, DisplayedScans.Count);
                 for (int i = 0; i < Global.NewScans.Count; ++i)
                     if (!Global.NewScans[i].Composite)
+                    {
                         scans.Add(Global.NewScans[i]);
+                        offsets.Add(ScanOffsets[DisplayedScans.Count + i]);
+                    }
                 int length = int.MaxValue;
                 for (int i = 0; i < scans.Count; ++i)
-                    length = Math.Min(scans[i].Length / 2 + (int)OffsetToCount(ScanOffsets[i].Y), length);
+                    length = Math.Min(scans[i].Length / 2 + (int)OffsetToCount(offsets[i].Y), length);
                 CmpScan.Data = new float[2, length];
                 for (int j = 0; j < length; ++j)
                     for (int side = 0; side < 2; ++side)
@@ -666,7 +670,7 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                         CmpScan.Data[side, j] = 0f;
                         for (int i = 0; i < scans.Count; ++i)
                         {
-                            int index = j - (int)OffsetToCount(ScanOffsets[i].Y);
+                            int index = j - (int)OffsetToCount(offsets[i].Y);
                             if (index < 0)
                                 index = 0;
                             if (index >= scans[i].Length / 2)
@@ -2422,6 +2426,8 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                 }
             }
             DrawScans();
+            if (btnFossa.IsEnabled && !_closing)
+                tScanners.Start();
         });
     }
 
