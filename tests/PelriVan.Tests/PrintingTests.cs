@@ -68,7 +68,11 @@ public class PrintingTests
     [Fact]
     public void Batch_print_saves_its_pages_where_the_user_picks_and_the_daily_report_is_shared_after_it()
     {
-        using var app = AppSession.Start(new() { Seed = seed => Patient(seed, 3) });
+        using var app = AppSession.Start(new() { Seed = seed =>
+        {
+            Patient(seed, 3);
+            seed["Clinics"]![0]!["Settings"] = """{ "PrintHistoryColumns": 1, "PrintHistoryRows": 1 }""";
+        } });
         OpenPatient(app);
         app.Key("P");
         app.WaitFor("el: name=rbLineOverlay");
@@ -90,6 +94,14 @@ public class PrintingTests
             Assert.Matches($"^portrait .*PAT-Pre .*Batch comment .*Page {i + 1} of 2$", pages[i]);
             Assert.Equal(2, pages[i].Split(" Scan ").Length - 1);
         }
+
+        // A history grid of one cell still takes the repeated pattern and one scan a page.
+        app.Key("P");
+        app.WaitFor("el: name=rbLineHistory");
+        app.Check("rbLineHistory", true);
+        app.Check("cbPatternEveryPage", true);
+        app.Click("Print");
+        Assert.Equal(2, Pages(Printed(app, "", 1)[0]).Length);
 
         // The daily report's Share, after the batch print left its two pages behind.
         app.Menu("File/Daily Report");

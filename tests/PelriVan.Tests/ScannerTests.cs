@@ -130,6 +130,11 @@ public class ScannerTests
 
         app.Key("S");
         app.WaitFor("page: ViewScans");
+        // A scan page left with Escape before the scanner's press lets the next press scan.
+        app.Click("btnSegmental");
+        app.WaitFor("page: C5ScanPage");
+        app.Key("Escape");
+        app.WaitFor("page: ViewScans");
         dev.Send("press");
         app.WaitFor("page: C5ScanPage");
         app.WaitFor("page: ViewScans", 20000);
@@ -149,6 +154,21 @@ public class ScannerTests
         Assert.Contains("enabled=yes", AppSession.Element(app.Show(), "btnPatPlusAllFull"));
         Assert.Equal("", app.ErrorLog);
         Assert.DoesNotContain(app.Log, l => l.StartsWith("unhandled:") || l.StartsWith("alert:"));
+
+        // After a Fossa reading taken from the scan window, the scanner's press starts the next scan.
+        app.Key("S");
+        app.WaitFor("page: ViewScans");
+        app.Click("btnFossa");
+        app.WaitFor("\"Fossa\" ScanWindow");
+        for (int n = 1; n <= 2; n++)
+        {
+            dev.Send("press");
+            dev.WaitFor("< F: NCM", n);
+        }
+        dev.Send("press");
+        app.ShowUntil(s => !s.Contains("\"Fossa\" ScanWindow"));
+        dev.Send("press");
+        app.WaitFor("page: C5ScanPage");
     }
 
     [Fact]
