@@ -2368,9 +2368,9 @@ public partial class ViewScans : ContentPage, IQueryAttributable
                 else if (Global.NewScans.Count > 0)
                     v = (Global.NewScans[0].Length - 1) * 5 / 64f;
                 C5ScanPage.ResultCompletionSource = new TaskCompletionSource<bool>();
-                // Infant maps to scan type 3 and Segmental to 1. Any other sender maps to 0, which
-                // includes the null sender used by the scanner-detect timer.
-                C5ScanPage.ScanTypes st = (C5ScanPage.ScanTypes)(sender == btnInfant ? 3 : (sender == btnSegmental ? 1 : 0));
+                // Infant starts an infant scan and Segmental a segmental one. Any other sender, which
+                // includes the null sender used by the scanner-detect timer, starts a normal scan.
+                C5ScanPage.ScanTypes st = sender == btnInfant ? C5ScanPage.ScanTypes.InfantPart1 : (sender == btnSegmental ? C5ScanPage.ScanTypes.SegmentalPart1 : C5ScanPage.ScanTypes.Normal);
                 await Navigation.PushAsync(new C5ScanPage(st, v));
                 // Waits until C5ScanPage completes its TaskCompletionSource. CompletedScan is read
                 // only after that, and it is reset to null at the end so a stale result is never
