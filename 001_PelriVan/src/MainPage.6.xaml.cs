@@ -238,14 +238,14 @@ public partial class MainPage : ContentPage
         {
             // CmdLineSavePath is captured before LoadPat and written back afterwards. Loading a
             // patient may change it, and a non-empty path has to survive the reload.
-            var String = Global.Settings.CmdLineSavePath;
+            var savePath = Global.Settings.CmdLineSavePath;
             if (Global.LastPatient != Guid.Empty)
             {
                 LoadPat(Global.LastPatient);
             }
-            if (String != "")
+            if (savePath != "")
             {
-                Global.Settings.CmdLineSavePath = String;
+                Global.Settings.CmdLineSavePath = savePath;
             }
         });
     }
