@@ -122,8 +122,7 @@ namespace PelriVan
         {
             try
             {
-                UserDetailsDto user = await CreateRequest("Users").GetJsonAsync<UserDetailsDto>().ConfigureAwait(false);
-                return user;
+                return await CreateRequest("Users").GetJsonAsync<UserDetailsDto>().ConfigureAwait(false);
             }
             catch (FlurlHttpException ex)
             {
@@ -136,8 +135,7 @@ namespace PelriVan
         {
             try
             {
-                SettingsDto settings = await CreateRequest("Settings").GetJsonAsync<SettingsDto>().ConfigureAwait(false);
-                return settings;
+                return await CreateRequest("Settings").GetJsonAsync<SettingsDto>().ConfigureAwait(false);
             }
             catch (FlurlHttpException ex)
             {

@@ -274,7 +274,7 @@ public partial class C5ScanPage : ContentPage, IQueryAttributable
         }
 
         float width2 = CF.C5Scan_DeltaGuage.MeasureText(Global.TempStr(2.0f, true)); // width for two character output
-        float height2 = (float)CF.C5Scan_DeltaGuage.Spacing;
+        float height2 = CF.C5Scan_DeltaGuage.Spacing;
 
         // The gauge radius is limited either by height, for a half-circle sitting on the bottom
         // edge, or by width. In both cases, room is left for a two-character label on each side

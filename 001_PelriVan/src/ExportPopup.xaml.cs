@@ -464,7 +464,7 @@ public partial class ExportPopup : Popup
 					WriteStream(s, pat.Breaks[i][j]);
 			}
 
-			WriteStream(s, (int)pat.Scans.Count);
+			WriteStream(s, pat.Scans.Count);
 
 			for (int i = 0; i < pat.Scans.Count; i++)
 			{
@@ -480,7 +480,7 @@ public partial class ExportPopup : Popup
 				WriteStream(s, Scan.MCT);
 				WriteStream(s, Scan.Pre, Scan.Pat, Scan.Composite);
 				WriteStream(s, Scan.SegmentalIndex);
-				WriteStream(s, (int)Scan.Data.Length);
+				WriteStream(s, Scan.Data.Length);
 
 				for (int j = 0; j < Scan.Data.Length / 2; j++)
 				{

@@ -301,7 +301,7 @@ namespace PelriVan
         {
             if (idx < 0 || idx >= G.Main.viewedScans.Count) return;
             lToolTip.Text = G.Main.viewedScans[idx].GetDetailString();
-            float density = (float)PageDensity();
+            float density = PageDensity();
             if (density <= 0) density = 1;
             // The Skia font size is in pixels, so it is divided by the density to get
             // device-independent units. A density of 0 or below falls back to 1.

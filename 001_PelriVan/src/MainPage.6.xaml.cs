@@ -654,7 +654,7 @@ public partial class MainPage : ContentPage
         // Scan sizes are in pixels. Dividing by the page density converts them to
         // device-independent units, and a zero or negative density is treated as 1 so the division
         // stays valid.
-        float kF = (float)PageDensity();
+        float kF = PageDensity();
         if (kF <= 0) kF = 1;
         // The 4 extra units leave room for the 2-pixel border drawn around the scan in
         // STO_PaintSurface.
@@ -765,7 +765,7 @@ public partial class MainPage : ContentPage
     private int TOScanUnderIndex()
     {
         // compute overlay window centre in pScanDisplay coords and hit-test the scan there
-        float kF = (float)PageDensity();
+        float kF = PageDensity();
         if (kF <= 0) kF = 1;
         // Before layout the handle height is 0, so 32 is used as a fallback.
         double handleH = gTOHandle.Height > 0 ? gTOHandle.Height : 32;

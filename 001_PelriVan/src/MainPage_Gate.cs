@@ -362,7 +362,7 @@ namespace PelriVan
                     return;
                 }
 
-                float density = (float)PageDensity();
+                float density = PageDensity();
                 float width     = (float)(pScanDisplay.Width  * density);
                 float height    = (float)(pScanDisplay.Height * density);
                 if (width <= 0 || height <= 0) return; // Not laid out yet; the next SizeChanged will retry

@@ -481,8 +481,6 @@ namespace PelriVan
                 int length = ((SampleDump.Length - 3) / 2);
                 if (length > 0)
                 {
-                    var UniEncod = Encoding.Unicode.GetBytes(SampleDump);
-
                     byte[] rawData = new byte[length * 2];
                     for (int i = 0; i < length * 2; i++)
                     {

@@ -647,17 +647,17 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
                 Global.Settings.LevelDeltaDT[1, 4] = float.TryParse(nudLevelDeltaDTHot4.Text, out float ldth4) ? ldth4 : Global.Settings.LevelDeltaDT[1, 4];
                 // The checkbox sets both the permanent and the current DeltaDT flags, so a change
                 // takes effect right away as well as being saved.
-                Global.Settings.PermDeltaDT = (bool)cbDeltaDT.IsChecked;
-                Global.Settings.DeltaDT = (bool)cbDeltaDT.IsChecked;
-                Global.Settings.DeltaDTLines = (bool)cbDeltaDTLines.IsChecked;
+                Global.Settings.PermDeltaDT = cbDeltaDT.IsChecked;
+                Global.Settings.DeltaDT = cbDeltaDT.IsChecked;
+                Global.Settings.DeltaDTLines = cbDeltaDTLines.IsChecked;
                 #endregion
 
                 #region Recoup
                 // The radio buttons are checked in order of precedence, and AutoSave is the
                 // default when neither of the other two is set.
-                if ((bool)rbSaveOnlyIfComment.IsChecked)
+                if (rbSaveOnlyIfComment.IsChecked)
                     Global.Settings.SaveMode = Global.SaveModes.SaveOnlyIfComment;
-                else if ((bool)rbSaveAndAskForComment.IsChecked)
+                else if (rbSaveAndAskForComment.IsChecked)
                     Global.Settings.SaveMode = Global.SaveModes.SaveAndAskForComment;
                 else
                     Global.Settings.SaveMode = Global.SaveModes.AutoSave;
@@ -665,45 +665,45 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
                 // Values that do not parse, or lie outside 0 to 65535 for the ushort fields, leave
                 // the setting unchanged.
                 if (ushort.TryParse(nudRecoupSuites.Text, out ushort rs)) Global.Settings.RecoupSuites = rs;
-                Global.Settings.RecoupInitials = (bool)cbRecoupInitials.IsChecked;
-                Global.Settings.RecoupIDs = (bool)cbRescoupIDs.IsChecked;
+                Global.Settings.RecoupInitials = cbRecoupInitials.IsChecked;
+                Global.Settings.RecoupIDs = cbRescoupIDs.IsChecked;
 
                 if (ushort.TryParse(nudRecoupTime1.Text, out ushort rt1)) Global.Settings.RecoupTimes[0] = rt1;
                 if (ushort.TryParse(nudRecoupTime2.Text, out ushort rt2)) Global.Settings.RecoupTimes[1] = rt2;
                 if (ushort.TryParse(nudRecoupTime3.Text, out ushort rt3)) Global.Settings.RecoupTimes[2] = rt3;
                 if (ushort.TryParse(nudRecoupTime4.Text, out ushort rt4)) Global.Settings.RecoupTimes[3] = rt4;
 
-                Global.Settings.ShowRecoup = (bool)cbShowRecoup.IsChecked;
+                Global.Settings.ShowRecoup = cbShowRecoup.IsChecked;
                 if (int.TryParse(nudRecoupIdx.Text, out int ri)) Global.Settings.RecoupIdx = ri;
                 Global.Settings.CustomRecoupSound = tbCustomRecoupSound.Text;
                 #endregion
 
                 #region Features
-                Global.Settings.Sound = (bool)cbSound.IsChecked;
-                Global.Settings.Show00Bars = (bool)cb00Bars.IsChecked;
-                Global.Settings.PiercePattern = (bool)cbMultiPat.IsChecked;
-                Global.Settings.CenterBarGraph = (bool)cbCenterBarGraph.IsChecked;
-                Global.Settings.DTLines = (bool)cbDTLines.IsChecked;
-                Global.Settings.SI = !(bool)cbEnglishUnits.IsChecked;
-                Global.Settings.ScanNCM = (bool)cbScanNCM.IsChecked;
-                Global.Settings.ScanChart = (bool)cbScanChart.IsChecked;
-                Global.Settings.ScanSideBySide = (bool)cbScanSidebySide.IsChecked;
-                Global.Settings.DoubleEscape = (bool)cbDoubleEscape.IsChecked;
-                Global.Settings.DistanceOnScan = (bool)cbDistanceOnScan.IsChecked;
+                Global.Settings.Sound = cbSound.IsChecked;
+                Global.Settings.Show00Bars = cb00Bars.IsChecked;
+                Global.Settings.PiercePattern = cbMultiPat.IsChecked;
+                Global.Settings.CenterBarGraph = cbCenterBarGraph.IsChecked;
+                Global.Settings.DTLines = cbDTLines.IsChecked;
+                Global.Settings.SI = !cbEnglishUnits.IsChecked;
+                Global.Settings.ScanNCM = cbScanNCM.IsChecked;
+                Global.Settings.ScanChart = cbScanChart.IsChecked;
+                Global.Settings.ScanSideBySide = cbScanSidebySide.IsChecked;
+                Global.Settings.DoubleEscape = cbDoubleEscape.IsChecked;
+                Global.Settings.DistanceOnScan = cbDistanceOnScan.IsChecked;
                 // A beep left checked while distance-on-scan is off is saved as false.
-                Global.Settings.ScanDistanceBeep = (bool)cbScanDistanceBeep.IsChecked && cbScanDistanceBeep.IsEnabled;
-                Global.Settings.ClipOnOverlay = (bool)cbClipOnOverlay.IsChecked;
-                Global.Settings.PermYoungbloodArea = (bool)cbYoungblood.IsChecked;
-                Global.Settings.PermScanToolTips = (bool)cbScanToolTips.IsChecked;
+                Global.Settings.ScanDistanceBeep = cbScanDistanceBeep.IsChecked && cbScanDistanceBeep.IsEnabled;
+                Global.Settings.ClipOnOverlay = cbClipOnOverlay.IsChecked;
+                Global.Settings.PermYoungbloodArea = cbYoungblood.IsChecked;
+                Global.Settings.PermScanToolTips = cbScanToolTips.IsChecked;
                 // The tooltip choice likewise sets both the permanent and the current value.
-                Global.Settings.ScanToolTips = (bool)cbScanToolTips.IsChecked;
-                Global.Settings.ScanStats = (bool)cbScanStats.IsChecked;
-                Global.Settings.Logging = (bool)cbLogging.IsChecked;
-                Global.Settings.TraceLogging = (bool)cbTraceLogging.IsChecked;
-                Global.Settings.ShowStats = (bool)cbShowStats.IsChecked;
-                Global.Settings.NCMPeakHold = (bool)cbNCMPeakHold.IsChecked;
-                Global.Settings.NCMTones = (bool)cbNCMTones.IsChecked;
-                Global.Settings.AutoFossa = (bool)cbAutoFossa.IsChecked;
+                Global.Settings.ScanToolTips = cbScanToolTips.IsChecked;
+                Global.Settings.ScanStats = cbScanStats.IsChecked;
+                Global.Settings.Logging = cbLogging.IsChecked;
+                Global.Settings.TraceLogging = cbTraceLogging.IsChecked;
+                Global.Settings.ShowStats = cbShowStats.IsChecked;
+                Global.Settings.NCMPeakHold = cbNCMPeakHold.IsChecked;
+                Global.Settings.NCMTones = cbNCMTones.IsChecked;
+                Global.Settings.AutoFossa = cbAutoFossa.IsChecked;
 
                 Global.Settings.PearsonColors[0] = GetBorderColor(pbColorPearsonP1);
                 Global.Settings.PearsonColors[1] = GetBorderColor(pbColorPearsonP2);
@@ -723,7 +723,7 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
                 if (int.TryParse(nudPearsonAlpha.Text, out int psa)) Global.Settings.PearsonAlpha = psa;
 
                 Global.Settings.ImageSaveLocation = tbImageSaveLocation.Text;
-                Global.Settings.SaveImageAsPng = (bool)rbImagePng.IsChecked;
+                Global.Settings.SaveImageAsPng = rbImagePng.IsChecked;
 
                 float hiLo, hiHi, dtLo, dtHi;
                 if (float.TryParse(nudHilightLow.Text, out hiLo))
@@ -731,22 +731,22 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
                     // Entries are shown in Fahrenheit when English units are checked, so they are
                     // converted back to Celsius before storing. For example, 98.6 F gives (98.6 -
                     // 32) * 5 / 9 = 37.0 C.
-                    if ((bool)cbEnglishUnits.IsChecked) hiLo = (float)((hiLo - 32.0) * 5.0 / 9.0);
+                    if (cbEnglishUnits.IsChecked) hiLo = (float)((hiLo - 32.0) * 5.0 / 9.0);
                 }
                 else hiLo = Global.Settings.HighlightLow;
                 if (float.TryParse(nudHilightHigh.Text, out hiHi))
                 {
-                    if ((bool)cbEnglishUnits.IsChecked) hiHi = (float)((hiHi - 32.0) * 5.0 / 9.0);
+                    if (cbEnglishUnits.IsChecked) hiHi = (float)((hiHi - 32.0) * 5.0 / 9.0);
                 }
                 else hiHi = Global.Settings.HighlightHigh;
                 if (float.TryParse(nudDTMin.Text, out dtLo))
                 {
-                    if ((bool)cbEnglishUnits.IsChecked) dtLo = (float)((dtLo - 32.0) * 5.0 / 9.0);
+                    if (cbEnglishUnits.IsChecked) dtLo = (float)((dtLo - 32.0) * 5.0 / 9.0);
                 }
                 else dtLo = Global.Settings.DTMinSet;
                 if (float.TryParse(nudDTMax.Text, out dtHi))
                 {
-                    if ((bool)cbEnglishUnits.IsChecked) dtHi = (float)((dtHi - 32.0) * 5.0 / 9.0);
+                    if (cbEnglishUnits.IsChecked) dtHi = (float)((dtHi - 32.0) * 5.0 / 9.0);
                 }
                 else dtHi = Global.Settings.DTMaxSet;
                 // Reversed bounds are swapped rather than rejected, so entering 38 and 30 stores
@@ -789,10 +789,10 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
 
                 #region Email
                 // If no email option is checked, EmailDefault keeps its previous value.
-                if ((bool)rbEmailDisabled.IsChecked) Global.Settings.EmailDefault = 0;
-                else if ((bool)rbEmailPrintDefault.IsChecked) Global.Settings.EmailDefault = 1;
-                else if ((bool)rbEmailifSaved.IsChecked) Global.Settings.EmailDefault = 2;
-                else if ((bool)rbEmailDefault.IsChecked) Global.Settings.EmailDefault = 3;
+                if (rbEmailDisabled.IsChecked) Global.Settings.EmailDefault = 0;
+                else if (rbEmailPrintDefault.IsChecked) Global.Settings.EmailDefault = 1;
+                else if (rbEmailifSaved.IsChecked) Global.Settings.EmailDefault = 2;
+                else if (rbEmailDefault.IsChecked) Global.Settings.EmailDefault = 3;
                 #endregion
                 Global.Settings.DetailFont = new SKFont(
                     SKTypeface.FromFamilyName(lDetailFontExample.FontFamily),

@@ -143,7 +143,7 @@ public partial class XBeeTestPage : ContentPage
             var port = _ports[portPicker.SelectedIndex].Name;
             // The fallback to 9600 applies when the picker holds no uint selection, which matches
             // the default set in the constructor.
-            uint baud = (uint)(baudPicker.SelectedItem is uint b ? b : 9600);
+            uint baud = baudPicker.SelectedItem is uint b ? b : 9600;
 
             AppendSerial($"> Connecting to {port} @ {baud}…\n");
 
