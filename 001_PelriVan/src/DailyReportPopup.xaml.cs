@@ -204,15 +204,14 @@ public partial class DailyReportPopup : Popup
         Printing.pages.Clear();
         Printing.PagePrintModes.Clear();
         Printing.PagePrintModes.Add(Printing.PrintModes.Daily);
-        // The sender decides the action: btnPrint maps to 0, btnShare to 3, and every other
-        // sender, including btnPreview, maps to 1. The comment's order does not follow these
-        // values.
-        int action = (sender == btnPrint) ? 0 : (sender == btnShare) ? 3 : 1;   // Preview / Print / Share
+        // The sender decides the action: btnPrint prints, btnShare shares, and every other
+        // sender, including btnPreview, previews.
+        PrintAction action = (sender == btnPrint) ? PrintAction.Print : (sender == btnShare) ? PrintAction.Share : PrintAction.Preview;
         // The chosen printer is saved only when printing, and only when it differs from the stored
         // value, so a preview or share never changes LastPrinter.
-        if (action == 0 && pkPrinter.SelectedItem != null && pkPrinter.SelectedItem.ToString() != Global.Settings.LastPrinter)
+        if (action == PrintAction.Print && pkPrinter.SelectedItem != null && pkPrinter.SelectedItem.ToString() != Global.Settings.LastPrinter)
             Global.Settings.LastPrinter = (string)pkPrinter.SelectedItem;
-        await Global.HandlePrintResult((PrintAction)action, context);
+        await Global.HandlePrintResult(action, context);
     });
 
     private async void OnCancelClicked(object sender, EventArgs e)

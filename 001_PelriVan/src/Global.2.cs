@@ -1376,10 +1376,10 @@ public static class Global
             Settings.TraceLogging = bool.Parse(DBHelper.DBSQLite.GetSetting("traceLogging", "false"));
             Settings.ShowRecoup = bool.Parse(DBHelper.DBSQLite.GetSetting("showRecoup", "true"));
             string scale = DBHelper.DBSQLite.GetSetting("fontScale", "1"); // legacy global, used as fallback for the per-element scales
-            Settings.EightWeekScale = Math.Clamp(double.Parse(DBHelper.DBSQLite.GetSetting("8WeekScale", scale)), 0.5, 5.0);
-            Settings.HistoryWeeks = Math.Clamp(int.Parse(DBHelper.DBSQLite.GetSetting("historyWeeks", "8")), 4, 26);
-            Settings.RecoupScale = Math.Clamp(double.Parse(DBHelper.DBSQLite.GetSetting("recoupScale", scale)), 0.5, 5.0);
-            Settings.LabelScale = Math.Clamp(double.Parse(DBHelper.DBSQLite.GetSetting("labelScale", scale)), 0.5, 5.0);
+            Settings.EightWeekScale = Math.Clamp(double.Parse(DBHelper.DBSQLite.GetSetting("8WeekScale", scale)), Settings.ScaleMin, Settings.ScaleMax);
+            Settings.HistoryWeeks = Math.Clamp(int.Parse(DBHelper.DBSQLite.GetSetting("historyWeeks", "8")), Settings.MinHistoryWeeks, Settings.MaxHistoryWeeks);
+            Settings.RecoupScale = Math.Clamp(double.Parse(DBHelper.DBSQLite.GetSetting("recoupScale", scale)), Settings.ScaleMin, Settings.ScaleMax);
+            Settings.LabelScale = Math.Clamp(double.Parse(DBHelper.DBSQLite.GetSetting("labelScale", scale)), Settings.ScaleMin, Settings.ScaleMax);
             Settings.RecoupIdx = int.Parse(DBHelper.DBSQLite.GetSetting("recoupIdx", "0"));
             Settings.RecoupSortIndex = int.Parse(DBHelper.DBSQLite.GetSetting("recoupSortIndex", "-1"));
             Settings.RecoupSortOrder = int.Parse(DBHelper.DBSQLite.GetSetting("recoupSortOrder", "0"));

@@ -209,7 +209,7 @@ namespace PelriVan
             using SkiaSharp.SKPaint bGround = new SkiaSharp.SKPaint() { IsAntialias = true, Style = SkiaSharp.SKPaintStyle.Fill };
 
             float charWidth = CF.MainPage_8Week.MeasureText("W");
-            int weeks = Math.Clamp(Global.Settings.HistoryWeeks, 4, 26);
+            int weeks = Math.Clamp(Global.Settings.HistoryWeeks, Global.Settings.MinHistoryWeeks, Global.Settings.MaxHistoryWeeks);
             // Always the configured number of weeks, ending with the current week.
             int days = weeks * 7;
             charWidth = Math.Min(charWidth, cw / days);

@@ -358,14 +358,14 @@ public partial class ROM : ContentPage
                 }
             }
 
-            // Maps the sender to the PrintAction value: Preview is 1, Save PDF is 2, Share is 3,
-            // and anything else, including Print, is 0.
-            int action = sender == btnPreview ? 1 : sender == btnSavePdf ? 2 : sender == btnShare ? 3 : 0;
+            // Maps the sender to its PrintAction: Preview, Save PDF, Share, and anything else,
+            // including Print, prints.
+            PrintAction action = sender == btnPreview ? PrintAction.Preview : sender == btnSavePdf ? PrintAction.SavePDF : sender == btnShare ? PrintAction.Share : PrintAction.Print;
             // The chosen printer is remembered only for a real print, and only when it differs
             // from the stored one, so preview, share and save never overwrite the setting.
-            if (action == 0 && pkPrinter.SelectedItem is not null && pkPrinter.SelectedItem.ToString() != Global.Settings.LastPrinter)
+            if (action == PrintAction.Print && pkPrinter.SelectedItem is not null && pkPrinter.SelectedItem.ToString() != Global.Settings.LastPrinter)
                 Global.Settings.LastPrinter = (string?)pkPrinter.SelectedItem;
-            await Global.HandlePrintResult((PrintAction)action, this);
+            await Global.HandlePrintResult(action, this);
         }, nameof(OnPrintClicked));
 
     private void OnShowAllTestsChanged(object? sender, CheckedChangedEventArgs e)

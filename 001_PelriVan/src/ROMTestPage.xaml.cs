@@ -200,7 +200,7 @@ public partial class ROMTestPage : ContentPage
         _closing = true;
         if (procedureResult != null)
         {
-            if (Global.Settings.SaveMode != 0 && procedureResult.comment == "")
+            if (Global.Settings.SaveMode != Global.SaveModes.AutoSave && procedureResult.comment == "")
             {
                 var comment = await DisplayPromptAsync("ROM Comment", "Enter comment:");
                 if (comment != null)

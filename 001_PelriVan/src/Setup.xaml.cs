@@ -772,10 +772,10 @@ public partial class Setup : CommunityToolkit.Maui.Views.Popup
                     Global.Settings.HomeScreenView = (ViewType)cbHomeScreen.SelectedIndex;
                 // Scales are clamped to 0.5 to 5.0 and history to 4 to 26 weeks; text that does
                 // not parse leaves the setting unchanged.
-                if (double.TryParse(nud8WeekScale.Text, out double weekScale)) Global.Settings.EightWeekScale = Math.Clamp(weekScale, 0.5, 5.0);
-                if (int.TryParse(nudHistoryWeeks.Text, out int histWeeks)) Global.Settings.HistoryWeeks = Math.Clamp(histWeeks, 4, 26);
-                if (double.TryParse(nudRecoupScale.Text, out double recoupScale)) Global.Settings.RecoupScale = Math.Clamp(recoupScale, 0.5, 5.0);
-                if (double.TryParse(nudLabelScale.Text, out double labelScale)) Global.Settings.LabelScale = Math.Clamp(labelScale, 0.5, 5.0);
+                if (double.TryParse(nud8WeekScale.Text, out double weekScale)) Global.Settings.EightWeekScale = Math.Clamp(weekScale, Global.Settings.ScaleMin, Global.Settings.ScaleMax);
+                if (int.TryParse(nudHistoryWeeks.Text, out int histWeeks)) Global.Settings.HistoryWeeks = Math.Clamp(histWeeks, Global.Settings.MinHistoryWeeks, Global.Settings.MaxHistoryWeeks);
+                if (double.TryParse(nudRecoupScale.Text, out double recoupScale)) Global.Settings.RecoupScale = Math.Clamp(recoupScale, Global.Settings.ScaleMin, Global.Settings.ScaleMax);
+                if (double.TryParse(nudLabelScale.Text, out double labelScale)) Global.Settings.LabelScale = Math.Clamp(labelScale, Global.Settings.ScaleMin, Global.Settings.ScaleMax);
                 // Values below 1 are raised to 1; text that does not parse keeps the previous
                 // setting.
                 if (int.TryParse(nudHomeScreenColumns.Text, out int hsCols)) Global.Settings.HomeScreenColumns = Math.Max(1, hsCols);
