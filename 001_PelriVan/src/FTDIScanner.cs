@@ -148,7 +148,7 @@ namespace PelriVan
                                 catch (Exception e)
                                 {
                                     // Also closes the shared handle when the exception comes from
-                                    // the constructor or a settings lookup after the close at 122.
+                                    // the constructor or a settings lookup after the close above.
                                     ftdi.Close();
                                     Global.ScannerLog("Error Reading EEPROM on FTDI Device" + e.ToString());
                                 }
@@ -198,8 +198,8 @@ namespace PelriVan
             Global.Safe(this.GetType().Name, async () =>
             {
                 Global.ScannerLog(">" + data + Environment.NewLine);
-                uint EB = 0;
-                m_ftdi.Write(data, (uint)data.Length, ref EB);
+                uint bytesWritten = 0;
+                m_ftdi.Write(data, (uint)data.Length, ref bytesWritten);
             });
 
         }

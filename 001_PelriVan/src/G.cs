@@ -14,7 +14,7 @@ public static class G
         /// <summary>
         /// Backing field for SuiteSize; starts as an empty size until a value is assigned.
         /// </summary>
-        private static SKSize dtv = default;
+        private static SKSize suiteSize = default;
 
         public static float ScanWidth { get; set; }
         public static float ScanHeight { get; set; }
@@ -25,8 +25,8 @@ public static class G
 
         public static SKSize SuiteSize
         {
-            get => dtv;
-            set => dtv = value;
+            get => suiteSize;
+            set => suiteSize = value;
         }
 
         public static float SuiteLabel { get; set; }

@@ -2223,11 +2223,11 @@ public static class Global
         public static bool FirstRun { get; set; } = false;
 
         // Last printer used.
-        static string dre = "";
+        static string lastPrinter = "";
         public static string LastPrinter
         {
-            get => dre;
-            set { DBHelper.DBSQLite.SetSetting("LastPrinter", value); dre = value; }
+            get => lastPrinter;
+            set { DBHelper.DBSQLite.SetSetting("LastPrinter", value); lastPrinter = value; }
         }
 
         public static SKImage Logo { get; set; } = null;

@@ -252,8 +252,8 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
                             OldLong(r, cols, "scannerSerial"),
                             OldStr(r, cols, "userComment"),
                             IsDeleted:              false);
-                        var ppp = OldLong(r, cols, "patID");
-                        if (!scansByPat.TryGetValue(ppp, out var pl)) scansByPat[ppp] = pl = new();
+                        var scanPatId = OldLong(r, cols, "patID");
+                        if (!scansByPat.TryGetValue(scanPatId, out var pl)) scansByPat[scanPatId] = pl = new();
                         pl.Add(scan);
                     }
                 }

@@ -53,43 +53,43 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
     {
         // A patient counts as loaded only when one exists and has a non-empty PatID, so a
         // placeholder patient with Guid.Empty gets the same controls as no patient.
-        bool xw = Global.Patient != null && Global.Patient?.PatID != Guid.Empty;
+        bool patientLoaded = Global.Patient != null && Global.Patient?.PatID != Guid.Empty;
 
         Global.Settings.ShowLines = true;
 
         // Reload depends on a remembered patient id, not on the current patient, so it can stay
         // enabled when no patient is loaded.
         mFileReloadLastPatient.IsEnabled = Global.LastPatient != Guid.Empty;
-        mFileEditPatient.IsEnabled = xw && !Global.Screening && !Global.Demo;
-        mFileManageImages.IsEnabled = xw && !Global.Screening && !Global.Demo;
-        mFileExport.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        mFileEditPatient.IsEnabled = patientLoaded && !Global.Screening && !Global.Demo;
+        mFileManageImages.IsEnabled = patientLoaded && !Global.Screening && !Global.Demo;
+        mFileExport.IsEnabled = patientLoaded && !Global.Screening && !Global.Demo;
         mFileUndelete.IsEnabled = !Global.Screening && !Global.Demo;
-        mFileUndeleteScans.IsEnabled = xw;
-        mFileScanUtilities.IsEnabled = xw;
-        mFileBatchPrint.IsEnabled = xw;
+        mFileUndeleteScans.IsEnabled = patientLoaded;
+        mFileScanUtilities.IsEnabled = patientLoaded;
+        mFileBatchPrint.IsEnabled = patientLoaded;
         // Setup is available only while the level is below 50, so 49 enables it and 50 disables
         // it.
         mFileSetup.IsEnabled = Global.Settings.Level < 50ul;
 
-        mViewClearSelection.IsEnabled = xw;
-        mViewOverlay.IsEnabled = xw;
+        mViewClearSelection.IsEnabled = patientLoaded;
+        mViewOverlay.IsEnabled = patientLoaded;
         // A null Scans list or null Patient gives a null count, and null > 0 is false, so the
         // overlay items stay disabled.
-        mViewOverlayPatAll.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
-        mViewOverlayPatPre.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
-        mViewOverlayPatPost.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
-        mViewOverlayPatPreWhenPost.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
-        mViewFullSpine.IsEnabled = xw;
-        mViewCervicalSpine.IsEnabled = xw;
-        mViewPre.IsEnabled = xw;
-        mViewPost.IsEnabled = xw;
-        mViewPreWhenPost.IsEnabled = xw;
-        mViewLinesDelta.IsEnabled = xw;
-        mViewLinesLeft.IsEnabled = xw;
-        mViewLinesRight.IsEnabled = xw;
-        mViewLinesDT.IsEnabled = xw;
-        mViewBarGraphDelta.IsEnabled = xw;
-        mViewBarGraphDT.IsEnabled = xw;
+        mViewOverlayPatAll.IsEnabled = patientLoaded && Global.Patient?.Scans?.Count > 0;
+        mViewOverlayPatPre.IsEnabled = patientLoaded && Global.Patient?.Scans?.Count > 0;
+        mViewOverlayPatPost.IsEnabled = patientLoaded && Global.Patient?.Scans?.Count > 0;
+        mViewOverlayPatPreWhenPost.IsEnabled = patientLoaded && Global.Patient?.Scans?.Count > 0;
+        mViewFullSpine.IsEnabled = patientLoaded;
+        mViewCervicalSpine.IsEnabled = patientLoaded;
+        mViewPre.IsEnabled = patientLoaded;
+        mViewPost.IsEnabled = patientLoaded;
+        mViewPreWhenPost.IsEnabled = patientLoaded;
+        mViewLinesDelta.IsEnabled = patientLoaded;
+        mViewLinesLeft.IsEnabled = patientLoaded;
+        mViewLinesRight.IsEnabled = patientLoaded;
+        mViewLinesDT.IsEnabled = patientLoaded;
+        mViewBarGraphDelta.IsEnabled = patientLoaded;
+        mViewBarGraphDT.IsEnabled = patientLoaded;
 
         // Disabled for either bar-graph view or when there are no scans; SetMenusOnViewChange
         // applies the same rule after the view changes. Like the other checks, this guards
@@ -97,46 +97,46 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
         mTransparentOverlayShow.IsEnabled = G.Main.View != ViewType.BarDelta && G.Main.View != ViewType.BarDT && Global.Patient != null && Global.Patient.Scans?.Count > 0;
 
         mRecoup.IsEnabled = !Global.Screening && !Global.Demo;
-        mRecoupAdd15Min.IsEnabled = xw;
-        mRecoupAdd20Min.IsEnabled = xw;
-        mRecoupAdd30Min.IsEnabled = xw;
-        mRecoupAdd45Min.IsEnabled = xw;
-        mRecoupRemove.IsEnabled = xw;
+        mRecoupAdd15Min.IsEnabled = patientLoaded;
+        mRecoupAdd20Min.IsEnabled = patientLoaded;
+        mRecoupAdd30Min.IsEnabled = patientLoaded;
+        mRecoupAdd45Min.IsEnabled = patientLoaded;
+        mRecoupRemove.IsEnabled = patientLoaded;
 
-        btnNotes.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        btnNotes.IsEnabled = patientLoaded && !Global.Screening && !Global.Demo;
         btnDailyReport.IsEnabled = !Global.Screening && !Global.Demo;
-        btnROM.IsEnabled = xw;
+        btnROM.IsEnabled = patientLoaded;
         btnSetup.IsEnabled = Global.Settings.Level < 50ul;
         // The non-short-circuit & gives the same result as && on these bools, because every
         // operand is a plain field read.
-        btnEditPatient.IsEnabled = xw & !Global.Screening & !Global.Demo;
-        btnPatPlusAllFull.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
-        btnPatPlusPostFull.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
-        btnPatPlusPreFull.IsEnabled = xw && Global.Patient?.Scans?.Count > 0;
-        btnScanUtilities.IsEnabled = xw;
-        btnPatPlusAll.IsEnabled = xw;
-        btnPatPlusPost.IsEnabled = xw;
-        btnPatPlusPre.IsEnabled = xw;
-        btnPatPlusPreIfPost.IsEnabled = xw;
-        btnTogglePrePost.IsEnabled = xw && !Global.Demo && !Global.Screening;
-        btnEditScan.IsEnabled = xw && !Global.Screening && !Global.Demo;
-        btnClearSelection.IsEnabled = xw;
+        btnEditPatient.IsEnabled = patientLoaded & !Global.Screening & !Global.Demo;
+        btnPatPlusAllFull.IsEnabled = patientLoaded && Global.Patient?.Scans?.Count > 0;
+        btnPatPlusPostFull.IsEnabled = patientLoaded && Global.Patient?.Scans?.Count > 0;
+        btnPatPlusPreFull.IsEnabled = patientLoaded && Global.Patient?.Scans?.Count > 0;
+        btnScanUtilities.IsEnabled = patientLoaded;
+        btnPatPlusAll.IsEnabled = patientLoaded;
+        btnPatPlusPost.IsEnabled = patientLoaded;
+        btnPatPlusPre.IsEnabled = patientLoaded;
+        btnPatPlusPreIfPost.IsEnabled = patientLoaded;
+        btnTogglePrePost.IsEnabled = patientLoaded && !Global.Demo && !Global.Screening;
+        btnEditScan.IsEnabled = patientLoaded && !Global.Screening && !Global.Demo;
+        btnClearSelection.IsEnabled = patientLoaded;
         // Fossa and MCT are tied together; they follow demo mode only, not screening.
-        btnFossa.IsEnabled = btnMCT.IsEnabled = xw & !Global.Demo;
-        btnScan.IsEnabled = xw;
-        btnJustShowScans.IsEnabled = xw;
-        btn0Recoup.IsEnabled = xw && !Global.Screening && !Global.Demo;
-        btn15Recoup.IsEnabled = xw && !Global.Screening && !Global.Demo;
-        btn20Recoup.IsEnabled = xw && !Global.Screening && !Global.Demo;
-        btn30Recoup.IsEnabled = xw && !Global.Screening && !Global.Demo;
-        btn45Recoup.IsEnabled = xw && !Global.Screening && !Global.Demo;
+        btnFossa.IsEnabled = btnMCT.IsEnabled = patientLoaded & !Global.Demo;
+        btnScan.IsEnabled = patientLoaded;
+        btnJustShowScans.IsEnabled = patientLoaded;
+        btn0Recoup.IsEnabled = patientLoaded && !Global.Screening && !Global.Demo;
+        btn15Recoup.IsEnabled = patientLoaded && !Global.Screening && !Global.Demo;
+        btn20Recoup.IsEnabled = patientLoaded && !Global.Screening && !Global.Demo;
+        btn30Recoup.IsEnabled = patientLoaded && !Global.Screening && !Global.Demo;
+        btn45Recoup.IsEnabled = patientLoaded && !Global.Screening && !Global.Demo;
         btnClearRecoup.IsEnabled = !Global.Screening && !Global.Demo;
 
         RefreshScanGridLabels();
 
         // The scan context menu is attached only while a patient is loaded; clearing it stops
         // right-clicks on an empty display from offering scan actions.
-        if (xw)
+        if (patientLoaded)
         {
             FlyoutBase.SetContextFlyout(pScanDisplay, mScans);
         }
@@ -158,11 +158,11 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
         if (GetCheckedMenuItem(mViewBarGraphDelta)) Main.View = ViewType.BarDelta;
         if (GetCheckedMenuItem(mViewBarGraphDT)) Main.View = ViewType.BarDT;
 
-        bool xb = Main.View == ViewType.BarDelta || Main.View == ViewType.BarDT;
+        bool barView = Main.View == ViewType.BarDelta || Main.View == ViewType.BarDT;
 
         // Bar graphs can't show the transparent overlay, so switching to one also turns the
         // overlay off and hides it, and the menu labels go back to their "show" wording.
-        if (xb)
+        if (barView)
         {
             Main.TOShow = false;
             gTO.IsVisible = false;
@@ -170,7 +170,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
             mScansTransparentOverlay.Text = "Transparent Overlay";
         }
 
-        mTransparentOverlayShow.IsEnabled = !xb && Global.Patient != null && Global.Patient.Scans?.Count > 0;
+        mTransparentOverlayShow.IsEnabled = !barView && Global.Patient != null && Global.Patient.Scans?.Count > 0;
     }
 
     // #### DB stuff

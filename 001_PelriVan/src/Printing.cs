@@ -546,10 +546,10 @@ public static class Printing
             }
             if (Global.Patient?.Diagnosis != "")
             {
-                float dream = textboxTop + yM4;
+                float diagnosisTop = textboxTop + yM4;
                 canvas.Save();
-                canvas.ClipRect(new SKRect(sl, dream, sl + sl2, dream + yM4), SKClipOperation.Intersect);
-                canvas.DrawText("Diagnosis: " + Global.Patient?.Diagnosis, sl, dream - f4.Metrics.Ascent, f4, blackPaint);
+                canvas.ClipRect(new SKRect(sl, diagnosisTop, sl + sl2, diagnosisTop + yM4), SKClipOperation.Intersect);
+                canvas.DrawText("Diagnosis: " + Global.Patient?.Diagnosis, sl, diagnosisTop - f4.Metrics.Ascent, f4, blackPaint);
                 canvas.Restore();
             }
         }
@@ -865,25 +865,25 @@ public static class Printing
             if (CurrentPrintMode == PrintModes.LineOverlay)
             {
                 canvas.DrawLine(graphRect.Left + graphRect.Width / 3, graphRect.Top, graphRect.Left + graphRect.Width / 3, graphRect.Bottom, line);
-                string t40r = Global.TempStr(38);
-                string t55 = Global.TempStr(2, true);
+                string t38 = Global.TempStr(38);
+                string dt2 = Global.TempStr(2, true);
                 canvas.DrawText(Global.TempStr(30), graphRect.Left, graphRect.Top - font.Metrics.Ascent, font, black);
-                canvas.DrawText(t40r, graphRect.Left + graphRect.Width / 3 - font.MeasureText(t40r), graphRect.Top - font.Metrics.Ascent, font, black);
-                canvas.DrawText(t55, graphRect.Left + graphRect.Width / 3, graphRect.Top - font.Metrics.Ascent, font, black);
+                canvas.DrawText(t38, graphRect.Left + graphRect.Width / 3 - font.MeasureText(t38), graphRect.Top - font.Metrics.Ascent, font, black);
+                canvas.DrawText(dt2, graphRect.Left + graphRect.Width / 3, graphRect.Top - font.Metrics.Ascent, font, black);
                 DrawStringCenter(canvas, font, black, "DELTA-T", graphRect.Left, graphRect.Right, graphRect.Top);
-                canvas.DrawText(t55, graphRect.Left + graphRect.Width * 2 / 3 - font.MeasureText(t55), graphRect.Top - font.Metrics.Ascent, font, black);
+                canvas.DrawText(dt2, graphRect.Left + graphRect.Width * 2 / 3 - font.MeasureText(dt2), graphRect.Top - font.Metrics.Ascent, font, black);
                 canvas.DrawText(Global.TempStr(30), graphRect.Left + graphRect.Width * 2 / 3, graphRect.Top - font.Metrics.Ascent, font, black);
-                canvas.DrawText(t40r, graphRect.Right - font.MeasureText(t40r), graphRect.Top - font.Metrics.Ascent, font, black);
+                canvas.DrawText(t38, graphRect.Right - font.MeasureText(t38), graphRect.Top - font.Metrics.Ascent, font, black);
             }
             else
             {
-                string t40r = Global.TempStr(38);
-                string t55 = Global.TempStr(2, true);
+                string t38 = Global.TempStr(38);
+                string dt2 = Global.TempStr(2, true);
                 canvas.DrawText(Global.TempStr(30), graphRect.Left, graphRect.Top - font.Metrics.Ascent, font, black);
-                canvas.DrawText(t40r, graphRect.Left + graphRect.Width * 2 / 3 - font.MeasureText(t40r), graphRect.Top - font.Metrics.Ascent, font, black);
-                canvas.DrawText(t55, graphRect.Left + graphRect.Width * 2 / 3, graphRect.Top - font.Metrics.Ascent, font, black);
+                canvas.DrawText(t38, graphRect.Left + graphRect.Width * 2 / 3 - font.MeasureText(t38), graphRect.Top - font.Metrics.Ascent, font, black);
+                canvas.DrawText(dt2, graphRect.Left + graphRect.Width * 2 / 3, graphRect.Top - font.Metrics.Ascent, font, black);
                 DrawStringCenter(canvas, font, black, "DELTA-T", graphRect.Left + graphRect.Width * 2 / 3, graphRect.Right, graphRect.Top);
-                canvas.DrawText(t55, graphRect.Right - font.MeasureText(t55), graphRect.Top - font.Metrics.Ascent, font, black);
+                canvas.DrawText(dt2, graphRect.Right - font.MeasureText(dt2), graphRect.Top - font.Metrics.Ascent, font, black);
             }
             // The top line holds the temperature scale labels, so the plot area starts below it.
             graphRect.Top += yM2;
@@ -960,8 +960,8 @@ public static class Printing
                 canvas.DrawText(scans[x].Note, xs[3], dY - font.Metrics.Ascent, font, strong);
                 if (!float.IsNaN(scans[x].Fossa))
                 {
-                    string ravs = scans[x].Fossa < 0 ? Global.TempStr(-scans[x].Fossa, false, "0.00") + "R" : Global.TempStr(scans[x].Fossa, false, "0.00") + "L";
-                    canvas.DrawText(ravs, xs[4], dY - font.Metrics.Ascent, font, strong);
+                    string fossaText = scans[x].Fossa < 0 ? Global.TempStr(-scans[x].Fossa, false, "0.00") + "R" : Global.TempStr(scans[x].Fossa, false, "0.00") + "L";
+                    canvas.DrawText(fossaText, xs[4], dY - font.Metrics.Ascent, font, strong);
                 }
                 canvas.Save();
                 canvas.ClipRect(new SKRect(xs[5], dY, mainRect.Right, dY + yM2), SKClipOperation.Intersect);

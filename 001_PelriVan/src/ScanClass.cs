@@ -276,13 +276,13 @@ namespace PelriVan
             if (CompareScan.Composite != Composite) return false;
             if (CompareScan.ScanDateTime != ScanDateTime) return false;
             if (CompareScan.SegmentalIndex != SegmentalIndex) return false;
-            bool TestBool = true;
+            bool allEqual = true;
 
             // Length was already checked equal, so CompareScan.Data has at least this many
             // columns. The loop stops at the first differing column.
-            for (int i = 0; i < Data.GetLength(1) && TestBool; i++)
-                TestBool &= (Data[ 0, i ] == CompareScan.Data[ 0, i ]) && (Data[ 1, i ] == CompareScan.Data[ 1, i ]);
-            return TestBool;
+            for (int i = 0; i < Data.GetLength(1) && allEqual; i++)
+                allEqual &= (Data[ 0, i ] == CompareScan.Data[ 0, i ]) && (Data[ 1, i ] == CompareScan.Data[ 1, i ]);
+            return allEqual;
         }
 
         /// <summary>
