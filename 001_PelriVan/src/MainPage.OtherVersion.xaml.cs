@@ -828,7 +828,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
     }
 
     // WorkerDBSync_DoWork ran this after ConvertOldDatabase: a data store and a download route that
-    // exist nowhere here. The current sync is TWorkerDBSync_Elapsed (MainPage.9).
+    // exist nowhere here. The current sync is TWorkerDBSync_Elapsed (MainPage.Sync).
     private async Task WorkerDBSync_DoWorkOtherVersion()
     {
             await Dependencies.MainDataStore.SyncWithAPI();
