@@ -7,6 +7,9 @@ using Plugin.Maui.KeyListener;
 
 namespace PelriVan
 {
+    /// <summary>
+    /// Popup used for adding or editing a serial scanner.
+    /// </summary>
     [XamlCompilation(XamlCompilationOptions.Compile)]
     public partial class AddEditSerialScannerPopup : CommunityToolkit.Maui.Views.Popup
     {
