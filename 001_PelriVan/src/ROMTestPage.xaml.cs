@@ -398,7 +398,6 @@ public partial class ROMTestPage : ContentPage
             {
                 state = TestState.Neutral;
                 curRep = 0;
-                if (testDetailsChanged) SaveTestDetails(curTest);
                 SetTestIndex(curTest + 1);
                 FillTestDetails();
                 UpdateState();
@@ -761,6 +760,10 @@ public partial class ROMTestPage : ContentPage
 
     void SetTestIndex(int idx) => Global.Safe(GetType().Name, async () =>
     {
+        // Edits pending in the panel belong to the test shown so far, so they are saved before
+        // the index moves and FillTestDetails then has none left to write into the new test.
+        if (testDetailsChanged) SaveTestDetails(curTest);
+        testDetailsChanged = false;
         // The index is clamped to 0..Count-1. With an empty list Count-1 is -1, and the outer Max
         // gives 0.
         curTest = Math.Max(0, Math.Min(tests.Count - 1, idx));
@@ -813,7 +816,6 @@ public partial class ROMTestPage : ContentPage
     {
         if (curTest > 0)
         {
-            if (testDetailsChanged) SaveTestDetails(curTest);
             SetTestIndex(curTest - 1);
             FillTestDetails();
             curRep = 0;
@@ -826,7 +828,6 @@ public partial class ROMTestPage : ContentPage
     {
         if (curTest < tests.Count - 1)
         {
-            if (testDetailsChanged) SaveTestDetails(curTest);
             SetTestIndex(curTest + 1);
             FillTestDetails();
             curRep = 0;

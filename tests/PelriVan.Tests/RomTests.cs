@@ -238,6 +238,11 @@ public class RomTests
         app.Click("▶");
         Assert.Contains("text=\"Cervical Lateral Flexion\"", AppSession.Element(app.Show(), "tbTestName"));
         app.Type("tbTestDescription", "Sensor on the crown, sideways; it's tilted.");
+        // An edit stays with its own test: the first test keeps its name, and the second shows the edit again.
+        app.Click("◀");
+        Assert.Contains("text=\"Cervical Flexion/Extension\"", AppSession.Element(app.Show(), "tbTestName"));
+        app.Click("▶");
+        Assert.Contains("text=\"Sensor on the crown, sideways; it's tilted.\"", AppSession.Element(app.Show(), "tbTestDescription"));
         app.Check("cbGlasses", true);
         app.Click("UPDATE Test");
         string copied = app.WaitForLine("clipboard: UPDATE rom_t_d SET");
