@@ -56,11 +56,7 @@ public partial class TestPage : ContentPage
         {
             ResultCompletionSource?.TrySetResult(true);
             if (_isConnected)
-            {
-                _isConnected = false;
-                _readCts.Cancel();
-                _serialPort.Close();
-            }
+                OnDisconnectClicked(this, EventArgs.Empty);
             await Shell.Current.GoToAsync("..");
         }, nameof(Close));
     }
