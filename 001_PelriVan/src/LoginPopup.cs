@@ -124,12 +124,12 @@ public partial class LoginPopup : Popup
 
     private bool clickedDebounce = false;
 
-    private void OnLogin_Clicked(object sender, EventArgs e)
+    private async void OnLogin_Clicked(object sender, EventArgs e)
     {
         if (!clickedDebounce)
         {
             clickedDebounce = true;
-            Global.Safe(GetType().Name, async () =>
+            await Global.SafeWait(GetType().Name, async () =>
             {
                 // The email is trimmed but the password is not, so leading or trailing spaces stay
                 // part of the password.
@@ -172,12 +172,12 @@ public partial class LoginPopup : Popup
     /// <summary>
     /// Full-browser Auth0 sign-in through the hosted login page.
     /// </summary>
-    private void OnLoginWithAuth0_Clicked(object sender, EventArgs e)
+    private async void OnLoginWithAuth0_Clicked(object sender, EventArgs e)
     {
         if (!clickedDebounce)
         {
             clickedDebounce = true;
-            Global.Safe(GetType().Name, async () =>
+            await Global.SafeWait(GetType().Name, async () =>
             {
                 await RunLoginAsync(() => Auth0Session.LoginInteractiveAsync(false), "Opening browser to sign in…");
             });
@@ -215,6 +215,8 @@ public partial class LoginPopup : Popup
         }
         catch (Exception ex)
         {
+            // An error after the credentials were accepted still fails the sign-in.
+            loginOK = false;
             // The alert is attempted only while the app still has a window to show it on.
             if (Application.Current?.Windows.Count > 0)
                 await (Global.AlertPage?.DisplayAlertAsync("Error", ex.Message + "\r\n" + ex.InnerException?.Message, "OK") ?? Task.CompletedTask);

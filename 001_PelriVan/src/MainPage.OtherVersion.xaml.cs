@@ -241,14 +241,10 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 				if (ShowBaPopup.Accepted)
 				{
 					// Result records whether the picked skin color differs from the patient's
-					// current one. On the accepted path the color is stored and the method returns
-					// before the statistics reset below.
+					// current one. Only the accepted path stores the color and resets the
+					// statistics below.
 					Result = ShowBaPopup.slSkinColor.SelectedItem.ToString() != Global.Patient.SkinColor;
-					Global.Patient.SkinColor = ShowBaPopup.slSkinColor.SelectedItem.ToString();
-					return;
 				}
-
-				Result = ShowBaPopup.slSkinColor.SelectedItem.ToString() != Global.Patient.SkinColor;
 			}
 			ShowBaPopup.Dispose();
 			// Statistics are reset only when the skin color really changed.
@@ -290,6 +286,8 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 			mViewLinesDelta.BackgroundColor = Colors.WhiteSmoke;
 			wsDT.IsVisible = false;
 			wsDelta.IsVisible = true;
+			wsLeft.IsVisible = false;
+			wsRight.IsVisible = false;
 			wsDTRaw.IsVisible = false;
 			wvStatsRecoup.IsVisible = false;
 			wvStatsAll.IsVisible = false;
@@ -301,6 +299,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 			mViewLinesLeft.BackgroundColor = Colors.WhiteSmoke;
 			wsDT.IsVisible = false;
 			wsLeft.IsVisible = true;
+			wsRight.IsVisible = false;
 			wsDelta.IsVisible = false;
 			wsDTRaw.IsVisible = false;
 			wvStatsRecoup.IsVisible = false;
@@ -313,6 +312,7 @@ public partial class MainPage : ContentPage, INotifyPropertyChanged
 			mViewLinesRight.BackgroundColor = Colors.WhiteSmoke;
 			wsDT.IsVisible = false;
 			wsRight.IsVisible = true;
+			wsLeft.IsVisible = false;
 			wsDelta.IsVisible = false;
 			wsDTRaw.IsVisible = false;
 			wvStatsRecoup.IsVisible = false;

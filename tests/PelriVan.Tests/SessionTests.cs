@@ -112,9 +112,14 @@ public class SessionTests
         shown = app.ShowUntil(s => AppSession.Element(s, "lblError")?.Contains("text=\"Wrong email or password.\"") == true);
         Assert.Contains("text=\"\"", AppSession.Element(shown, "entryPassword"));
         app.Type("entryPassword", "Doctor#2024");
+        // Enter again while the sign-in waits for the service starts no second one.
+        app.PauseCloud(true);
         app.Key("enter");
+        app.Key("enter");
+        app.PauseCloud(false);
         app.WaitFor("menu: File/Exit enabled=yes", 30000);
         app.WaitFor("window: 0 \"Ralmetra CloudNext - Main Street Clinic");
+        Assert.Single(app.CloudRequests, r => r == "POST /oauth/token 200");
 
         app.Menu("File/Logout");
         OpenPasswordForm(app);

@@ -17,7 +17,7 @@ public class SetupTests
         {
             Seed = seed =>
             {
-                seed["Clinics"]![0]!["Settings"] = """{ "RecoupTime1": 12, "HighlightLow": 32.5 }""";
+                seed["Clinics"]![0]!["Settings"] = """{ "RecoupTime1": 12, "HighlightLow": 32.5, "WordBarGraphDT": "Thermal" }""";
                 seed["DeltaDTPresets"] = JsonNode.Parse("""
                     [ { "Name": "Warm", "Cold0": 128, "Cold1": 255, "Cold2": 33023, "Cold3": 65535, "Cold4": 8454143,
                         "Hot0": 8388608, "Hot1": 16711680, "Hot2": 16744448, "Hot3": 16776960, "Hot4": 16777088 } ]
@@ -87,6 +87,8 @@ public class SetupTests
         Assert.Equal(32.5, settings["HighlightLow"]!.GetValue<double>(), 3);
         Assert.Equal("smtp.example.org", settings["EmailServer"]!.GetValue<string>());
         Assert.Equal(2525, settings["EmailPort"]!.GetValue<int>());
+        // A setting that Setup does not show goes back up as it came.
+        Assert.Equal("Thermal", settings["WordBarGraphDT"]!.GetValue<string>());
 
         // After a restart: the service's settings and this computer's (sound, image folder, format, font) hold.
         app.Restart();

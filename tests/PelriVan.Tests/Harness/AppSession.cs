@@ -307,6 +307,9 @@ public sealed class AppSession : IDisposable
         host = null;
     }
 
+    /// <summary>Stops or resumes the cloud stand-in, so that requests sent meanwhile wait for it.</summary>
+    public void PauseCloud(bool pause) => Process.Start("kill", [pause ? "-STOP" : "-CONT", cloud!.Id.ToString()]).WaitForExit();
+
     static void Kill(Process? process)
     {
         if (process == null) return;
