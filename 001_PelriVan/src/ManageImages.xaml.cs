@@ -68,7 +68,8 @@ public partial class ManageImages
             // Keys are ignored while another popup is above this page.
             if (!Global.IsTopmostPopup(this)) return;
 
-            if (args.Key == KeyboardKeys.Save || args.Key == KeyboardKeys.Y || args.Key == KeyboardKeys.SoftRight)
+            // Y is a letter typed into the name while that field has the focus, not a shortcut.
+            if (args.Key == KeyboardKeys.Save || (args.Key == KeyboardKeys.Y && !tbName.IsFocused) || args.Key == KeyboardKeys.SoftRight)
             {
                 args.Handled = true;
                 btnSave_Clicked(sender, EventArgs.Empty);

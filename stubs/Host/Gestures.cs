@@ -108,6 +108,7 @@ static class Gestures
 	public static string? Tap(Element e, string arg)
 	{
 		if (e is Picker picker) { picker.IsOpen = true; return null; }
+		if (e is InputView input) { input.Focus(); return null; }
 		var (target, point, words) = Target(e, arg);
 		bool right = words.Contains("right"), twice = words.Contains("double");
 		var button = right ? ButtonsMask.Secondary : ButtonsMask.Primary;

@@ -106,6 +106,9 @@ public class PortalImagesSyncTests
         app.WaitFor("dialog: alert: Confirmation | Save with no name?");
         app.Answer("no");
         app.Type("tbName", "Spine front");
+        // A Y typed into the name does not save.
+        app.Tap("tbName");
+        app.Key("Y");
         app.Click("btnSave");
         Until(() => Images(app).Count == 1);
         var image = Images(app).Single()!;
