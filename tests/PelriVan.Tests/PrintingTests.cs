@@ -37,7 +37,7 @@ public class PrintingTests
         foreach (int i in new[] { 0, 2, 3 })
         {
             Assert.Contains("Spinal Thermography Report", pages[i]);
-            Assert.Contains(" 2026 DT ", pages[i]);
+            Assert.Contains($" {DateTime.Today.Year} DT ", pages[i]);
         }
         Assert.Contains("findings on this examination", pages[1]);
         Assert.Contains("findings on this examination", pages[6]);
@@ -133,7 +133,7 @@ public class PrintingTests
             Assert.Single(Pages(Lines(app, "launched: file ", 1)[0]["launched: file ".Length..])));
         app.Click("btnSelectSame");
         app.Click("btnPrint");
-        Assert.Matches(@"^landscape .*Range of Motion Report .* 12/13/2026 .* 12/12/2026 .*Percent of Change .*Page 1 of 1$",
+        Assert.Matches($@"^landscape .*Range of Motion Report .* {DateTime.Today.AddDays(-1):d} .* {DateTime.Today.AddDays(-2):d} .*Percent of Change .*Page 1 of 1$",
             Assert.Single(Pages(Printed(app, "", 2).Single(f => f != batch))));
         Assert.Equal("", app.ErrorLog);
     }
